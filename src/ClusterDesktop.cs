@@ -168,7 +168,7 @@ public class ClusterDesktop : MonoBehaviour
             {
                 GetComponent<SelectedDeviceDesktop>().Show();
                 GetComponent<SelectedDeviceDesktop>().ShowSingle();
-                GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], isCopy: false);
+                GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], _isDisplayError: false);
             }
             else if (selectedGadgets.Count > 1)
             {
@@ -247,7 +247,7 @@ public class ClusterDesktop : MonoBehaviour
         {
             GetComponent<SelectedDeviceDesktop>().Show();
             GetComponent<SelectedDeviceDesktop>().ShowSingle();
-            GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], isCopy: false);
+            GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], _isDisplayError: false);
         }
         else if (selectedGadgets.Count > 1)
         {
@@ -314,7 +314,7 @@ public class ClusterDesktop : MonoBehaviour
         {
             GetComponent<SelectedDeviceDesktop>().Show();
             GetComponent<SelectedDeviceDesktop>().ShowSingle();
-            GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], isCopy: false);
+            GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], _isDisplayError: false);
         }
         else if (selectedGadgets.Count > 1)
         {
@@ -382,7 +382,7 @@ public class ClusterDesktop : MonoBehaviour
         {
             GetComponent<SelectedDeviceDesktop>().Show();
             GetComponent<SelectedDeviceDesktop>().ShowSingle();
-            GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], isCopy: false);
+            GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], _isDisplayError: false);
         }
         else if (selectedGadgets.Count > 1)
         {
@@ -437,7 +437,7 @@ public class ClusterDesktop : MonoBehaviour
             {
                 GetComponent<SelectedDeviceDesktop>().Show();
                 GetComponent<SelectedDeviceDesktop>().ShowSingle();
-                GetComponent<SelectedDeviceDesktop>().SetData(el, isCopy: false);
+                GetComponent<SelectedDeviceDesktop>().SetData(el, _isDisplayError: false);
             }
             else if (selectedGadgets.Count > 1)
             {
@@ -468,7 +468,7 @@ public class ClusterDesktop : MonoBehaviour
             el.Select();
             GetComponent<SelectedDeviceDesktop>().Show();
             GetComponent<SelectedDeviceDesktop>().ShowSingle();
-            GetComponent<SelectedDeviceDesktop>().SetData(el, isCopy: false);
+            GetComponent<SelectedDeviceDesktop>().SetData(el, _isDisplayError: false);
         }
         else
         {
@@ -572,7 +572,7 @@ public class ClusterDesktop : MonoBehaviour
                         }
                     }
                 };
-                treshholdGraph.SetData(output, 0, 20, DetailsDesktop.isRaw, isTreshold: true);
+                treshholdGraph.SetData(output, 0, 20, DetailsDesktop.isRaw, _isTreshhold: true);
                 treshholdGraph.FinalizeData(num);
             }
         }
@@ -704,7 +704,7 @@ public class ClusterDesktop : MonoBehaviour
             if (selectedGadgets.Count == 1)
             {
                 GetComponent<SelectedDeviceDesktop>().ShowSingle();
-                GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], isCopy: false);
+                GetComponent<SelectedDeviceDesktop>().SetData(selectedGadgets[0], _isDisplayError: false);
             }
         }
         else

@@ -8,6 +8,8 @@ public class MailSender : MonoBehaviour
 {
     string _filename;
     internal string firmware = "";
+    public string smtpHost = "smtp.gmail.com";
+    public int smtpPort = 587;
     /// <summary>
     /// With isCorporate set, mail goes to the doctor and the patient with no device details.
     /// Otherwise it goes to the results inbox with location, version, model, firmware and
@@ -20,7 +22,7 @@ public class MailSender : MonoBehaviour
         {
             MailMessage mail = new MailMessage();
 
-            SmtpClient SmtpServer = new SmtpClient("smtp.gmail.com", 587);
+            SmtpClient SmtpServer = new SmtpClient(smtpHost, smtpPort);
 
             // These stay empty for corporate mail, so the sender name, subject and body get no
             // suffix.

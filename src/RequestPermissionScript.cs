@@ -25,6 +25,10 @@ public class RequestPermissionScript : MonoBehaviour
     /// </summary>
     public void ClickedPermission()
     {
-        Permission.RequestUserPermission(Permission.Microphone);
+        var callbacks = new PermissionCallbacks();
+        callbacks.PermissionDenied += PermissionCallbacks_PermissionDenied;
+        callbacks.PermissionGranted += PermissionCallbacks_PermissionGranted;
+        callbacks.PermissionDeniedAndDontAskAgain += PermissionCallbacks_PermissionDeniedAndDontAskAgain;
+        Permission.RequestUserPermission(Permission.Microphone, callbacks);
     }
 }

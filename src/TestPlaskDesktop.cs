@@ -3,8 +3,10 @@ using UnityEngine;
 /// <summary>
 /// One test's card: cartridge ID, start time, a status indicator and four per-channel result boxes.
 /// </summary>
-public class TestPlaskController : MonoBehaviour
+public class TestPlaskDesktop : MonoBehaviour
 {
+    // Index in the archive of the card last opened; MainMenuDesktop.CallNext/CallPrev step from it.
+    public static int currentCounter;
     public MiniPlashkaController mini1, mini2, mini3, mini4;
     public MainDataStorage.CompletedTests myTest;
     public UILabel username,datestarted;
@@ -126,6 +128,7 @@ public class TestPlaskController : MonoBehaviour
 
     public void Clicked()
     {
-        
+        currentCounter = MainDataStorage.self.progress.completedTests.IndexOf(myTest);
+        CoreDesktop.self.ShowDetails(myTest);
     }
 }

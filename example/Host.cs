@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using UnityEngine;
+
+/// <summary>
+/// The console of the program: builds the scenes of one mode, starts the loader as the splash
+/// does, and runs typed commands the way a user (or Unity's event system) would.
+/// </summary>
+public class Host
+{
+    public string Mode { get; private set; }
+    public SmtpStandIn.SmtpStandInServer Smtp { get; private set; }
+    public bool HasQuit { get; private set; }
+
+    public static Host Start(string mode, string dataDir)
+    {
+        if (mode != "desktop" && mode != "bluetooth" && mode != "mobile")
+        {
+            throw new ArgumentException("unknown mode '" + mode + "' (desktop, bluetooth or mobile)");
+        }
+        Host host = new Host();
+        host.Mode = mode;
+
+        if (string.IsNullOrEmpty(dataDir))
+        {
+            dataDir = Path.Combine(Path.GetTempPath(), "telvomex-" + Guid.NewGuid().ToString("N"));
+        }
+        Directory.CreateDirectory(dataDir);
+        EngineHost.DataFolder = dataDir;
+
+        host.Smtp = SmtpStandIn.SmtpStandInServer.Start();
+        SmtpStandIn.SmtpStandInServer.TrustCertificate();
+
+        if (mode == "bluetooth")
+        {
+            TelvomexDevice.SimWorld.SetupBluetooth();
+        }
+        else
+        {
+            TelvomexDevice.SimWorld.SetupUsb();
+        }
+
+        EngineHost.RegisterScene(Scenes.Loader, Scenes.BuildLoader);
+        EngineHost.RegisterScene(Scenes.Main, () => Scenes.BuildMain(mode, host.Smtp.Port));
+        EngineHost.LoadScene(Scenes.Loader);
+        StarterScript starter = Targets.FirstActive(typeof(StarterScript)) as StarterScript;
+        starter.Init();
+        return host;
+    }
+
+    /// <summary>Runs one console line and returns what it prints (possibly several lines).</summary>
+    public string Execute(string line)
+    {
+        List<string> args = Tokenize(line);
+        if (args.Count == 0)
+        {
+            return "";
+        }
+        try
+        {
+            return Run(args);
+        }
+        catch (TargetInvocationException e)
+        {
+            Exception inner = e.InnerException ?? e;
+            return "error: " + inner.GetType().Name + ": " + inner.Message;
+        }
+        catch (Exception e)
+        {
+            return "error: " + e.Message;
+        }
+    }
+
+    string Run(List<string> a)
+    {
+        switch (a[0])
+        {
+            case "wait":
+                Need(a, 2);
+                EngineHost.Run(Targets.ParseFloat(a[1]));
+                return "";
+            case "click":
+                Need(a, 2);
+                return Targets.Click(a[1], a.GetRange(2, a.Count - 2));
+            case "type":
+                Need(a, 2);
+                return Targets.TypeText(a[1], a.Count > 2 ? string.Join(" ", a.GetRange(2, a.Count - 2)) : "");
+            case "toggle":
+                Need(a, 3);
+                return Targets.Toggle(a[1], bool.Parse(a[2]));
+            case "set":
+                Need(a, 3);
+                return Targets.Set(a[1], string.Join(" ", a.GetRange(2, a.Count - 2)));
+            case "add":
+                Need(a, 3);
+                return Targets.Add(a[1], a[2]);
+            case "key":
+                Need(a, 3);
+                Input.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true), UpDown(a[2]));
+                return "";
+            case "swipe":
+                Need(a, 2);
+                Swipe(a[1]);
+                return "";
+            case "trigger":
+                Need(a, 4);
+                return Targets.Trigger(a[1], a[2], a[3]);
+            case "anim":
+                Need(a, 3);
+                return Targets.SendEvent(a[1], a[2]);
+            case "file":
+                Crosstales.FB.FileBrowser.NextAnswer = a.Count > 1 ? string.Join(" ", a.GetRange(1, a.Count - 1)) : "";
+                return "";
+            case "location":
+                Need(a, 2);
+                if (a[1] == "off")
+                {
+                    Input.location.SetHost(false, 0f, 0f);
+                    return "";
+                }
+                Need(a, 4);
+                if (a[1] != "on")
+                {
+                    throw new ArgumentException("location on LAT LON | location off");
+                }
+                Input.location.SetHost(true, Targets.ParseFloat(a[2]), Targets.ParseFloat(a[3]));
+                return "";
+            case "device":
+                Need(a, 2);
+                return TelvomexDevice.SimWorld.Command(a.GetRange(1, a.Count - 1).ToArray());
+            case "show":
+                return Targets.Show(a.Count > 1 ? string.Join(" ", a.GetRange(1, a.Count - 1)) : null);
+            case "active":
+                Need(a, 2);
+                GameObject go = EngineHost.Find(a[1]);
+                if (go == null)
+                {
+                    throw new ArgumentException("no object " + a[1]);
+                }
+                return go.activeInHierarchy ? "true" : "false";
+            case "print":
+                Need(a, 2);
+                return Targets.Print(a[1]);
+            case "mail":
+                return Mail();
+            case "quit":
+                HasQuit = true;
+                return "";
+            default:
+                throw new ArgumentException("unknown command " + a[0]);
+        }
+    }
+
+    string Mail()
+    {
+        StringBuilder sb = new StringBuilder();
+        foreach (SmtpStandIn.ReceivedMail m in Smtp.Received)
+        {
+            if (sb.Length > 0)
+            {
+                sb.Append('\n');
+            }
+            sb.Append("from ").Append(m.From)
+              .Append(" to ").Append(string.Join(", ", m.To))
+              .Append(" subject \"").Append(m.Subject).Append('"')
+              .Append(" attachments ").Append(string.Join(", ", m.Attachments));
+        }
+        return sb.Length == 0 ? "no mail" : sb.ToString();
+    }
+
+    /// <summary>A pointer drag across the screen centre, one frame per step, as a finger does.</summary>
+    static void Swipe(string dir)
+    {
+        Vector3 step;
+        switch (dir)
+        {
+            case "up": step = new Vector3(0, 1, 0); break;
+            case "down": step = new Vector3(0, -1, 0); break;
+            case "left": step = new Vector3(-1, 0, 0); break;
+            case "right": step = new Vector3(1, 0, 0); break;
+            default: throw new ArgumentException("swipe up|down|left|right");
+        }
+        float len = Mathf.Min(Screen.width, Screen.height) * 0.4f;
+        Vector3 start = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+        Input.SetMouse(start, true);
+        EngineHost.Frame(0.02f);
+        for (int i = 1; i <= 5; i++)
+        {
+            Input.SetMouse(start + step * (len * i / 5f), true);
+            EngineHost.Frame(0.02f);
+        }
+        Input.SetMouse(start + step * len, false);
+        EngineHost.Frame(0.02f);
+    }
+
+    static bool UpDown(string s)
+    {
+        if (s == "down") return true;
+        if (s == "up") return false;
+        throw new ArgumentException("expected down or up, got " + s);
+    }
+
+    static void Need(List<string> a, int n)
+    {
+        if (a.Count < n)
+        {
+            throw new ArgumentException("too few arguments for " + a[0]);
+        }
+    }
+
+    /// <summary>Splits on blanks; "double quotes" keep blanks inside; # starts a comment.</summary>
+    static List<string> Tokenize(string line)
+    {
+        List<string> res = new List<string>();
+        if (line == null)
+        {
+            return res;
+        }
+        StringBuilder cur = null;
+        bool quoted = false;
+        foreach (char c in line)
+        {
+            if (quoted)
+            {
+                if (c == '"') quoted = false;
+                else cur.Append(c);
+            }
+            else if (c == '"')
+            {
+                quoted = true;
+                cur = cur ?? new StringBuilder();
+            }
+            else if (c == '#' && cur == null)
+            {
+                break;
+            }
+            else if (char.IsWhiteSpace(c))
+            {
+                if (cur != null)
+                {
+                    res.Add(cur.ToString());
+                    cur = null;
+                }
+            }
+            else
+            {
+                cur = cur ?? new StringBuilder();
+                cur.Append(c);
+            }
+        }
+        if (cur != null)
+        {
+            res.Add(cur.ToString());
+        }
+        return res;
+    }
+}

@@ -1,0 +1,84 @@
+// Stand-in for UnityEngine's Application, SystemInfo, Screen, QualitySettings, Time and Debug (Unity engine, not available here).
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public static class Application
+    {
+        /// <summary>The build's version (the assembly's informational version).</summary>
+        public static string version
+        {
+            get
+            {
+                var asm = typeof(Application).Assembly;
+                var v = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? asm.GetName().Version.ToString();
+                int plus = v.IndexOf('+');
+                return plus < 0 ? v : v.Substring(0, plus);
+            }
+        }
+
+        public static string persistentDataPath => EngineHost.SubFolder("persistent");
+        public static string temporaryCachePath => EngineHost.SubFolder("cache");
+    }
+
+    public static class SystemInfo
+    {
+        public static string deviceModel => Environment.MachineName + " (" + System.Runtime.InteropServices.RuntimeInformation.OSDescription + ")";
+    }
+
+    public static class Screen
+    {
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static bool fullScreen { get; set; }
+
+        public static void SetResolution(int w, int h, bool fullscreen)
+        {
+            width = w;
+            height = h;
+            fullScreen = fullscreen;
+        }
+    }
+
+    public static class QualitySettings
+    {
+        public static int antiAliasing { get; set; }
+    }
+
+    /// <summary>Game time: advanced by EngineHost.Frame(dt); time and deltaTime follow timeScale, the realtime clock does not.</summary>
+    public static class Time
+    {
+        internal static double now, unscaledNow, levelLoadedAt;
+
+        public static float time => (float)now;
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime => (float)unscaledNow;
+        public static float unscaledDeltaTime { get; private set; }
+        public static float realtimeSinceStartup => (float)unscaledNow;
+        public static float timeSinceLevelLoad => (float)(now - levelLoadedAt);
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; private set; }
+
+        internal static void Advance(float dt)
+        {
+            frameCount++;
+            unscaledDeltaTime = dt;
+            deltaTime = dt * timeScale;
+            unscaledNow += dt;
+            now += deltaTime;
+        }
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Write("", message);
+        public static void Log(object message, Object context) => Write("", message);
+        public static void LogWarning(object message) => Write("Warning: ", message);
+        public static void LogError(object message) => Write("Error: ", message);
+        public static void LogException(Exception e) => Write("Exception: ", e);
+
+        private static void Write(string prefix, object message) => Console.Error.WriteLine(prefix + (message ?? "Null"));
+    }
+}
