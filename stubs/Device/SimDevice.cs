@@ -52,7 +52,8 @@ namespace TelvomexDevice
         public int Channels { get { return IsCube ? 2 : 4; } }
 
         bool cartridge;
-        bool armed;
+        bool armed;                 // device Ready: armed for a start
+        bool assayReady;            // the armed cartridge stays Ready until pulled or set again
         bool testOn;
         bool testCompleted;
         float testStart, testEnd;
@@ -114,7 +115,7 @@ namespace TelvomexDevice
 
         public AssayStatus Assay
         {
-            get { return !cartridge ? AssayStatus.NotInstalled : armed ? AssayStatus.Ready : AssayStatus.Injected; }
+            get { return !cartridge ? AssayStatus.NotInstalled : assayReady ? AssayStatus.Ready : AssayStatus.Injected; }
         }
 
         public int PointCount
@@ -144,7 +145,11 @@ namespace TelvomexDevice
             for (int ch = 0; ch < Channels; ch++)
             {
                 float baseLine = 900 + 60 * ch + Address * 37 % 100;
-                float noise = (int)((uint)(k * 7919 + ch * 104729 + Address * 15485863) % 13) - 6;
+                uint h = (uint)(k * 73856093) ^ (uint)(ch * 19349663) ^ (uint)(Address * 83492791);
+                h ^= h >> 13;
+                h *= 0x5bd1e995;
+                h ^= h >> 15;
+                float noise = (int)(h % 13) - 6;
                 float v = baseLine + noise;
                 if (Rise[ch])
                 {
@@ -193,7 +198,7 @@ namespace TelvomexDevice
                 ClearTest();
             cartridge = inserted;
             if (!inserted)
-                armed = false;
+                armed = assayReady = false;
         }
 
         public void SetWarning(ushort code)
@@ -423,10 +428,10 @@ namespace TelvomexDevice
                 if (!cartridge) return Specific(SET_ASSAY_STATUS, CODE_NO_CARTRIDGE);
                 if (errorOn || warning != 0 || Running) return Specific(SET_ASSAY_STATUS, CODE_BUSY);
                 if (testOn) ClearTest();
-                armed = true;
+                armed = assayReady = true;
             }
             else
-                armed = false;
+                armed = assayReady = false;
             return Ok(SET_ASSAY_STATUS, req[1]);
         }
 

@@ -25,6 +25,7 @@ namespace SmtpStandIn
         public string From;
         public List<string> To = new List<string>();
         public string Subject;
+        public string Body;
         public List<string> Attachments = new List<string>();
     }
 
@@ -109,6 +110,7 @@ namespace SmtpStandIn
                     From = transaction.From.AsAddress(),
                     To = transaction.To.Select(m => m.AsAddress()).ToList(),
                     Subject = message.Subject,
+                    Body = message.TextBody,
                     Attachments = message.Attachments.Select(a => a.ContentDisposition?.FileName ?? a.ContentType.Name).ToList(),
                 };
                 lock (server.received) server.received.Add(mail);
