@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -24,6 +23,7 @@ public class Host
         }
         Host host = new Host();
         host.Mode = mode;
+        ResetStatics();
 
         if (string.IsNullOrEmpty(dataDir))
         {
@@ -52,6 +52,31 @@ public class Host
         return host;
     }
 
+    /// <summary>
+    /// The static state as a newly started program has it (a test may start several runs in one
+    /// process).
+    /// </summary>
+    static void ResetStatics()
+    {
+        CoreDesktop.canConnect = false;
+        DetailsDesktop.isRaw = false;
+        OptionsDesktop.isDebug = false;
+        OptionsDesktop.curAlgor = 0;
+        MultiChartsDesktop.legStatus = null;
+        FoundDeviceListScript.DeviceAddressList = new List<DeviceObject>();
+        FoundDeviceListScript.selectedDevice = null;
+        TestPlaskDesktop.currentCounter = 0;
+        SwipeDetector.canDetect = true;
+        HUDRoot.go = null;
+        // What the console set in a previous run: keys held, the next file answer, the location.
+        Input.SetKey(KeyCode.LeftControl, false);
+        Input.SetKey(KeyCode.RightControl, false);
+        Crosstales.FB.FileBrowser.NextAnswer = "";
+        Input.location.SetHost(false, 0f, 0f);
+        // The swipe event keeps the handlers of the previous run's screens.
+        typeof(SwipeDetector).GetField("OnSwipe", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+    }
+
     /// <summary>Runs one console line and returns what it prints (possibly several lines).</summary>
     public string Execute(string line)
     {
@@ -62,7 +87,7 @@ public class Host
         }
         try
         {
-            return Run(args);
+            return Run(args, line);
         }
         catch (TargetInvocationException e)
         {
@@ -75,7 +100,7 @@ public class Host
         }
     }
 
-    string Run(List<string> a)
+    string Run(List<string> a, string line)
     {
         switch (a[0])
         {
@@ -88,13 +113,13 @@ public class Host
                 return Targets.Click(a[1], a.GetRange(2, a.Count - 2));
             case "type":
                 Need(a, 2);
-                return Targets.TypeText(a[1], a.Count > 2 ? string.Join(" ", a.GetRange(2, a.Count - 2)) : "");
+                return Targets.TypeText(a[1], Rest(line, 2));
             case "toggle":
                 Need(a, 3);
                 return Targets.Toggle(a[1], bool.Parse(a[2]));
             case "set":
                 Need(a, 3);
-                return Targets.Set(a[1], string.Join(" ", a.GetRange(2, a.Count - 2)));
+                return Targets.Set(a[1], Rest(line, 2));
             case "add":
                 Need(a, 3);
                 return Targets.Add(a[1], a[2]);
@@ -113,7 +138,7 @@ public class Host
                 Need(a, 3);
                 return Targets.SendEvent(a[1], a[2]);
             case "file":
-                Crosstales.FB.FileBrowser.NextAnswer = a.Count > 1 ? string.Join(" ", a.GetRange(1, a.Count - 1)) : "";
+                Crosstales.FB.FileBrowser.NextAnswer = Rest(line, 1);
                 return "";
             case "location":
                 Need(a, 2);
@@ -133,15 +158,10 @@ public class Host
                 Need(a, 2);
                 return TelvomexDevice.SimWorld.Command(a.GetRange(1, a.Count - 1).ToArray());
             case "show":
-                return Targets.Show(a.Count > 1 ? string.Join(" ", a.GetRange(1, a.Count - 1)) : null);
+                return Targets.Show(a.Count > 1 ? Rest(line, 1) : null);
             case "active":
                 Need(a, 2);
-                GameObject go = EngineHost.Find(a[1]);
-                if (go == null)
-                {
-                    throw new ArgumentException("no object " + a[1]);
-                }
-                return go.activeInHierarchy ? "true" : "false";
+                return Targets.FindObject(a[1]).activeInHierarchy ? "true" : "false";
             case "print":
                 Need(a, 2);
                 return Targets.Print(a[1]);
@@ -210,6 +230,38 @@ public class Host
         {
             throw new ArgumentException("too few arguments for " + a[0]);
         }
+    }
+
+    /// <summary>
+    /// The line after its first n words, as typed (so JSON keeps its quotes); one text in double
+    /// quotes loses them.
+    /// </summary>
+    static string Rest(string line, int n)
+    {
+        int i = 0;
+        for (int w = 0; w < n; w++)
+        {
+            while (i < line.Length && char.IsWhiteSpace(line[i])) i++;
+            bool quoted = false;
+            while (i < line.Length && (quoted || !char.IsWhiteSpace(line[i])))
+            {
+                if (line[i] == '"') quoted = !quoted;
+                i++;
+            }
+        }
+        int end = i;
+        bool inQuotes = false;
+        for (; end < line.Length; end++)
+        {
+            if (line[end] == '"') inQuotes = !inQuotes;
+            else if (line[end] == '#' && !inQuotes && (end == 0 || char.IsWhiteSpace(line[end - 1]))) break;
+        }
+        string rest = line.Substring(i, end - i).Trim();
+        if (rest.Length >= 2 && rest[0] == '"' && rest[rest.Length - 1] == '"' && rest.IndexOf('"', 1) == rest.Length - 1)
+        {
+            rest = rest.Substring(1, rest.Length - 2);
+        }
+        return rest;
     }
 
     /// <summary>Splits on blanks; "double quotes" keep blanks inside; # starts a comment.</summary>

@@ -75,10 +75,18 @@ public static class Scenes
         cluster.clusters = new ClusterColumn[Columns];
         for (int i = 0; i < Columns; i++)
         {
-            cluster.clusters[i] = Column(grid, ColumnNames[i], i);
+            cluster.clusters[i] = Column(grid, ColumnNames[i], true);
         }
 
         SelectedDeviceDesktop device = Add<SelectedDeviceDesktop>(main, c => c.myPanel);
+        // The single device view is one tab of the panel, the combined charts the other.
+        foreach (Transform t in ChildList(device.myPanel))
+        {
+            if (t.gameObject != device.singleTab && t.gameObject != device.multiTab)
+            {
+                t.SetParent(device.singleTab.transform, false);
+            }
+        }
         device.maxProgressbar = 500f;
         EngineHost.AddScripted<ConfirmButtonScript>(device.btnWarning_areyousure);
         device.btnWarning_areyousure.GetComponent<ConfirmButtonScript>().finalButton.SetActive(false);
@@ -116,12 +124,12 @@ public static class Scenes
         distrib.clusters_unassigned = new ClusterColumn[Columns];
         for (int i = 0; i < Columns; i++)
         {
-            ClusterColumn top = Column(distrib.topGrid.gameObject, ColumnNames[i], -1);
+            ClusterColumn top = Column(distrib.topGrid.gameObject, ColumnNames[i], false);
             EngineHost.AddScripted<CollidingElement>(top.drop_sensor);
             top.drop_sensor.SetActive(false);
             distrib.clusters_assigned[i] = top;
 
-            ClusterColumn bottom = Column(distrib.bottomGrid.gameObject, "U" + (i + 1).ToString("00"), -1);
+            ClusterColumn bottom = Column(distrib.bottomGrid.gameObject, "U" + (i + 1).ToString("00"), false);
             // The orphan columns are what the user drags onto a drop sensor.
             bottom.gameObject.tag = "drag";
             bottom.gameObject.SetActive(false);
@@ -149,7 +157,14 @@ public static class Scenes
             lpad.Transacter = TelvomexDevice.SimWorld.UsbTransacter();
         }
 
-        EngineHost.AddScripted<TransacterBluetooth>(main);
+        TransacterBluetooth bluetooth = EngineHost.AddScripted<TransacterBluetooth>(main);
+        // The search hint and scan button belong to the "not connected" state; the found device's
+        // name and its connect button to the search screen.
+        Nest(menu.newBtnDisconnected, menu.headerHintBottom.gameObject, menu.btnScan, menu.plsTurnOn);
+        Nest(menu.btnScan, menu.scanningLabel.gameObject);
+        Nest(bluetooth.zeroScreen, bluetooth.btnConnect, bluetooth.deviceNameLabel.gameObject, bluetooth.dots);
+        Nest(bluetooth.btnConnect, menu.connecting.gameObject);
+        bluetooth.btnConnect.SetActive(false);
 
         DeviceConnectionDesktop connection = Add<DeviceConnectionDesktop>(main, c => core.connectionScreen);
         Nest(connection.myPanel.gameObject, connection.screen_trying, connection.screen_connected, connection.screen_nodevice);
@@ -167,6 +182,13 @@ public static class Scenes
         }
         whatNext.panel.SetActive(false);
 
+        // The menu and the grid come first; the screens over them after (so `B` finds the grid's column).
+        foreach (GameObject screen in new[] { core.newTestScreen, core.optionsScreen, core.connectionScreen, details.mainPanel, export.root })
+        {
+            screen.transform.SetParent(null, false);
+            screen.transform.SetParent(main.transform, false);
+        }
+
         GameObject version = Child(main, "version");
         version.AddComponent<UILabel>();
         EngineHost.AddScripted<DisplayVersion>(version);
@@ -177,10 +199,10 @@ public static class Scenes
     }
 
     /// <summary>
-    /// A column of the grid (index >= 0: tiles A1..A8) or of manual distribution (tiles 1..8), its
-    /// tiles stacked top to bottom in the column's own grid.
+    /// A column of the main grid (tiles A1..A8) or of manual distribution (tiles 1..8), its tiles
+    /// stacked top to bottom in the column's own grid.
     /// </summary>
-    static ClusterColumn Column(GameObject parent, string name, int index)
+    static ClusterColumn Column(GameObject parent, string name, bool mainGrid)
     {
         GameObject go = Child(parent, name);
         ClusterColumn col = EngineHost.AddScripted<ClusterColumn>(go);
@@ -190,7 +212,7 @@ public static class Scenes
         col.gadgets = new GadgetElement[TilesPerColumn];
         for (int j = 0; j < TilesPerColumn; j++)
         {
-            GameObject tile = Child(col.grid.gameObject, (index >= 0 ? name : "") + (j + 1));
+            GameObject tile = Child(col.grid.gameObject, (mainGrid ? name : "") + (j + 1));
             tile.AddComponent<UISprite>();
             tile.AddComponent<UIDragDropItem>();
             col.gadgets[j] = EngineHost.AddScripted<GadgetElement>(tile);

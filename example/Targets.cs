@@ -327,7 +327,13 @@ public static class Targets
         {
             throw new ArgumentException("unknown component type " + typeName);
         }
-        GameObject go = new GameObject(objectName);
+        // NAME may be PARENT/NAME: the new object goes under an existing one.
+        int slash = objectName.LastIndexOf('/');
+        GameObject go = new GameObject(slash < 0 ? objectName : objectName.Substring(slash + 1));
+        if (slash >= 0)
+        {
+            go.transform.SetParent(FindObject(objectName.Substring(0, slash)).transform, false);
+        }
         EngineHost.AddScripted(go, t);
         return "";
     }
@@ -395,10 +401,14 @@ public static class Targets
             }
             foreach (Component c in go.GetComponents<Component>())
             {
-                if (c is UILabel label && label.enabled && label.text.Length > 0 && (filter == null || label.text.Contains(filter)))
+                if (c is UILabel label && label.enabled && label.text.Length > 0)
                 {
-                    if (sb.Length > 0) sb.Append('\n');
-                    sb.Append(PathOf(go)).Append(" = ").Append(JsonConvert.ToString(label.text));
+                    string line = PathOf(go) + " = " + JsonConvert.ToString(label.text);
+                    if (filter == null || line.Contains(filter))
+                    {
+                        if (sb.Length > 0) sb.Append('\n');
+                        sb.Append(line);
+                    }
                 }
             }
         }
@@ -433,6 +443,11 @@ public static class Targets
             return c;
         }
         if (t == typeof(string) || t == typeof(object)) return s;
+        if (s.StartsWith("[") || s.StartsWith("{"))
+        {
+            // A serialized class or a list of them, as the inspector edits them: JSON.
+            return JsonConvert.DeserializeObject(s, t);
+        }
         if (t == typeof(bool)) return bool.Parse(s);
         if (t.IsEnum)
         {
@@ -472,7 +487,7 @@ public static class Targets
     public static string Format(object v)
     {
         if (v == null) return "null";
-        if (v is string s) return s;
+        if (v is string s) return s.Length == 0 ? "\"\"" : s;
         if (v is bool b) return b ? "true" : "false";
         if (v is IFormattable f && (v.GetType().IsPrimitive || v is decimal)) return f.ToString(null, CultureInfo.InvariantCulture);
         if (v is Enum) return v.ToString();
@@ -481,7 +496,7 @@ public static class Targets
         return JsonConvert.SerializeObject(v, Formatting.None, new JsonSerializerSettings
         {
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-            Converters = { new UnityConverter() },
+            Converters = { new UnityConverter(), new Newtonsoft.Json.Converters.StringEnumConverter() },
             Error = (o, e) => e.ErrorContext.Handled = true
         });
     }

@@ -15,11 +15,19 @@ namespace Telvomex.Tests
         public string DataDir { get; private set; }
         readonly bool ownsData;
 
-        public Session(string mode, string dataDir = null)
+        /// <summary>
+        /// Starts the console of the mode; unless atLoader, runs until the main scene has loaded
+        /// and started (half a second of game time), as a user sees it after the splash.
+        /// </summary>
+        public Session(string mode, string dataDir = null, bool atLoader = false)
         {
             ownsData = dataDir == null;
             DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "telvomex-test-" + Guid.NewGuid().ToString("N"));
             Host = Host.Start(mode, DataDir);
+            if (!atLoader)
+            {
+                Do("wait 0.5");
+            }
         }
 
         /// <summary>Runs one line and returns its output as it is (errors included).</summary>

@@ -319,7 +319,7 @@ namespace TelvoMex
         static void Line(StringBuilder sb, string key, params string[] values)
         {
             sb.Append(key);
-            foreach (string v in values)
+            foreach (string v in Array.ConvertAll(values, x => x ?? ""))
             {
                 sb.Append(',');
                 sb.Append(v.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v);

@@ -161,6 +161,9 @@ namespace TelvomexDevice
                 m2.Devices.Add(new SimDevice(5, 1002, 7, true));
                 m2.Devices.Add(new SimDevice(6, 1002, 7, true));
                 Masters = new List<SimMaster> { m1, m2 };
+                BleDevices = new List<SimDevice>();
+                bleAssemblers.Clear();
+                BluetoothLEHardwareInterface.Reset();
             }
         }
 
@@ -169,8 +172,10 @@ namespace TelvomexDevice
         {
             lock (Sync)
             {
+                Masters = new List<SimMaster>();
                 BleDevices = new List<SimDevice>();
                 bleAssemblers.Clear();
+                BluetoothLEHardwareInterface.Reset();
                 ushort[] hw = { 305, 132 };
                 for (byte a = 1; a <= 2; a++)
                 {

@@ -23,6 +23,15 @@ public static class BluetoothLEHardwareInterface
         EngineHost.Post(a);
     }
 
+    // A new simulated world (SimWorld.Setup*) starts with no radio state of an earlier run.
+    internal static void Reset()
+    {
+        initialized = false;
+        scanServices = null;
+        scanAction = null;
+        links.Clear();
+    }
+
     public static void Log(string message)
     {
         Debug.Log(message);

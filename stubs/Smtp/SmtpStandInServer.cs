@@ -32,6 +32,7 @@ namespace SmtpStandIn
     public class SmtpStandInServer
     {
         static readonly HashSet<string> trusted = new HashSet<string>();
+        static X509Certificate2 certificate;
         readonly List<ReceivedMail> received = new List<ReceivedMail>();
 
         public int Port { get; private set; }
@@ -42,7 +43,7 @@ namespace SmtpStandIn
         }
 
         /// <summary>
-        /// Starts a server on 127.0.0.1 on a free port with a self-signed certificate made now; any
+        /// Starts a server on 127.0.0.1 on a free port with a self-signed certificate made once; any
         /// user name and password are accepted.
         /// </summary>
         public static SmtpStandInServer Start()
@@ -53,7 +54,8 @@ namespace SmtpStandIn
             self.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
 
-            X509Certificate2 certificate = MakeCertificate();
+            // One certificate serves every server of this process.
+            certificate ??= MakeCertificate();
             lock (trusted) trusted.Add(certificate.GetCertHashString());
 
             var options = new SmtpServerOptionsBuilder()
