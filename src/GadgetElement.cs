@@ -792,6 +792,8 @@ public class GadgetElement : MonoBehaviour {
                     test.cntPoints = curTest.cntPoints;
                     test.sample = curTest.sample;
                     test.timeDateUnix = curTest.timeDateUnix;
+                    test.startDate = curTest.startDate;
+                    test.startTime = curTest.startTime;
                     test.treshhold = curTest.treshhold;
                     test.status = curTest.status;
                     test.deviceID = curTest.deviceID;
@@ -827,6 +829,8 @@ public class GadgetElement : MonoBehaviour {
                         test.cntPoints = curTest.cntPoints;
                         test.sample = curTest.sample;
                         test.timeDateUnix = curTest.timeDateUnix;
+                        test.startDate = curTest.startDate;
+                        test.startTime = curTest.startTime;
                         test.treshhold = curTest.treshhold;
                         test.status = curTest.status;
                         test.deviceID = curTest.deviceID;

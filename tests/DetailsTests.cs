@@ -128,6 +128,8 @@ namespace Telvomex.Tests
                 AssertPng(cache, graphs);
                 Assert.Contains("Location: 55.75 37.62", inbox.Body);
                 Assert.Contains("to results@mailer.example", s.Do("mail"));
+                // The archived test keeps the start date its card shows.
+                Assert.Matches(@"^\d{4}\.\d+\.\d+$", s.Do("print MainDataStorage.progress.completedTests[0].startDate").Trim('"'));
 
                 // Corporate on with its fields filled: both pages to doctor and patient.
                 s.Do("click CoreDesktop.ShowOptions", "toggle OptionsDesktop.corporateMark true", "click OptionsDesktop.ClickedCorporateToggle",
