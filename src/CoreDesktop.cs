@@ -51,7 +51,6 @@ public class CoreDesktop : MonoBehaviour
     private const int POINTS_PER_PACKET = 20;
     private const int READ_ATTEMPTS = 3;
 
-    private bool isPolling;
     private bool isFingerShown;
 
     public static class BasicTools
@@ -61,10 +60,6 @@ public class CoreDesktop : MonoBehaviour
         /// </summary>
         public static string SecondsToTimecode(int seconds)
         {
-            if (seconds < 0)
-            {
-                seconds = 0;
-            }
             return (seconds / 3600) + ":" + (seconds / 60 % 60).ToString("00") + ":" + (seconds % 60).ToString("00");
         }
     }
@@ -89,7 +84,7 @@ public class CoreDesktop : MonoBehaviour
 
         lpad = GetComponent<TelvoMexMobile>();
         transBlue = GetComponent<TransacterBluetooth>();
-        // The host may have plugged a transport in already; otherwise the mode's own is used.
+        // A transport set before Start is kept; otherwise the mode's own is used.
         if (lpad.Transacter == null)
         {
             if (isBluetooth)
@@ -130,38 +125,19 @@ public class CoreDesktop : MonoBehaviour
     /// </summary>
     public void UpdateDevice()
     {
-        // A screen called from inside a poll may ask for another one; the running poll covers it.
-        if (isPolling)
+        if (isBluetooth)
         {
-            return;
+            PollBluetooth();
         }
-        isPolling = true;
-        try
+        else
         {
-            if (isBluetooth)
-            {
-                PollBluetooth();
-            }
-            else
-            {
-                PollUsb();
-            }
+            PollUsb();
         }
-        finally
-        {
-            isPolling = false;
-        }
-    }
-
-    private bool IsManualDistributionOpen()
-    {
-        GameObject tab = GetComponent<OptionsDesktop>().manualDistributionTab;
-        return tab != null && tab.activeInHierarchy;
     }
 
     private void PollUsb()
     {
-        bool isManual = IsManualDistributionOpen();
+        bool isManual = GetComponent<OptionsDesktop>().manualDistributionTab.activeInHierarchy;
         GetComponent<ClusterDesktop>().FlagAllDisconnected();
         if (isManual)
         {
@@ -624,10 +600,6 @@ public class CoreDesktop : MonoBehaviour
     /// </summary>
     public void StartTest(GadgetElement el, int seconds)
     {
-        if (el == null || el.CurTest == null)
-        {
-            return;
-        }
         el.CurTest.timeDateUnix = GetCurrentUnixTime();
         el.CurTest.status = MainDataStorage.CompletedTests.TestStatus.started;
         el.isReadyToStart = false;
@@ -653,14 +625,7 @@ public class CoreDesktop : MonoBehaviour
 
     public void StopTestDirect(GadgetElement el)
     {
-        if (el == null)
-        {
-            return;
-        }
-        if (el.CurTest != null)
-        {
-            el.CurTest.status = MainDataStorage.CompletedTests.TestStatus.user_aborted;
-        }
+        el.CurTest.status = MainDataStorage.CompletedTests.TestStatus.user_aborted;
         if (isBluetooth)
         {
             queue.Add(new BtRequest() { kind = Request.Stop });
@@ -677,10 +642,6 @@ public class CoreDesktop : MonoBehaviour
     /// </summary>
     public void SetReady(GadgetElement el)
     {
-        if (el == null)
-        {
-            return;
-        }
         if (isBluetooth)
         {
             Enqueue(Request.SetReady);
@@ -732,10 +693,6 @@ public class CoreDesktop : MonoBehaviour
     /// </summary>
     internal void EnlightDevice(GadgetElement el)
     {
-        if (el == null)
-        {
-            return;
-        }
         if (isBluetooth)
         {
             Enqueue(Request.Display);

@@ -6,7 +6,6 @@ using UnityEngine;
 public class UserPlaskController : MonoBehaviour
 {
     public UILabel username;
-    public GameObject adminMark;
 
     MainDataStorage.UserData myUser;
 
@@ -14,7 +13,6 @@ public class UserPlaskController : MonoBehaviour
     {
         myUser = user;
         username.text = user.username;
-        adminMark.SetActive(user.isAdmin);
     }
 
     public void ClickedModify()

@@ -19,13 +19,7 @@ namespace TelvoMex
                     return;
                 }
                 _registered = true;
-                try
-                {
-                    NativeLibrary.SetDllImportResolver(typeof(NativeLibraries).Assembly, Resolve);
-                }
-                catch (InvalidOperationException)
-                {
-                }
+                NativeLibrary.SetDllImportResolver(typeof(NativeLibraries).Assembly, Resolve);
             }
         }
 
