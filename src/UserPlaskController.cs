@@ -6,6 +6,7 @@ using UnityEngine;
 public class UserPlaskController : MonoBehaviour
 {
     public UILabel username;
+    public GameObject adminMark;
 
     MainDataStorage.UserData myUser;
 
@@ -13,6 +14,7 @@ public class UserPlaskController : MonoBehaviour
     {
         myUser = user;
         username.text = user.username;
+        adminMark.SetActive(user.isAdmin);
     }
 
     public void ClickedModify()
