@@ -11,7 +11,6 @@ using UnityEngine;
 /// </summary>
 public class Host
 {
-    public string Mode { get; private set; }
     public SmtpStandIn.SmtpStandInServer Smtp { get; private set; }
     public bool HasQuit { get; private set; }
 
@@ -22,7 +21,6 @@ public class Host
             throw new ArgumentException("unknown mode '" + mode + "' (desktop, bluetooth or mobile)");
         }
         Host host = new Host();
-        host.Mode = mode;
         ResetStatics();
 
         if (string.IsNullOrEmpty(dataDir))

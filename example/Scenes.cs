@@ -59,8 +59,8 @@ public static class Scenes
         {
             battery.batteries[i] = Child(menu.newBattery, "battery" + i);
             battery.batteries[i].AddComponent<UISprite>();
+            battery.batteries[i].SetActive(false);
         }
-        battery.HideAll();
         battery.percLabel.gameObject.SetActive(false);
         DifferentData info = EngineHost.AddScripted<DifferentData>(menu.infoPanel);
         GameObject infoText = Child(menu.infoPanel, "text");

@@ -24,21 +24,18 @@ public static class Targets
         if (typeCache == null)
         {
             typeCache = new Dictionary<string, Type>();
-            Assembly[] asms = new[] { typeof(StarterScript).Assembly, typeof(GameObject).Assembly };
-            foreach (Assembly asm in asms.Distinct())
+            // The program, its stand-ins and the engine are one assembly, as Unity builds them.
+            foreach (Type t in typeof(StarterScript).Assembly.GetTypes())
             {
-                foreach (Type t in asm.GetTypes())
+                if (t.IsGenericTypeDefinition || t.Name.StartsWith("<"))
                 {
-                    if (t.IsGenericTypeDefinition || t.Name.StartsWith("<"))
-                    {
-                        continue;
-                    }
-                    typeCache[t.FullName.Replace('+', '.')] = t;
-                    // A short name names the component type first when several types share it.
-                    if (!typeCache.TryGetValue(t.Name, out Type old) || (!typeof(Component).IsAssignableFrom(old) && typeof(Component).IsAssignableFrom(t)))
-                    {
-                        typeCache[t.Name] = t;
-                    }
+                    continue;
+                }
+                typeCache[t.FullName.Replace('+', '.')] = t;
+                // A short name names the component type first when several types share it.
+                if (!typeCache.TryGetValue(t.Name, out Type old) || (!typeof(Component).IsAssignableFrom(old) && typeof(Component).IsAssignableFrom(t)))
+                {
+                    typeCache[t.Name] = t;
                 }
             }
         }

@@ -6,17 +6,15 @@ using UnityEngine;
 
 namespace TelvomexDevice
 {
-    /// <summary>A reply payload (starting with the command echo), or an error class with its code.</summary>
+    /// <summary>A reply payload (starting with the command echo), or an error: class, command, code.</summary>
     public struct SimReply
     {
         public byte[] Data;
-        public byte ErrorClass;
-        public byte ErrorCode;
-        public bool IsError { get { return ErrorClass != 0; } }
+        public bool IsError;
 
         public static SimReply Fail(byte cls, byte command, byte code)
         {
-            return new SimReply { ErrorClass = cls, ErrorCode = code, Data = new byte[] { cls, command, code } };
+            return new SimReply { IsError = true, Data = new byte[] { cls, command, code } };
         }
     }
 
@@ -47,7 +45,6 @@ namespace TelvomexDevice
         public bool Plugged = true;
         public byte Battery;
         public readonly bool[] Rise = new bool[4];
-        public bool Cartridge { get { return cartridge; } }
         public bool IsCube { get { return Hardware == 1002; } }
         public int Channels { get { return IsCube ? 2 : 4; } }
 

@@ -1,91 +1,34 @@
-// Stand-in for the NGUI controls (UIButton, UIToggle, UIInput, UIScrollView, UIScrollBar, UIDragDropItem; NGUI is not available here).
-using System.Collections.Generic;
+// Stand-in for the NGUI controls (UIButton, UIToggle, UIInput, UIScrollView, UIScrollBar, UIDragDropItem; NGUI is not available here): their state, nothing is drawn.
 using UnityEngine;
 
-/// <summary>A button: OnClick (the message the UI camera sends on a click) runs onClick while it is enabled.</summary>
+/// <summary>A button: whether it is enabled.</summary>
 [StandIn]
 public class UIButton : MonoBehaviour
 {
-    public static UIButton current;
-    public List<EventDelegate> onClick = new List<EventDelegate>();
-    bool mIsEnabled = true;
-
-    /// <summary>A disabled button ignores clicks.</summary>
-    public bool isEnabled
-    {
-        get { return mIsEnabled && enabled; }
-        set { mIsEnabled = value; }
-    }
-
-    void OnClick()
-    {
-        if (!isEnabled) return;
-        UIButton prev = current;
-        current = this;
-        EventDelegate.Execute(onClick);
-        current = prev;
-    }
+    public bool isEnabled = true;
 }
 
-/// <summary>A check box: setting a different value runs onChange, with UIToggle.current set to this toggle.</summary>
+/// <summary>A check box.</summary>
 [StandIn]
 public class UIToggle : MonoBehaviour
 {
-    public static UIToggle current;
-    public List<EventDelegate> onChange = new List<EventDelegate>();
-    bool mValue;
-
-    public bool value
-    {
-        get { return mValue; }
-        set
-        {
-            if (mValue == value) return;
-            mValue = value;
-            UIToggle prev = current;
-            current = this;
-            EventDelegate.Execute(onChange);
-            current = prev;
-        }
-    }
+    public bool value;
 }
 
-/// <summary>
-/// A text field. Once started (Start, by the frame loop or by hand), setting a different value runs onChange;
-/// a value set before that is the field's initial text and runs nothing. Submit runs onSubmit.
-/// </summary>
+/// <summary>A text field: its text (never null) and whether it has the focus.</summary>
 [StandIn]
 public class UIInput : MonoBehaviour
 {
-    public static UIInput current;
-    public List<EventDelegate> onChange = new List<EventDelegate>();
-    public List<EventDelegate> onSubmit = new List<EventDelegate>();
     public bool isSelected;
     string mValue = "";
-    bool mStarted;
 
-    public void Start() { mStarted = true; }
+    /// <summary>NGUI's field sets itself up here; this one is ready from the start.</summary>
+    public void Start() { }
 
     public string value
     {
         get { return mValue; }
-        set
-        {
-            value = value ?? "";
-            if (mValue == value) return;
-            mValue = value;
-            if (mStarted) Run(onChange);
-        }
-    }
-
-    public void Submit() { Run(onSubmit); }
-
-    void Run(List<EventDelegate> list)
-    {
-        UIInput prev = current;
-        current = this;
-        EventDelegate.Execute(list);
-        current = prev;
+        set { mValue = value ?? ""; }
     }
 }
 
@@ -93,7 +36,6 @@ public class UIInput : MonoBehaviour
 [StandIn]
 public class UIScrollView : MonoBehaviour
 {
-    public UIScrollBar verticalScrollBar;
     Vector3 mStart;
     bool mHasStart;
 
@@ -110,54 +52,16 @@ public class UIScrollView : MonoBehaviour
     {
         Remember();
         transform.localPosition = mStart;
-        if (verticalScrollBar != null) verticalScrollBar.value = 0f;
     }
 }
 
-/// <summary>A scroll bar: value 0 is the top, 1 the bottom; the foreground (if set) sits at that share of the bar's height.</summary>
+/// <summary>A scroll bar. Nothing is drawn here, so bringing its picture up to date has nothing to do.</summary>
 [StandIn]
 public class UIScrollBar : MonoBehaviour
 {
-    public UIWidget foregroundWidget;
-    float mValue;
-
-    public float value
-    {
-        get { return mValue; }
-        set { mValue = Mathf.Clamp01(value); }
-    }
-
-    public void ForceUpdate()
-    {
-        if (foregroundWidget == null) return;
-        UIWidget bar = GetComponent<UIWidget>();
-        float travel = Mathf.Max(0, bar.height - foregroundWidget.height);
-        Vector3 p = foregroundWidget.transform.localPosition;
-        foregroundWidget.transform.localPosition = new Vector3(p.x, -mValue * travel, p.z);
-    }
+    public void ForceUpdate() { }
 }
 
-/// <summary>
-/// A draggable element: the UI camera sends OnDragStart, OnDrag (the pointer's move) and OnDragEnd. While the
-/// component is enabled the object follows the pointer and, dropped, the grid it sits in lays itself out again.
-/// </summary>
+/// <summary>A draggable element; the project only switches it on and off (no pointer drags reach it here).</summary>
 [StandIn]
-public class UIDragDropItem : MonoBehaviour
-{
-    bool mDragging;
-
-    void OnDragStart() { mDragging = enabled; }
-
-    void OnDrag(Vector2 delta)
-    {
-        if (mDragging) transform.localPosition = transform.localPosition + (Vector3)delta;
-    }
-
-    void OnDragEnd()
-    {
-        if (!mDragging) return;
-        mDragging = false;
-        if (transform.parent == null) return;
-        foreach (UIGrid grid in transform.parent.GetComponents<UIGrid>()) grid.Reposition();
-    }
-}
+public class UIDragDropItem : MonoBehaviour { }

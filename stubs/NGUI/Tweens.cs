@@ -5,12 +5,11 @@ using UnityEngine;
 /// <summary>
 /// Moves a value from `from` to `to` over `duration` seconds of game time (linear), one step each Update while
 /// playing. PlayForward/PlayReverse start it toward the end/the start from where it is; ResetToBeginning puts it
-/// back at the beginning of the current direction; at the end it stops and runs onFinished (current = this).
+/// back at the beginning of the current direction; at the end it stops and runs onFinished.
 /// </summary>
 [StandIn]
 public abstract class UITweener : MonoBehaviour
 {
-    public static UITweener current;
     public float duration = 1f;
     public List<EventDelegate> onFinished = new List<EventDelegate>();
 
@@ -22,7 +21,7 @@ public abstract class UITweener : MonoBehaviour
 
     public void PlayReverse() { Play(false); }
 
-    public void Play(bool forward)
+    void Play(bool forward)
     {
         mDirection = forward ? 1f : -1f;
         mPlaying = true;
@@ -53,10 +52,7 @@ public abstract class UITweener : MonoBehaviour
         if (mDirection > 0f ? mFactor < 1f : mFactor > 0f) return;
         mPlaying = false;
         enabled = false;
-        UITweener prev = current;
-        current = this;
         EventDelegate.Execute(onFinished);
-        current = prev;
     }
 
     /// <summary>Applies the value at factor f (0 = from, 1 = to).</summary>

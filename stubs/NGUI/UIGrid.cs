@@ -11,17 +11,14 @@ public class UIGrid : MonoBehaviour
 
     public Arrangement arrangement = Arrangement.Horizontal;
     public Sorting sorting = Sorting.None;
-    /// <summary>Cells per row (Horizontal) or per column (Vertical); 0 puts all in one line.</summary>
-    public int maxPerLine = 0;
     public float cellWidth = 200f;
     public float cellHeight = 200f;
-    public bool hideInactive = true;
 
     void Start() { Reposition(); }
 
     /// <summary>
     /// The children in grid order: by name (Alphabetic), left to right (Horizontal), top to bottom (Vertical),
-    /// else in sibling order. Inactive children are left out when hideInactive is set.
+    /// else in sibling order. Inactive children are left out.
     /// </summary>
     public List<Transform> GetChildList()
     {
@@ -30,7 +27,7 @@ public class UIGrid : MonoBehaviour
         for (int i = 0; i < t.childCount; i++)
         {
             Transform c = t.GetChild(i);
-            if (!hideInactive || c.gameObject.activeSelf) list.Add(c);
+            if (c.gameObject.activeSelf) list.Add(c);
         }
         switch (sorting)
         {
@@ -41,18 +38,16 @@ public class UIGrid : MonoBehaviour
         }
     }
 
-    /// <summary>Puts each child in its cell, in the order of GetChildList.</summary>
+    /// <summary>Puts the children in one line of cells (a row, or a column when Vertical), in the order of GetChildList.</summary>
     public void Reposition()
     {
         List<Transform> list = GetChildList();
         for (int i = 0; i < list.Count; i++)
         {
-            int line = maxPerLine > 0 ? i / maxPerLine : 0;
-            int cell = maxPerLine > 0 ? i % maxPerLine : i;
-            float x = arrangement == Arrangement.Horizontal ? cell * cellWidth : line * cellWidth;
-            float y = arrangement == Arrangement.Horizontal ? -line * cellHeight : -cell * cellHeight;
             Transform c = list[i];
-            c.localPosition = new Vector3(x, y, c.localPosition.z);
+            c.localPosition = arrangement == Arrangement.Horizontal
+                ? new Vector3(i * cellWidth, 0f, c.localPosition.z)
+                : new Vector3(0f, -i * cellHeight, c.localPosition.z);
         }
     }
 

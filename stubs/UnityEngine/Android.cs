@@ -9,36 +9,29 @@ namespace UnityEngine.Android
     public class PermissionCallbacks
     {
         public event Action<string> PermissionGranted;
+#pragma warning disable CS0067 // the stand-in user never refuses
         public event Action<string> PermissionDenied;
         public event Action<string> PermissionDeniedAndDontAskAgain;
+#pragma warning restore CS0067
 
-        internal void Answer(string permission, string answer)
-        {
-            var handler = answer == "granted" ? PermissionGranted : answer == "dontask" ? PermissionDeniedAndDontAskAgain : PermissionDenied;
-            handler?.Invoke(permission);
-        }
+        internal void Granted(string permission) => PermissionGranted?.Invoke(permission);
     }
 
     public struct Permission
     {
         public const string Microphone = "android.permission.RECORD_AUDIO";
-        public const string FineLocation = "android.permission.ACCESS_FINE_LOCATION";
 
         private static readonly HashSet<string> granted = new HashSet<string>();
-
-        /// <summary>Host: what the user answers to the next requests: "granted", "denied" or "dontask".</summary>
-        public static string HostAnswer { get; set; } = "granted";
 
         public static bool HasUserAuthorizedPermission(string permission) => granted.Contains(permission);
 
         public static void RequestUserPermission(string permission) => RequestUserPermission(permission, null);
 
-        /// <summary>The user's answer arrives at the next frame, through the callbacks.</summary>
+        /// <summary>The stand-in user grants the request; the answer arrives at the next frame, through the callbacks.</summary>
         public static void RequestUserPermission(string permission, PermissionCallbacks callbacks)
         {
-            string answer = HostAnswer;
-            if (answer == "granted") granted.Add(permission);
-            EngineHost.Post(() => callbacks?.Answer(permission, answer));
+            granted.Add(permission);
+            EngineHost.Post(() => callbacks?.Granted(permission));
         }
     }
 }

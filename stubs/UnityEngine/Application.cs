@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's Application, SystemInfo, Screen, QualitySettings, Time and Debug (Unity engine, not available here).
 using System;
-using System.IO;
 using System.Reflection;
 
 namespace UnityEngine
@@ -30,16 +29,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; }
-
-        public static void SetResolution(int w, int h, bool fullscreen)
-        {
-            width = w;
-            height = h;
-            fullScreen = fullscreen;
-        }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class QualitySettings
@@ -47,34 +38,28 @@ namespace UnityEngine
         public static int antiAliasing { get; set; }
     }
 
-    /// <summary>Game time: advanced by EngineHost.Frame(dt); time and deltaTime follow timeScale, the realtime clock does not.</summary>
+    /// <summary>Game time, advanced by EngineHost.Frame(dt).</summary>
     public static class Time
     {
-        internal static double now, unscaledNow, levelLoadedAt;
+        internal static double now, levelLoadedAt;
 
         public static float time => (float)now;
         public static float deltaTime { get; private set; }
-        public static float unscaledTime => (float)unscaledNow;
-        public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => (float)unscaledNow;
+        public static float realtimeSinceStartup => (float)now;
         public static float timeSinceLevelLoad => (float)(now - levelLoadedAt);
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
             frameCount++;
-            unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
-            unscaledNow += dt;
-            now += deltaTime;
+            deltaTime = dt;
+            now += dt;
         }
     }
 
     public static class Debug
     {
         public static void Log(object message) => Write("", message);
-        public static void Log(object message, Object context) => Write("", message);
         public static void LogWarning(object message) => Write("Warning: ", message);
         public static void LogError(object message) => Write("Error: ", message);
         public static void LogException(Exception e) => Write("Exception: ", e);

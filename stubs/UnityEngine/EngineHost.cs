@@ -18,7 +18,6 @@ namespace UnityEngine
         {
             public MonoBehaviour owner;
             public string method;
-            public Action action;
             public double due;
             public float rate;
         }
@@ -31,7 +30,7 @@ namespace UnityEngine
         private static readonly List<AsyncOperation> sceneLoads = new List<AsyncOperation>();
         private static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
         private static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
-        private static readonly Dictionary<(Type, string, int), MethodInfo> methods = new Dictionary<(Type, string, int), MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         private static string dataFolder;
 
         // ---- host API ----
@@ -100,7 +99,7 @@ namespace UnityEngine
                 Frame((float)Math.Min(0.05, left));
         }
 
-        /// <summary>One frame: posted work, scene loads, Start, Update, Invoke timers, coroutines, LateUpdate, destroys.</summary>
+        /// <summary>One frame: posted work, scene loads, Start, Update, animators, Invoke timers, coroutines, destroys.</summary>
         public static void Frame(float dt)
         {
             Time.Advance(dt);
@@ -118,10 +117,7 @@ namespace UnityEngine
             Animator.playing.RemoveAll(a => a.destroyed);
             foreach (var animator in Animator.playing.ToArray()) animator.Tick(Time.deltaTime);
             RunTimers();
-            RunCoroutines(false);
-            foreach (var mb in behaviours.ToArray())
-                if (mb.started && mb.isActiveAndEnabled && !mb.destroyed) Message(mb, "LateUpdate");
-            RunCoroutines(true);
+            RunCoroutines();
             FlushDestroys();
         }
 
@@ -184,38 +180,12 @@ namespace UnityEngine
             return c;
         }
 
-        /// <summary>Awake the first time, then OnEnable when enabled and still active.</summary>
+        /// <summary>Awake, the first time the script is in an active hierarchy.</summary>
         private static void Activated(MonoBehaviour mb)
         {
-            if (!mb.awoken)
-            {
-                mb.awoken = true;
-                Message(mb, "Awake");
-            }
-            if (mb.isEnabled && !mb.enableCalled && !mb.destroyed && mb.go.activeInHierarchy)
-            {
-                mb.enableCalled = true;
-                Message(mb, "OnEnable");
-            }
-        }
-
-        private static void Deactivated(MonoBehaviour mb)
-        {
-            if (mb.enableCalled)
-            {
-                mb.enableCalled = false;
-                Message(mb, "OnDisable");
-            }
-        }
-
-        internal static void SetEnabled(Behaviour b, bool value)
-        {
-            if (b.isEnabled == value) return;
-            b.isEnabled = value;
-            if (b is MonoBehaviour mb && !mb.destroyed && mb.go.activeInHierarchy)
-            {
-                if (value) Activated(mb); else Deactivated(mb);
-            }
+            if (mb.awoken) return;
+            mb.awoken = true;
+            Message(mb, "Awake");
         }
 
         internal static void SetActive(GameObject go, bool value)
@@ -226,7 +196,7 @@ namespace UnityEngine
             if (was != go.activeInHierarchy) Propagate(go, !was);
         }
 
-        /// <summary>The object's hierarchy became active (Awake/OnEnable) or inactive (OnDisable; its coroutines and invokes stop).</summary>
+        /// <summary>The object's hierarchy became active (Awake) or inactive (its coroutines and invokes stop).</summary>
         private static void Propagate(GameObject go, bool active)
         {
             var objects = new List<GameObject>();
@@ -241,8 +211,7 @@ namespace UnityEngine
                     }
                     else
                     {
-                        Deactivated(mb);
-                        StopCoroutines(mb, co => true);
+                        StopCoroutines(mb);
                         CancelTimers(mb, null);
                     }
                 }
@@ -280,13 +249,9 @@ namespace UnityEngine
 
         // ---- destroy ----
 
-        internal static void QueueDestroy(Object obj, float delay)
+        internal static void QueueDestroy(Object obj)
         {
-            if (!obj) return;
-            if (delay > 0)
-                timers.Add(new Timer { action = () => DestroyNow(obj), due = Time.now + delay });
-            else if (!pendingDestroy.Contains(obj))
-                pendingDestroy.Add(obj);
+            if (obj && !pendingDestroy.Contains(obj)) pendingDestroy.Add(obj);
         }
 
         private static void FlushDestroys()
@@ -306,9 +271,7 @@ namespace UnityEngine
             {
                 var all = new List<GameObject>();
                 CollectSubtree(go, all, false);
-                var scripts = all.SelectMany(g => g.components.OfType<MonoBehaviour>()).ToArray();
-                foreach (var mb in scripts) Deactivated(mb);
-                foreach (var mb in scripts)
+                foreach (var mb in all.SelectMany(g => g.components.OfType<MonoBehaviour>()).ToArray())
                     if (mb.awoken) Message(mb, "OnDestroy");
                 foreach (var g in all)
                 {
@@ -322,11 +285,7 @@ namespace UnityEngine
                 Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
             else if (obj is Component c)
             {
-                if (c is MonoBehaviour mb)
-                {
-                    Deactivated(mb);
-                    if (mb.awoken) Message(mb, "OnDestroy");
-                }
+                if (c is MonoBehaviour mb && mb.awoken) Message(mb, "OnDestroy");
                 c.go.components.Remove(c);
                 Kill(c);
             }
@@ -339,23 +298,15 @@ namespace UnityEngine
             c.destroyed = true;
             if (!(c is MonoBehaviour mb)) return;
             behaviours.Remove(mb);
-            StopCoroutines(mb, co => true);
+            StopCoroutines(mb);
             CancelTimers(mb, null);
         }
 
         // ---- Instantiate ----
 
-        internal static Object Clone(Object original, Transform parent)
+        internal static GameObject Clone(GameObject src)
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
-            var src = original as GameObject ?? (original as Component)?.go;
-            if (src == null)
-            {
-                var asset = original.CloneAsset();
-                asset.destroyed = false;
-                asset.name = original.name + "(Clone)";
-                return asset;
-            }
+            if (!src) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             var copy = CloneTree(src, map);
             foreach (var pair in map)
@@ -365,15 +316,14 @@ namespace UnityEngine
             var nodes = new List<GameObject>();
             CollectSubtree(copy, nodes, false);
             foreach (var g in nodes) g.isAsset = false;
-            copy.transform.parentT = parent;
-            if (parent != null) parent.children.Add(copy.transform); else roots.Add(copy);
+            roots.Add(copy);
             if (copy.activeInHierarchy) Propagate(copy, true);
-            return map[original];
+            return copy;
         }
 
         private static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(src.name, true) { tag = src.tag, layer = src.layer };
+            var g = new GameObject(src.name, true) { tag = src.tag };
             g.isActive = src.isActive;
             map[src] = g;
             map[src.transform] = g.transform;
@@ -449,30 +399,26 @@ namespace UnityEngine
 
         // ---- messages, Invoke ----
 
-        private static MethodInfo FindMethod(Type type, string name, int maxParams)
+        private static MethodInfo FindMethod(Type type, string name)
         {
             lock (methods)
             {
-                if (methods.TryGetValue((type, name, maxParams), out var cached)) return cached;
+                if (methods.TryGetValue((type, name), out var cached)) return cached;
                 MethodInfo found = null;
                 for (var k = type; k != null && found == null && k != typeof(MonoBehaviour); k = k.BaseType)
-                    found = k.GetMethods(AnyInstance).FirstOrDefault(m => m.Name == name && m.GetParameters().Length <= maxParams);
-                return methods[(type, name, maxParams)] = found;
+                    found = k.GetMethods(AnyInstance).FirstOrDefault(m => m.Name == name && m.GetParameters().Length == 0);
+                return methods[(type, name)] = found;
             }
         }
 
         /// <summary>Calls a parameterless message method if the script has one; exceptions are logged, as Unity does.</summary>
         private static void Message(MonoBehaviour mb, string name)
         {
-            var m = FindMethod(mb.GetType(), name, 0);
-            if (m != null) Invoke(mb, m, null);
-        }
-
-        private static void Invoke(MonoBehaviour mb, MethodInfo m, object[] args)
-        {
+            var m = FindMethod(mb.GetType(), name);
+            if (m == null) return;
             try
             {
-                if (m.Invoke(mb, args) is IEnumerator routine && !mb.destroyed) StartCoroutine(mb, routine, m.Name);
+                if (m.Invoke(mb, null) is IEnumerator routine && !mb.destroyed) StartCoroutine(mb, routine);
             }
             catch (TargetInvocationException e)
             {
@@ -480,23 +426,11 @@ namespace UnityEngine
             }
         }
 
-        internal static bool SendMessage(MonoBehaviour mb, string name, object value)
+        /// <summary>An animation event: the named method of each script on the object.</summary>
+        internal static void SendMessage(GameObject go, string name)
         {
-            var m = FindMethod(mb.GetType(), name, 1);
-            if (m == null) return false;
-            Invoke(mb, m, m.GetParameters().Length == 1 ? new[] { value } : null);
-            return true;
-        }
-
-        internal static object CallByName(MonoBehaviour mb, string name, object value)
-        {
-            var m = FindMethod(mb.GetType(), name, 1);
-            if (m == null)
-            {
-                Debug.LogError("Coroutine '" + name + "' couldn't be started!");
-                return null;
-            }
-            return m.Invoke(mb, m.GetParameters().Length == 1 ? new[] { value } : null);
+            foreach (var c in go.components.ToArray())
+                if (c is MonoBehaviour mb && !mb.destroyed) Message(mb, name);
         }
 
         private static void Guard(Action action)
@@ -507,7 +441,7 @@ namespace UnityEngine
 
         internal static void AddTimer(MonoBehaviour mb, string method, float time, float rate)
         {
-            if (FindMethod(mb.GetType(), method, 0) == null)
+            if (FindMethod(mb.GetType(), method) == null)
             {
                 Debug.LogError("Trying to Invoke method: " + mb.GetType().Name + "." + method + " couldn't be called.");
                 return;
@@ -518,9 +452,6 @@ namespace UnityEngine
         internal static void CancelTimers(MonoBehaviour mb, string method) =>
             timers.RemoveAll(t => ReferenceEquals(t.owner, mb) && (method == null || t.method == method));
 
-        internal static bool HasTimer(MonoBehaviour mb, string method) =>
-            timers.Any(t => ReferenceEquals(t.owner, mb) && (method == null || t.method == method));
-
         /// <summary>Due timers in due order, each at most once a frame; a repeating one is due again rate seconds later.</summary>
         private static void RunTimers()
         {
@@ -528,14 +459,13 @@ namespace UnityEngine
             {
                 if (!timers.Contains(t)) continue;
                 if (t.rate > 0) t.due += t.rate; else timers.Remove(t);
-                if (t.action != null) Guard(t.action);
-                else if (!t.owner.destroyed && t.owner.go.activeInHierarchy) Message(t.owner, t.method);
+                if (!t.owner.destroyed && t.owner.go.activeInHierarchy) Message(t.owner, t.method);
             }
         }
 
         // ---- coroutines ----
 
-        internal static Coroutine StartCoroutine(MonoBehaviour mb, IEnumerator routine, string name)
+        internal static Coroutine StartCoroutine(MonoBehaviour mb, IEnumerator routine)
         {
             if (routine == null) throw new ArgumentNullException(nameof(routine));
             if (!mb.go.activeInHierarchy)
@@ -543,27 +473,27 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because its game object '" + mb.name + "' is inactive!");
                 return null;
             }
-            var co = new Coroutine { owner = mb, methodName = name };
+            var co = new Coroutine { owner = mb };
             co.stack.Push(routine);
             coroutines.Add(co);
             Step(co);
             return co;
         }
 
-        internal static void StopCoroutines(MonoBehaviour mb, Func<Coroutine, bool> which)
+        internal static void StopCoroutines(MonoBehaviour mb)
         {
             foreach (var co in coroutines.ToArray())
-                if (ReferenceEquals(co.owner, mb) && which(co))
+                if (ReferenceEquals(co.owner, mb))
                 {
                     co.done = true;
                     coroutines.Remove(co);
                 }
         }
 
-        private static void RunCoroutines(bool endOfFrame)
+        private static void RunCoroutines()
         {
             foreach (var co in coroutines.ToArray())
-                if (!co.done && (co.waitFor is WaitForEndOfFrame) == endOfFrame && Ready(co)) Step(co);
+                if (!co.done && Ready(co)) Step(co);
         }
 
         private static bool Ready(Coroutine co)
@@ -625,7 +555,7 @@ namespace UnityEngine
         internal static AsyncOperation QueueSceneLoad(string name)
         {
             if (!scenes.ContainsKey(name)) throw new ArgumentException("Scene '" + name + "' is not registered");
-            var op = new AsyncOperation { sceneName = name, startFrame = Time.frameCount };
+            var op = new AsyncOperation { sceneName = name };
             sceneLoads.Add(op);
             return op;
         }

@@ -1,11 +1,9 @@
-// Stand-in for UnityEngine.GameObject (Unity engine, not available here): active state through parents, components, messages.
+// Stand-in for UnityEngine.GameObject (Unity engine, not available here): active state through parents, components.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
@@ -16,9 +14,7 @@ namespace UnityEngine
         public Transform transform { get; }
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
 
         internal GameObject(string name, bool asset)
@@ -35,7 +31,6 @@ namespace UnityEngine
             && (transform.parentT == null || transform.parentT.go.activeInHierarchy);
 
         public void SetActive(bool value) => EngineHost.SetActive(this, value);
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)EngineHost.AddComponent(this, typeof(T), true);
         public Component AddComponent(Type t) => EngineHost.AddComponent(this, t, true);
@@ -90,17 +85,5 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool received = false;
-            foreach (var c in components.ToArray())
-                if (c is MonoBehaviour mb && !mb.destroyed)
-                    received |= EngineHost.SendMessage(mb, methodName, value);
-            if (!received && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
     }
 }

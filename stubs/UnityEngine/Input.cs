@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Input, KeyCode and the location service (Unity engine, not available here): the host sets keys, mouse and location.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -17,18 +16,14 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>();
-        private static readonly Dictionary<KeyCode, int> upFrame = new Dictionary<KeyCode, int>();
 
         public static Vector3 mousePosition { get; private set; }
         public static LocationService location { get; } = new LocationService();
 
-        /// <summary>Host: presses or releases a key; GetKeyDown/GetKeyUp see it during the next frame.</summary>
+        /// <summary>Host: presses or releases a key.</summary>
         public static void SetKey(KeyCode key, bool down)
         {
-            if (down == held.Contains(key)) return;
             if (down) held.Add(key); else held.Remove(key);
-            (down ? downFrame : upFrame)[key] = Time.frameCount + 1;
         }
 
         /// <summary>Host: moves the mouse (screen pixels) and sets the left button.</summary>
@@ -39,11 +34,7 @@ namespace UnityEngine
         }
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => downFrame.TryGetValue(key, out var f) && f == Time.frameCount;
-        public static bool GetKeyUp(KeyCode key) => upFrame.TryGetValue(key, out var f) && f == Time.frameCount;
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     }
 
     public enum LocationServiceStatus { Stopped, Initializing, Running, Failed }
@@ -52,7 +43,6 @@ namespace UnityEngine
     {
         public float latitude { get; internal set; }
         public float longitude { get; internal set; }
-        public double timestamp { get; internal set; }
     }
 
     /// <summary>The device's location, as the host sets it; a started service runs from the next frame.</summary>
@@ -82,7 +72,7 @@ namespace UnityEngine
         public void SetHost(bool enabled, float latitude, float longitude)
         {
             this.enabled = enabled;
-            data = new LocationInfo { latitude = latitude, longitude = longitude, timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0 };
+            data = new LocationInfo { latitude = latitude, longitude = longitude };
         }
     }
 }

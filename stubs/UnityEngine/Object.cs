@@ -12,7 +12,6 @@ namespace UnityEngine
         public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => RuntimeHelpers.GetHashCode(this);
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -28,16 +27,10 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static void Destroy(Object obj) => EngineHost.QueueDestroy(obj, 0f);
-        public static void Destroy(Object obj, float t) => EngineHost.QueueDestroy(obj, t);
+        public static void Destroy(Object obj) => EngineHost.QueueDestroy(obj);
         public static void DestroyImmediate(Object obj) => EngineHost.DestroyNow(obj);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)EngineHost.Clone(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)EngineHost.Clone(original, parent);
-        public static Object Instantiate(Object original) => EngineHost.Clone(original, null);
-
-        /// <summary>Copy of an object that is not part of a hierarchy (material, mesh, texture).</summary>
-        internal virtual Object CloneAsset() => (Object)MemberwiseClone();
+        public static GameObject Instantiate(GameObject original) => EngineHost.Clone(original);
     }
 
     [Flags]

@@ -8,12 +8,12 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public bool orthographic { get; set; }
+        // A perspective camera with Unity's default view angle and clear colour.
+        private const float FieldOfView = 60f;
+        private static readonly Color Background = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
+
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public RenderTexture targetTexture { get; set; }
 
         /// <summary>The first enabled, active camera tagged "MainCamera".</summary>
@@ -36,7 +36,7 @@ namespace UnityEngine
         public Vector3 ScreenToWorldPoint(Vector3 p)
         {
             float nx = p.x / pixelWidth * 2f - 1f, ny = p.y / pixelHeight * 2f - 1f;
-            float halfH = orthographic ? orthographicSize : p.z * (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+            float halfH = p.z * (float)Math.Tan(FieldOfView * Mathf.Deg2Rad / 2f);
             var local = new Vector3(nx * halfH * aspect, ny * halfH, p.z);
             return transform.position + transform.rotation * local;
         }
@@ -44,7 +44,7 @@ namespace UnityEngine
         /// <summary>Nothing of the scene is drawn here: the target is cleared to the background colour.</summary>
         public void Render()
         {
-            if (targetTexture != null) targetTexture.clearColor = backgroundColor;
+            if (targetTexture != null) targetTexture.clearColor = Background;
         }
     }
 
@@ -90,13 +90,6 @@ namespace UnityEngine
         private static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
 
         public void Apply() { }
-
-        internal override Object CloneAsset()
-        {
-            var t = (Texture2D)base.CloneAsset();
-            t.rgba = (byte[])rgba.Clone();
-            return t;
-        }
 
         /// <summary>A real PNG (RGBA, 8 bits) of the texture; rows are stored bottom-up as in Unity.</summary>
         public byte[] EncodeToPNG()
@@ -149,7 +142,6 @@ namespace UnityEngine
     public class LineRenderer : Component
     {
         [SerializeField] private Vector3[] positions = new Vector3[0];
-        public bool enabled { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
 
         public int positionCount
@@ -159,7 +151,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 p) => positions[index] = p;
-        public Vector3 GetPosition(int index) => positions[index];
 
         public int GetPositions(Vector3[] target)
         {
@@ -228,7 +219,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public class MeshCollider : Collider
@@ -240,7 +230,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public float intensity { get; set; } = 1f;
-        public Color color { get; set; } = Color.white;
     }
 
     /// <summary>Plays one clip (set by the host with SetClip) in game time while active and enabled; at its end the
@@ -281,7 +270,7 @@ namespace UnityEngine
             elapsed += dt;
             if (fired || elapsed < length) return;
             fired = true;
-            if (!string.IsNullOrEmpty(endEvent)) go.SendMessage(endEvent, null, SendMessageOptions.DontRequireReceiver);
+            if (!string.IsNullOrEmpty(endEvent)) EngineHost.SendMessage(go, endEvent);
         }
     }
 
@@ -294,16 +283,13 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, int> ints = new Dictionary<string, int>();
-        public Shader shader { get; set; }
 
         public Material(Shader shader)
         {
-            this.shader = shader;
             name = shader != null ? shader.name : "";
         }
 
         public void SetInt(string property, int value) => ints[property] = value;
-        public int GetInt(string property) => ints.TryGetValue(property, out var v) ? v : 0;
     }
 }
 

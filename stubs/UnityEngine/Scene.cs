@@ -2,10 +2,9 @@
 namespace UnityEngine
 {
     /// <summary>A scene load: progress 0.9 after a frame; the frame after allowSceneActivation it replaces the scene.</summary>
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         internal string sceneName;
-        internal int startFrame;
         public float progress { get; internal set; }
         public bool isDone { get; internal set; }
         public bool allowSceneActivation { get; set; } = true;
