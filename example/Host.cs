@@ -185,7 +185,8 @@ public class Host
             sb.Append("from ").Append(m.From)
               .Append(" to ").Append(string.Join(", ", m.To))
               .Append(" subject \"").Append(m.Subject).Append('"')
-              .Append(" attachments ").Append(string.Join(", ", m.Attachments));
+              .Append(" attachments ").Append(string.Join(", ", m.Attachments))
+              .Append(" body \"").Append((m.Body ?? "").Trim()).Append('"');
         }
         return sb.Length == 0 ? "no mail" : sb.ToString();
     }

@@ -150,12 +150,7 @@ public static class Scenes
 
         EngineHost.AddScripted<CoordinatesLocator>(main);
 
-        TelvoMexMobile lpad = EngineHost.AddScripted<TelvoMexMobile>(main);
-        if (mode == "desktop")
-        {
-            // The simulated USB HID cluster in place of the real one.
-            lpad.Transacter = TelvomexDevice.SimWorld.UsbTransacter();
-        }
+        EngineHost.AddScripted<TelvoMexMobile>(main);
 
         TransacterBluetooth bluetooth = EngineHost.AddScripted<TransacterBluetooth>(main);
         // The search hint and scan button belong to the "not connected" state; the found device's

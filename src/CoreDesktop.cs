@@ -84,21 +84,17 @@ public class CoreDesktop : MonoBehaviour
 
         lpad = GetComponent<TelvoMexMobile>();
         transBlue = GetComponent<TransacterBluetooth>();
-        // A transport set before Start is kept; otherwise the mode's own is used.
-        if (lpad.Transacter == null)
+        if (isBluetooth)
         {
-            if (isBluetooth)
-            {
-                lpad.Transacter = transBlue;
-            }
-            else if (isMobile)
-            {
-                lpad.Transacter = new TransacterJava();
-            }
-            else
-            {
-                lpad.Transacter = new TransacterHidapi();
-            }
+            lpad.Transacter = transBlue;
+        }
+        else if (isMobile)
+        {
+            lpad.Transacter = new TransacterJava();
+        }
+        else
+        {
+            lpad.Transacter = new TransacterHidapi();
         }
 
         GetComponent<ClusterDesktop>().Init();
@@ -603,6 +599,8 @@ public class CoreDesktop : MonoBehaviour
         el.CurTest.timeDateUnix = GetCurrentUnixTime();
         el.CurTest.status = MainDataStorage.CompletedTests.TestStatus.started;
         el.isReadyToStart = false;
+        el.isFinished = false;
+        el.previousNumPoints = -1;
         SNvmInfo info = new SNvmInfo() { ID = el.CurTest.cartridgeID, TimeUTC = el.CurTest.timeDateUnix };
         TestStartedSaveResults(el);
         if (isBluetooth)
@@ -727,6 +725,11 @@ public class CoreDesktop : MonoBehaviour
             el.CurTest.sample.User = MainDataStorage.self.progress.currentUser.username;
             el.CurTest.sample.DateTimeStart = DateTime.UtcNow;
         }
+        MainDataStorage.BasicParamsData settings = MainDataStorage.self.basicParamsData;
+        el.CurTest.type1 = settings.type1;
+        el.CurTest.type2 = settings.type2;
+        el.CurTest.type3 = settings.type3;
+        el.CurTest.type4 = settings.type4;
         MainDataStorage.self.progress.gadgetDict[el.uid] = el.CurTest;
         MainDataStorage.self.SaveGameProgress();
     }

@@ -160,15 +160,7 @@ public class MainDataStorage : MonoBehaviour
         string path = FilePath(name);
         if (!File.Exists(path))
             return null;
-        try
-        {
-            return JsonConvert.DeserializeObject<T>(File.ReadAllText(path));
-        }
-        catch (Exception e)
-        {
-            Debug.LogError("Cannot read " + name + ": " + e.Message);
-            return null;
-        }
+        return JsonConvert.DeserializeObject<T>(File.ReadAllText(path));
     }
 
     void Save(string name, object data)

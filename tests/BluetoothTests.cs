@@ -6,9 +6,6 @@ namespace Telvomex.Tests
 {
     public class BluetoothTests
     {
-        // Skipped until each run starts a clean simulated world: a Bluetooth link or a USB cluster of an
-        // earlier run in the same process is still there and answers instead.
-
         /// <summary>Waits for the scan to offer a device, connects to it and lets the first status arrive.</summary>
         static Session Connected()
         {
@@ -154,6 +151,14 @@ namespace Telvomex.Tests
                 Assert.Single(archive);
                 Assert.Equal(21, (int)archive[0]["cntPoints"]);
                 Assert.Equal("completed", (string)archive[0]["status"]);
+
+                // Restarted, the archived test keeps its channel types and result codes.
+                using (Session again = new Session("bluetooth", s.DataDir))
+                {
+                    JObject kept = JObject.Parse(again.Run("print MainDataStorage.progress.completedTests[0]"));
+                    Assert.Equal(new[] { "IPC", "covid", "fluA", "fluB" }, new[] { "type1", "type2", "type3", "type4" }.Select(k => (string)kept[k]));
+                    Assert.Equal(5, (int)kept["res1"]);
+                }
             }
         }
     }

@@ -58,6 +58,11 @@ namespace Telvomex.Tests
 
     public class CoreTests
     {
+        static string ResultFile(Session s, string sampleId)
+        {
+            return Directory.GetFiles(Path.Combine(s.DataDir, "persistent", "results"), "*_" + sampleId + "_*").Single();
+        }
+
         static Session Desktop()
         {
             Session s = new Session("desktop");
@@ -296,6 +301,7 @@ namespace Telvomex.Tests
                 Assert.Contains("stopped by user", CoreUi.Device(s, 3));
                 Assert.Equal("[b]Error[/b]", CoreUi.Label(s, "A3/txt"));
                 Assert.Equal("false", s.Run("active bStopAll"));
+                Assert.Contains("Status,Cancelled", File.ReadAllLines(ResultFile(s, "S1")));
             }
         }
 
@@ -334,8 +340,13 @@ namespace Telvomex.Tests
                 Assert.NotEqual(JTokenType.Null, sample["ThresholdTimes"][1].Type);
                 Assert.Equal(JTokenType.Null, sample["ThresholdTimes"][2].Type);
 
-                string file = Directory.GetFiles(Path.Combine(s.DataDir, "persistent", "results"), "*RUN1*").Single();
-                Assert.True(File.ReadAllLines(file).Length >= 10);
+                Assert.Contains("Status,Completed", File.ReadAllLines(ResultFile(s, "RUN1")));
+
+                // A second test on the same device is collected and written as well.
+                s.Do("device cartridge 1 out", "wait 1.1", "device cartridge 1 in", "wait 1.1", "click NewtestDesktop.ClickedSkip",
+                    "wait 0.2", "type NewtestDesktop.newUserInput RUN2", "click NewtestDesktop.ClickedAddNew", "wait 0.2",
+                    "click CoreDesktop.StartTest @A1 300", "wait 311");
+                Assert.Contains("Status,Completed", File.ReadAllLines(ResultFile(s, "RUN2")));
 
                 s.Do("click A3:GadgetElement.Clicked");
                 Assert.Equal("Result\n\nCOVID-19: not detected\nNegative", CoreUi.Label(s, "singleTab/resultText"));

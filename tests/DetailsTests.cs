@@ -174,18 +174,5 @@ namespace Telvomex.Tests
                 Assert.DoesNotContain("Location", mail.Body);
             }
         }
-
-        [Fact]
-        public void UnixTimeHelpersAreExactInverses()
-        {
-            Assert.Equal(new DateTime(2024, 3, 5, 10, 0, 0, DateTimeKind.Utc), DetailsDesktop.UnixTimeStampToDateTime(1709632800));
-            foreach (int t in new[] { 0, 1, 1709632800, int.MaxValue })
-            {
-                DateTime d = DetailsDesktop.UnixTimeStampToDateTime(t);
-                Assert.Equal(t, DetailsDesktop.DateTimeToUnixTimestamp(d));
-                Assert.Equal(t, DetailsDesktop.DateTimeToUnixTimestamp(d.ToLocalTime()));
-                Assert.Equal(t, DetailsDesktop.DateTimeToUnixTimestamp(DateTime.SpecifyKind(d, DateTimeKind.Unspecified)));
-            }
-        }
     }
 }

@@ -29,10 +29,10 @@ namespace Telvomex.Tests
             Directory.Delete(dir, true);
         }
 
-        // The cluster transport, keeping the packets TelvoMexMobile writes and counting the reply packets it reads.
+        // The desktop's HID transport, keeping the packets TelvoMexMobile writes and counting the reply packets it reads.
         sealed class Wire : ITransacter
         {
-            readonly ITransacter inner = SimWorld.UsbTransacter();
+            readonly ITransacter inner = new TransacterHidapi();
             public readonly List<byte[]> Sent = new List<byte[]>();
             public int Replies;
 
@@ -66,14 +66,16 @@ namespace Telvomex.Tests
             }
             SimWorld.SetupUsb();
             wire = new Wire();
-            TelvoMexMobile lpad = new GameObject("lpad").AddComponent<TelvoMexMobile>();
+            GameObject main = new GameObject("lpad");
+            main.AddComponent<CoreDesktop>().enabled = false;   // the log the transacters write to, without its polling
+            TelvoMexMobile lpad = main.AddComponent<TelvoMexMobile>();
             lpad.Transacter = wire;
             return lpad;
         }
 
         static SAddress At(byte address)
         {
-            return new SAddress { sSerial = address < 5 ? "TMXM0001" : "TMXM0002", nAddress = address };
+            return new SAddress { sSerial = address < 5 ? "TMXM0001\0" : "TMXM0002\0", nAddress = address };
         }
 
         [Fact]
@@ -82,7 +84,7 @@ namespace Telvomex.Tests
             TelvoMexMobile lpad = Cluster(out Wire wire);
             string[] serials;
             Assert.Equal(2, lpad.GetClusters(out serials));
-            Assert.Equal(new[] { "TMXM0001", "TMXM0002" }, serials);
+            Assert.Equal(new[] { "TMXM0001\0", "TMXM0002\0" }, serials);
 
             SDeviceInfo di;
             Assert.Equal(Result.Success, lpad.GetDeviceInfo(At(1), out di));
@@ -95,7 +97,7 @@ namespace Telvomex.Tests
 
             SDevice[] records;
             int cnt;
-            Assert.Equal(Result.Success, lpad.Enumerate(new SAddress { sSerial = "TMXM0002" }, out records, out cnt));
+            Assert.Equal(Result.Success, lpad.Enumerate(new SAddress { sSerial = "TMXM0002\0" }, out records, out cnt));
             Assert.Equal(new byte[] { 0x35 }, wire.Request);
             Assert.Equal(2, cnt);
             Assert.Equal(new[] { "5:1002230005", "6:1002230006" }, records.Select(r => r.nAddress + ":" + r.nSerial));
@@ -195,7 +197,7 @@ namespace Telvomex.Tests
             Assert.Equal(new byte[] { 0x40, 0, 0, 0, 48, 0 }, wire.Request);
             Assert.Equal(("S-2024-0042", 1700000000123L), (read.ID.TrimEnd('\0'), read.TimeUTC));
             // a failed read leaves no ID
-            Assert.Equal((Result)0x0A, lpad.GetNvmInfo(At(5) with { sSerial = "TMXM0001" }, NvmType.Sample, out read));
+            Assert.Equal((Result)0x0A, lpad.GetNvmInfo(At(5) with { sSerial = "TMXM0001\0" }, NvmType.Sample, out read));
             Assert.Equal((null, 0L), (read.ID, read.TimeUTC));
 
             // the record layout: ID NUL-padded and cut at 40 bytes, time little-endian at 40
@@ -268,8 +270,8 @@ namespace Telvomex.Tests
         {
             TelvoMexMobile lpad = Cluster(out Wire wire);
             SDeviceStatus ds;
-            Assert.Equal((Result)0x0A, lpad.GetDeviceStatus(At(5) with { sSerial = "TMXM0001" }, out ds));
-            Assert.Equal(Result.TransactError, lpad.GetDeviceStatus(At(1) with { sSerial = "TMXM0009" }, out ds));
+            Assert.Equal((Result)0x0A, lpad.GetDeviceStatus(At(5) with { sSerial = "TMXM0001\0" }, out ds));
+            Assert.Equal(Result.TransactError, lpad.GetDeviceStatus(At(1) with { sSerial = "TMXM0009\0" }, out ds));
             Assert.Equal((S_Result)3, lpad.InitTest(At(2), 600));
             Assert.Equal((SAS_Result)3, lpad.SetAssayStatus(At(2), AssayStatus.Ready));
 
@@ -318,12 +320,12 @@ namespace Telvomex.Tests
             Assert.Equal(Result.Success, lpad.GetDeviceStatus(At(1), out ds));
             Assert.Equal((Result)0x0A, lpad.GetDeviceStatus(At(3), out ds));
             SDevice[] records;
-            lpad.Enumerate(new SAddress { sSerial = "TMXM0001" }, out records, out cnt);
+            lpad.Enumerate(new SAddress { sSerial = "TMXM0001\0" }, out records, out cnt);
             Assert.Equal(new byte[] { 1, 2, 4 }, records.Select(r => r.nAddress));
             SimWorld.Command(new[] { "plug", "3" });
-            Assert.Equal((Result)11, lpad.Enumerate(new SAddress { sSerial = "TMXM0001" }, out records, out cnt));
+            Assert.Equal((Result)11, lpad.Enumerate(new SAddress { sSerial = "TMXM0001\0" }, out records, out cnt));
             Assert.Equal(0, cnt);
-            Assert.Equal(Result.Success, lpad.Enumerate(new SAddress { sSerial = "TMXM0001" }, out records, out cnt));
+            Assert.Equal(Result.Success, lpad.Enumerate(new SAddress { sSerial = "TMXM0001\0" }, out records, out cnt));
             Assert.Equal(4, cnt);
         }
 
@@ -339,15 +341,17 @@ namespace Telvomex.Tests
                 Assert.Contains("B2/txt = \"Available\"", grid);
                 Assert.Contains("A5/txt = \"Offline\"", grid);
 
-                // desktop HID and libusb: the native libraries are here, a cluster is not
+                // desktop HID and libusb over the same cluster: both masters listed, a status request answered
                 TelvoMexMobile lpad = CoreDesktop.self.GetComponent<TelvoMexMobile>();
                 foreach (ITransacter t in new ITransacter[] { new TransacterHidapi(), new TransacterLibusb() })
                 {
                     lpad.Transacter = t;
                     string[] serials;
-                    Assert.Equal(0, lpad.GetClusters(out serials));
-                    SDeviceInfo di;
-                    Assert.Equal(Result.TransactError, lpad.GetDeviceInfo(At(1), out di));
+                    Assert.Equal(2, lpad.GetClusters(out serials));
+                    Assert.Equal(new[] { "TMXM0001", "TMXM0002" }, serials.Select(x => x.TrimEnd('\0')));
+                    SDeviceStatus ds;
+                    Assert.Equal(Result.Success, lpad.GetDeviceStatus(new SAddress { sSerial = serials[1], nAddress = 5 }, out ds));
+                    Assert.Equal(DeviceStatus.Available, ds.status);
                 }
             }
         }

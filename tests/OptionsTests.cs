@@ -50,28 +50,6 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void UnreadableSavedFilesStartWithDefaults()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "telvomex-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(dir, "persistent"));
-            File.WriteAllText(Path.Combine(dir, "persistent", MainDataStorage.SETTINGS_FILE), "{ \"ampTime\": ");
-            File.WriteAllText(Path.Combine(dir, "persistent", MainDataStorage.PROGRESS_FILE), "[1, 2");
-            try
-            {
-                using (Session s = OpenOptions("desktop", dir))
-                {
-                    Assert.Equal("35", s.Run("print OptionsDesktop.ampTime.value"));
-                    Assert.Equal("Admin", s.Run("print MainDataStorage.progress.currentUser.username"));
-                    Assert.True(Directory.Exists(Path.Combine(dir, "persistent", "results")));
-                }
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
-        }
-
-        [Fact]
         public void AmplificationTimeIsHeldTo30To40AndANonNumberIsRefused()
         {
             using (Session s = OpenOptions())

@@ -175,6 +175,9 @@ namespace Telvomex.Tests
                 Assert.Equal("true", s.Run("print topGrid/A:ClusterColumn.isRovered"));
                 s.Do("trigger exit topGrid/A/drop_sensor bottomGrid/U01");
                 Assert.Equal("false", s.Run("print topGrid/A:ClusterColumn.isRovered"));
+                // Released outside every column: nothing moves and the drop sensors go away.
+                s.Do("click bottomGrid/U01:ClusterColumn.ReleasedDrag");
+                Assert.Equal("false", s.Run("active topGrid/C/drop_sensor"));
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 
 namespace TelvoMex
 {
@@ -7,12 +8,22 @@ namespace TelvoMex
     {
         public static string ByteArrayToString(byte[] bytes)
         {
-            return Convert.ToHexString(bytes);
+            StringBuilder hex = new StringBuilder(bytes.Length * 2);
+            foreach (byte b in bytes)
+            {
+                hex.Append(b.ToString("X2"));
+            }
+            return hex.ToString();
         }
 
         public static byte[] StringToByteArray(string hex)
         {
-            return Convert.FromHexString(hex);
+            byte[] bytes = new byte[hex.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
+            {
+                bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            }
+            return bytes;
         }
     }
 }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using TelvoMex;
 
 namespace TelvomexDevice
 {
@@ -81,63 +80,9 @@ namespace TelvomexDevice
         }
     }
 
-    /// <summary>The HID cluster as a transacter: List names the masters, Open selects one, Write/Read carry its packets.</summary>
-    class SimUsbTransacter : ITransacter
-    {
-        const ushort Vid = 0x1209, Pid = 0xB151;
-        SimMaster open;
-
-        public int Init() { return 0; }
-
-        public void Exit() { open = null; }
-
-        public int List(ushort vid, ushort pid, out string[] serials)
-        {
-            List<string> list = new List<string>();
-            if (vid == Vid && pid == Pid)
-                foreach (SimMaster m in SimWorld.Masters)
-                    list.Add(m.Serial);
-            list.Sort(StringComparer.Ordinal);
-            serials = list.ToArray();
-            return serials.Length;
-        }
-
-        public int Open(ushort vid, ushort pid, string serial = "")
-        {
-            open = null;
-            if (vid != Vid || pid != Pid)
-                return 1;
-            string s = (serial ?? "").TrimEnd('\0');
-            foreach (SimMaster m in SimWorld.Masters)
-                if (m.Serial == s || (s == "" && open == null))
-                    open = m;
-            return open == null ? 1 : 0;
-        }
-
-        public void Close() { open = null; }
-
-        // A HID write: byte 0 is the report id, the 64-byte packet follows.
-        public int Write(byte[] bytes)
-        {
-            if (open == null || bytes == null || bytes.Length < 8)
-                return -1;
-            open.Receive(bytes, 1);
-            return 0;
-        }
-
-        public int Read(out byte[] bytes, uint nTimeout)
-        {
-            bytes = new byte[64];
-            byte[] packet = open != null ? open.NextReply() : null;
-            if (packet == null)
-                return -1;
-            bytes = packet;
-            return 0;
-        }
-    }
-
     public static class SimWorld
     {
+        internal const ushort UsbVid = 0x1209, UsbPid = 0xB151;
         internal const string BleService = "9ad00001-ff26-11eb-9a03-0242ac130003";
         internal const string BleWrite = "9ad00002-ff26-11eb-9a03-0242ac130003";
         internal const string BleNotify = "9ad00003-ff26-11eb-9a03-0242ac130003";
@@ -164,6 +109,7 @@ namespace TelvomexDevice
                 BleDevices = new List<SimDevice>();
                 bleAssemblers.Clear();
                 BluetoothLEHardwareInterface.Reset();
+                UnityEngine.Time.Restart();
             }
         }
 
@@ -176,6 +122,7 @@ namespace TelvomexDevice
                 BleDevices = new List<SimDevice>();
                 bleAssemblers.Clear();
                 BluetoothLEHardwareInterface.Reset();
+                UnityEngine.Time.Restart();
                 ushort[] hw = { 305, 132 };
                 for (byte a = 1; a <= 2; a++)
                 {
@@ -188,9 +135,15 @@ namespace TelvomexDevice
             }
         }
 
-        public static ITransacter UsbTransacter()
+        /// <summary>The masters on the USB bus that carry the vendor and product id, in serial order.</summary>
+        internal static List<SimMaster> MastersOf(ushort vid, ushort pid)
         {
-            return new SimUsbTransacter();
+            lock (Sync)
+            {
+                List<SimMaster> list = vid == UsbVid && pid == UsbPid ? new List<SimMaster>(Masters) : new List<SimMaster>();
+                list.Sort((x, y) => string.CompareOrdinal(x.Serial, y.Serial));
+                return list;
+            }
         }
 
         internal static SimMaster MasterOf(byte address)

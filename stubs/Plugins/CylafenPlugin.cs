@@ -1,7 +1,6 @@
 // Stand-in for the project's Android Java plug-in com.CylafenMedicine.Telvomex.CylafenPlugin (no Android here): permissions of a stand-in Android level, USB reaching the simulated cluster.
 using System;
 using System.Collections.Generic;
-using TelvoMex;
 using TelvomexDevice;
 
 namespace com.CylafenMedicine.Telvomex
@@ -61,7 +60,7 @@ namespace com.CylafenMedicine.Telvomex
         // (address 0) walk the masters in InitList order, and after a changed cluster that master is asked again.
         public static string Write(string encoded)
         {
-            byte[] frame = JavaController.StringToByteArray(encoded);
+            byte[] frame = Convert.FromHexString(encoded);
             if (!usbOpen || frame.Length < 7 || SimWorld.Masters.Count == 0)
                 return "0";
             SimMaster m = SimWorld.MasterOf(frame[6]);
@@ -82,7 +81,7 @@ namespace com.CylafenMedicine.Telvomex
         public static string Read(string timeout)
         {
             byte[] packet = lastMaster != null ? lastMaster.NextReply() : null;
-            return packet == null ? "" : JavaController.ByteArrayToString(packet);
+            return packet == null ? "" : Convert.ToHexString(packet);
         }
     }
 }

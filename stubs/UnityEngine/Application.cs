@@ -49,6 +49,9 @@ namespace UnityEngine
         public static float timeSinceLevelLoad => (float)(now - levelLoadedAt);
         public static int frameCount { get; private set; }
 
+        // A new simulated world starts its clock at 0, as a fresh process does.
+        internal static void Restart() => now = levelLoadedAt = 0;
+
         internal static void Advance(float dt)
         {
             frameCount++;

@@ -62,13 +62,14 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
-            Collect(this, includeInactive, list);
+            Collect(this, includeInactive, list, true);
             return list.ToArray();
         }
 
-        private static void Collect<T>(GameObject g, bool includeInactive, List<T> list)
+        // The object it is called on is searched even when inactive, as Unity does.
+        private static void Collect<T>(GameObject g, bool includeInactive, List<T> list, bool self = false)
         {
-            if (!includeInactive && !g.activeInHierarchy) return;
+            if (!self && !includeInactive && !g.activeInHierarchy) return;
             foreach (var c in g.components)
                 if (c is T t) list.Add(t);
             foreach (var child in g.transform.children)
