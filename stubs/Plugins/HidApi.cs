@@ -9,16 +9,7 @@ namespace HidApi
     [StructLayout(LayoutKind.Sequential)]
     public struct HidDeviceInfo
     {
-        public IntPtr path;
-        public ushort vendor_id;
-        public ushort product_id;
         public IntPtr serial_number;
-        public ushort release_number;
-        public IntPtr manufacturer_string;
-        public IntPtr product_string;
-        public ushort usage_page;
-        public ushort usage;
-        public int interface_number;
         public IntPtr next;
     }
 
@@ -43,7 +34,7 @@ namespace HidApi
             List<SimMaster> masters = SimWorld.MastersOf(vendor_id, product_id);
             for (int i = masters.Count - 1; i >= 0; i--)
             {
-                HidDeviceInfo info = new HidDeviceInfo { vendor_id = vendor_id, product_id = product_id, next = head };
+                HidDeviceInfo info = new HidDeviceInfo { next = head };
                 info.serial_number = Marshal.AllocHGlobal(SerialBytes);
                 Marshal.Copy(new byte[SerialBytes], 0, info.serial_number, SerialBytes);
                 char[] serial = masters[i].Serial.ToCharArray();

@@ -7,23 +7,10 @@ using TelvomexDevice;
 
 namespace LibUsb
 {
-    [StructLayout(LayoutKind.Sequential)]
     public struct DeviceDescriptor
     {
-        public byte bLength;
-        public byte bDescriptorType;
-        public ushort bcdUSB;
-        public byte bDeviceClass;
-        public byte bDeviceSubClass;
-        public byte bDeviceProtocol;
-        public byte bMaxPacketSize0;
         public ushort idVendor;
         public ushort idProduct;
-        public ushort bcdDevice;
-        public byte iManufacturer;
-        public byte iProduct;
-        public byte iSerialNumber;
-        public byte bNumConfigurations;
     }
 
     public static class NativeMethods
@@ -69,7 +56,6 @@ namespace LibUsb
                 return LIBUSB_ERROR_NOT_FOUND;
             desc.idVendor = SimWorld.UsbVid;
             desc.idProduct = SimWorld.UsbPid;
-            desc.iSerialNumber = 3;
             return 0;
         }
 
