@@ -440,6 +440,7 @@ public static class Targets
             return c;
         }
         if (t == typeof(string) || t == typeof(object)) return s;
+        if (s == "null" && !t.IsValueType) return null; // a field the inspector leaves unassigned
         if (s.StartsWith("[") || s.StartsWith("{"))
         {
             // A serialized class or a list of them, as the inspector edits them: JSON.

@@ -162,12 +162,12 @@ public class BtTestControl : MonoBehaviour
         // Steps through found devices and wraps to the first after the last.
         curIndex++;
         Debug.Log("::Clicked ClickedChangeSelectedDevice. curIndex:" + curIndex);
-        // With an empty list curIndex becomes 0 and the label lookup below throws.
         if(curIndex >= FoundDeviceListScript.DeviceAddressList.Count) {
             curIndex = 0;
         }
 
-        if (deviceNameLabel != null)
+        // With an empty list there is no name to show.
+        if (deviceNameLabel != null && FoundDeviceListScript.DeviceAddressList.Count > 0)
         {
             deviceNameLabel.text = FoundDeviceListScript.DeviceAddressList[curIndex].Name;
         }

@@ -580,8 +580,8 @@ public class ClusterDesktop : MonoBehaviour
         {
             treshholdGraph.gameObject.SetActive(value: false);
         }
-        // A mix of both unit types hides the threshold line, and this overrides the algorithm
-        // check above. A single type always shows it, even when the algorithm branch hid it.
+        // A mix of both unit types hides the threshold line. A single type shows it where the
+        // algorithm branch above drew it.
         if (num3 > 0 && num2 > 0)
         {
             if (treshholdGraph != null)
@@ -589,7 +589,7 @@ public class ClusterDesktop : MonoBehaviour
                 treshholdGraph.gameObject.SetActive(value: false);
             }
         }
-        else if (treshholdGraph != null)
+        else if (treshholdGraph != null && OptionsDesktop.curAlgor == AlgorithmManager.AlgoType.HardwareAlgPhoton)
         {
             treshholdGraph.gameObject.SetActive(value: true);
         }
@@ -767,9 +767,8 @@ public class ClusterDesktop : MonoBehaviour
             GadgetElement[] gadgets = clusters[i].gadgets;
             foreach (GadgetElement gadgetElement in gadgets)
             {
-                // Start All uses a looser check than the one that shows the button: the
-                // placeholder cartridge ID and isReadyToStart are not checked here.
-                if (gadgetElement.isOnline && gadgetElement.CurTest != null && gadgetElement.deviceStatus.status == TelvoMex.DeviceStatus.Ready && gadgetElement.CurTest.cartridgeID != "" && gadgetElement.CurTest.cartridgeID != null)
+                // Start All checks what shows the button: a set cartridge ID and isReadyToStart.
+                if (gadgetElement.isOnline && gadgetElement.CurTest != null && gadgetElement.deviceStatus.status == TelvoMex.DeviceStatus.Ready && gadgetElement.CurTest.cartridgeID != "" && gadgetElement.CurTest.cartridgeID != null && gadgetElement.CurTest.cartridgeID != Localization.Get("Not set", true) && gadgetElement.isReadyToStart)
                 {
                     GetComponent<CoreDesktop>().StartTest(gadgetElement, gadgetElement.CurTest.ampTime);
                 }
@@ -835,8 +834,9 @@ public class ClusterDesktop : MonoBehaviour
             if (CoreDesktop.self.isBluetooth)
             {
                 // In Bluetooth mode every new unit is written into column A, slot 0, replacing
-                // whatever was there. currentGadgets.Add throws if this uid is already a key.
+                // whatever was there, and the unit that was there loses its key.
                 ClusterColumn clusterColumn = clusters[0];
+                currentGadgets.Remove(clusterColumn.gadgets[0].uid);
                 clusterColumn.myParentSerial = master_serial;
                 clusterColumn.gadgets[0].SetElement(uid, master_serial, addr, 0, 0);
                 clusterColumn.gadgets[0].UpdateElement(deviceStatus);

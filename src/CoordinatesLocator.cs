@@ -43,11 +43,13 @@ public class CoordinatesLocator : MonoBehaviour
 		if (maxWait < 1)
 		{
 			Debug.Log("Location... Timed out");
+			Input.location.Stop();
 			yield break;
 		}
 		if (Input.location.status == LocationServiceStatus.Failed)
 		{
 			Debug.Log("Location... Unable to determine device location");
+			Input.location.Stop();
 			yield break;
 		}
 		Debug.Log("Location... Got location!");

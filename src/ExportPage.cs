@@ -43,7 +43,9 @@ public class ExportPage : MonoBehaviour
         string path = "";
         try
         {
-            byte[] bytes = RTImage(uiCam).EncodeToPNG();
+            Texture2D image = RTImage(uiCam);
+            byte[] bytes = image.EncodeToPNG();
+            Destroy(image);
             // The name uses the current Unix time, so two exports in the same second overwrite one
             // file.
             string filename = "graphs_" + CoreDesktop.self.GetCurrentUnixTime().ToString() + ".png";
@@ -91,7 +93,9 @@ public class ExportPage : MonoBehaviour
     /// </summary>
     internal string PrepareImageTwo()
     {
-        byte[] bytes = RTImage(uiCam).EncodeToPNG();
+        Texture2D image = RTImage(uiCam);
+        byte[] bytes = image.EncodeToPNG();
+        Destroy(image);
         string filename = "blank_" + CoreDesktop.self.GetCurrentUnixTime().ToString() + ".png";
         string filePath = Path.Combine(Application.temporaryCachePath, filename);
         File.WriteAllBytes(filePath, bytes);

@@ -730,6 +730,7 @@ public class GadgetElement : MonoBehaviour {
         Debug.Log("::end Completed test or got error. Managing to save data");
         isFinished = true;
         bool errFlag = _isError;
+        _isError = false;
         if (CurTest == null) {
             Debug.Log("::: CRITICAL ERROR! curtest==null");
             return;
@@ -745,7 +746,7 @@ public class GadgetElement : MonoBehaviour {
         }
         if (CoreDesktop.self.isBluetooth) {
             bool isError = false;
-            if (_isError) {
+            if (errFlag) {
                 isError = true;
             }
             CoreDesktop.self.GetComponent<SelectedDeviceDesktop>().SetData(self, isError);

@@ -7,6 +7,11 @@ public class GesturesController : MonoBehaviour {
 		SwipeDetector.OnSwipe += SwipeDetector_OnSwipe;
 	}
 
+	private void OnDestroy()
+	{
+		SwipeDetector.OnSwipe -= SwipeDetector_OnSwipe;
+	}
+
 	/// <summary>
 	/// Only logs the direction of the swipe.
 	/// </summary>

@@ -165,11 +165,13 @@ public class GraphDataLowLevel : MonoBehaviour {
                 try {
                     if (points[i, v] == null) {
                         rawData = new float[1];
+                        myData = new float[rawData.Length];
                         return 0;
                     }
                 }
                 catch {
                     rawData = new float[1];
+                    myData = new float[rawData.Length];
                     Debug.Log("GraphDataLowLevel error - points[i, v] out of bonds");
                     return 0;
                 }

@@ -64,6 +64,8 @@ public class MailSender : MonoBehaviour
             SmtpServer.EnableSsl = true;
 
             SmtpServer.SendCompleted += new SendCompletedEventHandler(SendCompletedCallback);
+            // The message holds its attachment files open until it is disposed.
+            SmtpServer.SendCompleted += (sender, e) => { mail.Dispose(); SmtpServer.Dispose(); };
 
             string userState = "Message sent";
             // SendAsync returns at once. Delivery errors reach SendCompletedCallback, not the

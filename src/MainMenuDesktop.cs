@@ -380,13 +380,13 @@ public class MainMenuDesktop : MonoBehaviour {
         Debug.Log("path = " + path);
         try {
             CoreDesktop.self.samples.Deserialize();
-            // The serializer is picked by a substring of the whole path, and "lpd" is tested
-            // before "csv". A path with neither leaves sample null, and the next use of it throws
-            // into the catch.
-            if (path.Contains("lpd")) {
+            // The serializer is picked by the file's extension, as Deserialize picks it. Any other
+            // extension leaves sample null, and the next use of it throws into the catch.
+            string ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
+            if (ext == ".lpd") {
                 myTest.sample = CoreDesktop.self.samples._serializers[".lpd"].Samples[0];
             }
-            else if (path.Contains("csv")) {
+            else if (ext == ".csv") {
                 var smp = CoreDesktop.self.samples._serializers[".csv"].Samples[0];
                 myTest.sample = new TelvoMex.Sample();
                 myTest.sample.Id = smp.Id;

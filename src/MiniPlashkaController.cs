@@ -47,7 +47,8 @@ public class MiniPlashkaController : MonoBehaviour
         switch (res)
         {
             case (0):
-                allUnknown.SetActive(true);
+                if (allUnknown != null)
+                    allUnknown.SetActive(true);
                 break;
             case (1):
                 allGood.SetActive(true);
@@ -59,16 +60,20 @@ public class MiniPlashkaController : MonoBehaviour
                 allInvalid.SetActive(true);
                 break;
             case (4):
-                allValid.SetActive(true);
+                if (allValid != null)
+                    allValid.SetActive(true);
                 break;
             case (5):
-                IPCVAL.SetActive(true);
+                if (IPCVAL != null)
+                    IPCVAL.SetActive(true);
                 break;
             case (6):
-                IPCInval.SetActive(true);
+                if (IPCInval != null)
+                    IPCInval.SetActive(true);
                 break;
             case (7):
-                IPCUnknown.SetActive(true);
+                if (IPCUnknown != null)
+                    IPCUnknown.SetActive(true);
                 break;
         }
     }

@@ -59,9 +59,10 @@ using Newtonsoft.Json;
             ShowDebug("");
 
             // Order is the forward order of the wizard, so index i-1 is always the previous
-            // screen; panel1 is last because it is the sample ID step. Every entry must be
-            // assigned here, since go is read without a null check.
+            // screen; panel1 is last because it is the sample ID step. Unassigned preparation
+            // panels are left out, as the forward path skips them.
             GameObject[] allPanels = new GameObject[11] { panel2, panel1_2, panel1_3, panel1_4, panel1_5, panel1_6, panel1_7, panel1_8, panel1_9, panel1_10, panel1 };
+            allPanels = Array.FindAll(allPanels, p => p != null);
             int curInd = -1;
             int j = -1;
             foreach (GameObject go in allPanels)

@@ -71,10 +71,12 @@ public class OptionsController : MonoBehaviour
         MainDataStorage.self.basicParamsData.type2 = channel2.GetCurrent();
         MainDataStorage.self.basicParamsData.type3 = channel3.GetCurrent();
         MainDataStorage.self.basicParamsData.type4 = channel4.GetCurrent();
-        // int.Parse throws on empty or non-numeric text, and then the clamp and save below do not
-        // run.
-        MainDataStorage.self.basicParamsData.treshhold = int.Parse(treshhold.value);
-        MainDataStorage.self.basicParamsData.ampTime = int.Parse(ampTime.value);
+        // Empty or non-numeric text is refused: the stored value stays.
+        int value;
+        if (int.TryParse(treshhold.value, out value))
+            MainDataStorage.self.basicParamsData.treshhold = value;
+        if (int.TryParse(ampTime.value, out value))
+            MainDataStorage.self.basicParamsData.ampTime = value;
         // Only ampTime is bounded, to 30..40: 25 becomes 30, 55 becomes 40. treshhold is stored as
         // entered.
         if (MainDataStorage.self.basicParamsData.ampTime<30)

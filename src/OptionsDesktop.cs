@@ -74,6 +74,7 @@ using Newtonsoft.Json;
         public static bool isDebug = false;
         public GameObject[] listOfObjectsToDebug;
         private bool isPressinig = false;
+        private Coroutine debugPress;
 
         public UIToggle antiAliasing;
         public UIToggle isTutorial;
@@ -198,8 +199,8 @@ using Newtonsoft.Json;
                 corporateMark.value = MainDataStorage.self.basicParamsData.isCorporate;
                 corporateSetupButton.SetActive(MainDataStorage.self.basicParamsData.isCorporate);
                 CoreDesktop.self.DisableAllGestures();
-                // Unsubscribed in ClickedCloseSaveData; calling Init again without closing adds a
-                // second handler.
+                // Unsubscribed in ClickedCloseSaveData; DisableAllGestures above has already
+                // removed the one an earlier Init added.
                 SwipeDetector.OnSwipe += SwipeDetector_OnSwipe;
             }
         }
@@ -411,7 +412,7 @@ using Newtonsoft.Json;
             if (!isPressinig)
             {
                 isPressinig = true;
-                StartCoroutine(InitEnablingDebug());
+                debugPress = StartCoroutine(InitEnablingDebug());
             }
         }
 
@@ -454,6 +455,9 @@ using Newtonsoft.Json;
         public void EndLongDebugClick()
         {
             isPressinig = false;
+            // A quick press again must not resume the count of this one.
+            if (debugPress != null)
+                StopCoroutine(debugPress);
         }
 
         public void UpdateToggleButtons()
@@ -514,10 +518,12 @@ using Newtonsoft.Json;
             if (!CoreDesktop.self.isBluetooth)
                 GetComponent<MultiChartsDesktop>().Init();
 
-            // int.Parse throws on empty or non-numeric input, which stops the save before anything
-            // is written.
-            MainDataStorage.self.basicParamsData.treshhold = int.Parse(treshhold.value);
-            MainDataStorage.self.basicParamsData.ampTime = int.Parse(ampTime.value);
+            // Empty or non-numeric input is refused: the stored value stays.
+            int value;
+            if (int.TryParse(treshhold.value, out value))
+                MainDataStorage.self.basicParamsData.treshhold = value;
+            if (int.TryParse(ampTime.value, out value))
+                MainDataStorage.self.basicParamsData.ampTime = value;
 
             // Amplification time is held within 30 to 40 minutes; for example, 25 becomes 30 and
             // 45 becomes 40.

@@ -268,6 +268,7 @@ public class OptionsManualDistrib : MonoBehaviour {
 								g.SetUnassigned();
 								g.isAssigned = false;
 								g.isOptionsGadget = true;
+								g.uid = "";
 							}
 							isFind = true;
 							Debug.Log("Found selected element");
@@ -420,6 +421,9 @@ public class OptionsManualDistrib : MonoBehaviour {
 
             if (!isAnyActive) {
                 clusters_unassigned[a].myParentSerial = "";
+                foreach (GadgetElement g in cluster.gadgets) {
+                    g.uid = "";
+                }
                 clusters_unassigned[a].DisableButton();
                 clusters_unassigned[a].grid.sorting = UIGrid.Sorting.Alphabetic;
                 clusters_unassigned[a].grid.Reposition();

@@ -771,7 +771,7 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 					btnStartNaming.SetActive (true);
 				}
 			} else {
-				assay_id_label.text = Localization.Get ("assay id", true) + ": " + el.CurTest.cartridgeID;
+				assay_id_label.text = Localization.Get ("assay id", true) + ": " + (el.CurTest != null ? el.CurTest.cartridgeID : Localization.Get ("Not set", true));
 				if (el.isReadyToStart){
 					header_label.text = Localization.Get("status", true) + ": " + 	Localization.Get("Ready", true);
 					btnLaunchTest.SetActive(true);
@@ -1954,12 +1954,9 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 
 			if (chartsContainer.activeInHierarchy) {
 				chartsContainer.SetActive (false);
-			} else {
-				// The charts do not open over details, options or a non-basic menu, or with
-				// nothing selected.
-				if (GetComponent<DetailsDesktop> ().mainPanel.gameObject.activeInHierarchy) {
-					return;
-				}
+			} else if (!GetComponent<DetailsDesktop> ().mainPanel.gameObject.activeInHierarchy) {
+				// The charts do not open over details (whose own charts toggle below), options or
+				// a non-basic menu, or with nothing selected.
 				if (GetComponent<CoreDesktop>().optionsScreen.activeInHierarchy) {
 					return;
 				}

@@ -31,6 +31,7 @@ public class StarterScript : MonoBehaviour
         yield return null;
         
         asyncLoad = SceneManager.LoadSceneAsync("mainDesktop");
+        asyncLoad.allowSceneActivation = false;
         Debug.Log("Start loading...");
         txt.text = Localization.Get("Loading");
         

@@ -79,7 +79,10 @@ namespace Telvomex.Tests
                 {
                     s.Do("wait 0.05");
                     Assert.Equal("Loading", CoreUi.Label(s, "Loader/txt"));
-                    s.Do("wait 1.5");
+                    // The new scene waits for the black screen to fade in and a second more.
+                    s.Do("wait 2.5");
+                    Assert.Equal("Loading", CoreUi.Label(s, "Loader/txt"));
+                    s.Do("wait 2");
                     string show = s.Run("show");
                     Assert.DoesNotContain("Loading", show);
                     foreach (char c in "ABCDEFGHIJKL")
@@ -270,6 +273,15 @@ namespace Telvomex.Tests
                 string saved = File.ReadAllText(Path.Combine(s.DataDir, "persistent", "progress.json"));
                 Assert.Contains("\"ABCDEFGHIJKLMNOP\"", saved);
                 Assert.DoesNotContain("ABCDEFGHIJKLMNOPQ", saved);
+
+                // Without preparation panels, Back on the sample ID step returns to the first step.
+                for (int i = 2; i <= 10; i++)
+                {
+                    s.Do("set NewtestDesktop.panel1_" + i + " null");
+                }
+                s.Do("click A3:GadgetElement.Clicked", "click SelectedDeviceDesktop.ClickedStartNewTest", "wait 0.2",
+                    "click NewtestDesktop.ClickedAddNew", "wait 0.2", "click NewtestDesktop.ClickedBack");
+                Assert.Equal("true", s.Run("active panel2"));
             }
         }
 
@@ -280,12 +292,15 @@ namespace Telvomex.Tests
             {
                 CoreUi.Wizard(s, "A1", "S1");
                 CoreUi.Wizard(s, "A3", "S3");
-                s.Do("wait 1.1");
+                // A device made ready without the wizard has no sample ID: Start All leaves it.
+                s.Do("click CoreDesktop.SetReady @B1", "wait 1.1");
                 Assert.Equal("true", s.Run("active bStartAll"));
 
                 s.Do("click ClusterDesktop.ClickedStartAll", "wait 1.1");
                 Assert.Contains("/2100 s", CoreUi.Device(s, 1));
                 Assert.Contains("/2100 s", CoreUi.Device(s, 3));
+                Assert.Contains(": Ready,", CoreUi.Device(s, 5));
+                Assert.Equal("available", s.Run("print B1:GadgetElement.CurTest.status"));
                 Assert.Equal("false", s.Run("active bStartAll"));
                 Assert.Equal("true", s.Run("active bStopAll"));
 
@@ -377,6 +392,15 @@ namespace Telvomex.Tests
                 s.Do("click CoreDesktop.ResetErrors @A1", "wait 1.1");
                 Assert.Equal("Status: Available", CoreUi.Label(s, "header_label"));
                 Assert.Contains(": Available,", CoreUi.Device(s, 1));
+
+                // A test that fails before its first points is filed as Error; the next one on the device is not.
+                CoreUi.Wizard(s, "A3", "ERR1");
+                s.Do("click CoreDesktop.StartTest @A3 300", "wait 5", "device error 3 201", "wait 2", "click CoreDesktop.ResetErrors @A3",
+                    "wait 1.1", "device cartridge 3 out", "wait 1.1", "device cartridge 3 in", "wait 1.1", "click NewtestDesktop.ClickedSkip",
+                    "wait 0.2", "type NewtestDesktop.newUserInput OK2", "click NewtestDesktop.ClickedAddNew", "wait 0.2",
+                    "click CoreDesktop.StartTest @A3 300", "click A1:GadgetElement.Clicked", "wait 311");
+                Assert.Contains("Status,Error", File.ReadAllLines(ResultFile(s, "ERR1")));
+                Assert.Contains("Status,Completed", File.ReadAllLines(ResultFile(s, "OK2")));
             }
         }
 
@@ -390,6 +414,9 @@ namespace Telvomex.Tests
                 // Live devices wait in unassigned columns, one per master.
                 Assert.Equal("Available", CoreUi.Label(s, "bottomGrid/U01/grid/4/txt"));
                 Assert.Equal("Available", CoreUi.Label(s, "bottomGrid/U02/grid/2/txt"));
+                // A column whose controller left is hidden with its slots freed: back, its devices fill them in order.
+                s.Do("device unplug 5", "device unplug 6", "wait 2.2", "device plug 5", "device plug 6", "wait 3.3");
+                Assert.Equal("Available", CoreUi.Label(s, "bottomGrid/U02/grid/2/txt"));
 
                 s.Do("click U01:ClusterColumn.PressedDrag", "trigger enter topGrid/B/drop_sensor U01",
                     "click U01:ClusterColumn.ReleasedDrag", "click CoreDesktop.HideAllButMenuAndWorkingScreens", "wait 1.1");
@@ -400,6 +427,12 @@ namespace Telvomex.Tests
                 }
                 Assert.Equal("Unassigned", CoreUi.Label(s, "A1/txt"));
                 Assert.Equal("true", s.Run("active unassigDetected"));
+
+                // Auto moves the cubes up and frees their column for the devices of a removed column.
+                s.Do("click CoreDesktop.ShowOptions", "click OptionsDesktop.ShowManualDistribution", "wait 1.1",
+                    "click OptionsManualDistrib.ClickedAuto", "click topGrid/B:ClusterColumn.ClickRemoveColumn", "wait 2.2");
+                Assert.Equal(new[] { "Available", "Available", "Available", "Available", "Unassigned" },
+                    new[] { 1, 2, 3, 4, 5 }.Select(i => CoreUi.Label(s, "bottomGrid/U01/grid/" + i + "/txt")));
             }
         }
     }

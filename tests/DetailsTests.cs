@@ -101,6 +101,20 @@ namespace Telvomex.Tests
                 Assert.Equal("true", s.Do("active Main/mainPanel"));
                 Assert.Equal(lines, ChannelLines(s));
                 Assert.Contains("Main/mainPanel/cartridgeLabel = \"SAMPLE1\"", s.Do("show SAMPLE1"));
+                // The charts button hides and shows the details' curves.
+                s.Do("click SelectedDeviceDesktop.ClickedShowCharts");
+                Assert.Equal("false", s.Do("print DetailsDesktop.chartsContainer.activeSelf"));
+                s.Do("click SelectedDeviceDesktop.ClickedShowCharts");
+                Assert.Equal("true", s.Do("print DetailsDesktop.chartsContainer.activeSelf"));
+
+                // A two-channel file from a folder named lpd, its extension in capitals: it opens, no stale third curve.
+                string two = Path.Combine(s.DataDir, "lpd", "two.CSV");
+                Directory.CreateDirectory(Path.GetDirectoryName(two));
+                File.WriteAllText(two, "Id,1002230005\nBarcode,CUBE\nUser,Admin\nDateTimeStart,2024-03-05T10:00:00Z\nTime,30\nThreshold,1000\n" +
+                    "Status,Completed\nChannels,IPC,covid\nStates,Positive,Negative\nThresholdTimes,,\nX,Y1,Y2,RawY1,RawY2\n0,0,0,900,960\n1,4,1,904,961\n2,8,1,908,962\n");
+                s.Do("click DetailsDesktop.ClickedBack", "wait 1", "file " + two, "click MainMenuDesktop.ImportClicked", "wait 1");
+                Assert.Contains("Main/mainPanel/cartridgeLabel = \"CUBE\"", s.Do("show CUBE"));
+                Assert.Equal("1", s.Do("print mainPanel/blueGraph:LineRenderer.positionCount"));
 
                 // A text file that is no result file shows the load error.
                 string bad = Path.Combine(s.DataDir, "notes.csv");
@@ -116,7 +130,7 @@ namespace Telvomex.Tests
             using (Session s = new Session("bluetooth", atLoader: true))
             {
                 // Location is read once when Bluetooth starts.
-                s.Do("location on 55.75 37.62", "wait 8");
+                s.Do("location on 55.75 37.62", "wait 11");
                 RunTestToEnd(s, "BTSAMPLE", true);
                 string cache = s.Do("print Application.temporaryCachePath");
 
@@ -168,7 +182,7 @@ namespace Telvomex.Tests
                 File.WriteAllText(file, "Id,305230001\nBarcode,OLD\nUser,Admin\nDateTimeStart,2024-03-05T10:00:00Z\nTime,30\n" +
                     "Threshold,1000\nStatus,Completed\nChannels,IPC,covid,fluA,fluB\nStates,Positive,Negative,Negative,Negative\n" +
                     "ThresholdTimes,,,,\nX,Y1,Y2,Y3,Y4,RawY1,RawY2,RawY3,RawY4\n0,0,0,0,0,900,960,1020,1080\n1,4,1,0,2,904,961,1020,1082\n");
-                s.Do("wait 8", "file " + file, "click MainMenuDesktop.ImportClicked", "wait 1", "click DetailsDesktop.ClickedPDF");
+                s.Do("wait 11", "file " + file, "click MainMenuDesktop.ImportClicked", "wait 1", "click DetailsDesktop.ClickedPDF");
                 ReceivedMail mail = WaitForMail(s, 1)[0];
                 Assert.Equal(new[] { "results@mailer.example" }, mail.To);
                 Assert.DoesNotContain("Location", mail.Body);

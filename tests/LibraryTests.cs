@@ -34,17 +34,22 @@ namespace Telvomex.Tests
         {
             readonly ITransacter inner = new TransacterHidapi();
             public readonly List<byte[]> Sent = new List<byte[]>();
-            public int Replies;
+            public int Replies, Closes, FailReadAt = -1;
 
             public int Init() { return inner.Init(); }
             public void Exit() { inner.Exit(); }
             public int List(ushort vid, ushort pid, out string[] serials) { return inner.List(vid, pid, out serials); }
-            public int Open(ushort vid, ushort pid, string serial = "") { Sent.Clear(); Replies = 0; return inner.Open(vid, pid, serial); }
-            public void Close() { inner.Close(); }
+            public int Open(ushort vid, ushort pid, string serial = "") { Sent.Clear(); Replies = Closes = 0; return inner.Open(vid, pid, serial); }
+            public void Close() { Closes++; inner.Close(); }
             public int Write(byte[] bytes) { Sent.Add((byte[])bytes.Clone()); return inner.Write(bytes); }
 
             public int Read(out byte[] bytes, uint nTimeout)
             {
+                if (Replies == FailReadAt)
+                {
+                    bytes = new byte[64];
+                    return -1;
+                }
                 int r = inner.Read(out bytes, nTimeout);
                 Replies += r == 0 ? 1 : 0;
                 return r;
@@ -170,6 +175,11 @@ namespace Telvomex.Tests
             }
             Assert.Equal(GP_Result.Success, lpad.GetPointsRemains(a, 0, 10, out rest, out cnt));
             Assert.Equal(0, cnt);
+
+            // A continuation packet that never comes fails the request and closes the device.
+            wire.FailReadAt = 1;
+            Assert.NotEqual(GP_Result.Success, lpad.GetPoints(a, 0, 0, 20, out points, out cnt));
+            Assert.Equal(1, wire.Closes);
         }
 
         [Fact]
@@ -353,6 +363,10 @@ namespace Telvomex.Tests
                     Assert.Equal(Result.Success, lpad.GetDeviceStatus(new SAddress { sSerial = serials[1], nAddress = 5 }, out ds));
                     Assert.Equal(DeviceStatus.Available, ds.status);
                 }
+                // HID: no serial opens the first master; a serial needs no NUL of its own.
+                lpad.Transacter = new TransacterHidapi();
+                Assert.Equal(Result.Success, lpad.GetDeviceStatus(new SAddress { sSerial = "", nAddress = 1 }, out SDeviceStatus first));
+                Assert.Equal(Result.Success, lpad.GetDeviceStatus(new SAddress { sSerial = "TMXM0002", nAddress = 5 }, out first));
             }
         }
 

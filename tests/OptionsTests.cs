@@ -61,10 +61,16 @@ namespace Telvomex.Tests
                 s.Do("type OptionsDesktop.ampTime 33", "click OptionsDesktop.ClickedCloseSaveData");
                 Assert.Equal("33", s.Run("print MainDataStorage.basicParamsData.ampTime"));
 
-                s.Do("type OptionsDesktop.ampTime abc");
-                Assert.StartsWith("error:", s.Run("click OptionsDesktop.ClickedCloseSaveData"));
+                // A non-number keeps the stored value; the other fields are still saved.
+                s.Do("type OptionsDesktop.ampTime abc", "type OptionsDesktop.treshhold 1500", "click OptionsDesktop.ClickedCloseSaveData");
                 Assert.Equal("33", s.Run("print MainDataStorage.basicParamsData.ampTime"));
+                Assert.Contains("\"treshhold\": 1500", File.ReadAllText(Path.Combine(s.DataDir, "persistent", "settings.json")));
                 Assert.Contains("\"ampTime\": 33", File.ReadAllText(Path.Combine(s.DataDir, "persistent", "settings.json")));
+
+                // The older options screen refuses it the same way.
+                s.Do("add OptionsController old", "click old:OptionsController.Init", "type old:OptionsController.ampTime abc",
+                    "click old:OptionsController.ClickedCloseSaveData");
+                Assert.Equal("33", s.Run("print MainDataStorage.basicParamsData.ampTime"));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 using Test = MainDataStorage.CompletedTests;
@@ -47,6 +48,11 @@ namespace Telvomex.Tests
                     Assert.Equal("CART-OLD", s.Run("print DetailsDesktop.cartridgeLabel.text"));
                     s.Do("click DetailsDesktop.ClickedBack");
                     Assert.Equal("false", s.Run("active mainPanel"));
+
+                    // A card that leaves its optional marks unassigned shows the others.
+                    s.Do("add MiniPlashkaController mini", "set mini:MiniPlashkaController.allUnknown null",
+                        "click mini:MiniPlashkaController.SetResult 0", "click mini:MiniPlashkaController.SetResult 1");
+                    Assert.Equal("true", s.Run("active mini/allGood"));
                 }
             }
             finally
@@ -160,6 +166,13 @@ namespace Telvomex.Tests
                 Assert.Equal("true", s.Run("active optionsScreen"));
                 s.Do("swipe down");
                 Assert.Equal("false", s.Run("active optionsScreen"));
+
+
+                // A listener that is destroyed (a scene reload) leaves the swipe event.
+                s.Do("add GesturesController gestures2");
+                UnityEngine.Object.DestroyImmediate(EngineHost.Find("gestures2"));
+                Delegate listeners = (Delegate)typeof(SwipeDetector).GetField("OnSwipe", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                Assert.DoesNotContain(listeners.GetInvocationList(), d => d.Target is GesturesController g && !g);
             }
         }
 

@@ -17,7 +17,7 @@ namespace Telvomex.Tests
 
         /// <summary>
         /// Starts the console of the mode; unless atLoader, runs until the main scene has loaded
-        /// and started (half a second of game time), as a user sees it after the splash.
+        /// and started (3.5 s of game time: the splash fades out at about 3 s), as a user sees it after the splash.
         /// </summary>
         public Session(string mode, string dataDir = null, bool atLoader = false)
         {
@@ -26,7 +26,7 @@ namespace Telvomex.Tests
             Host = Host.Start(mode, DataDir);
             if (!atLoader)
             {
-                Do("wait 0.5");
+                Do("wait 3.5");
             }
         }
 

@@ -1060,7 +1060,7 @@ namespace TelvoMex
                 {
                     if (_transacter.Read(out abReadRaw, nTimeout) != 0)
                     {
-                        // This early return skips Close, unlike the other failure paths.
+                        _transacter.Close();
                         return 1;
                     }
                     if (abReadRaw == null || abReadRaw.Length < iPacketHeaderSize)

@@ -39,9 +39,7 @@ namespace TelvoMex
                 Array.Resize(ref serials, cnt + 1);
 
 
-                byte[] strData = new byte[100];
-                Marshal.Copy(device.serial_number, strData, 0, 100);
-                string str = Encoding.Unicode.GetString(strData);
+                string str = Marshal.PtrToStringUni(device.serial_number) + "\0";
                 int termIndex = str.IndexOf('\0');
                 serials[cnt] = str.Substring(0, termIndex + 1);
                 cnt++;
@@ -58,9 +56,13 @@ namespace TelvoMex
 
         public int Open(ushort vid, ushort pid, string serial = "")
         {
-            byte[] srialBytes = Encoding.Unicode.GetBytes(serial);
-            IntPtr unmanagedPointer = Marshal.AllocHGlobal(srialBytes.Length);
-            Marshal.Copy(srialBytes, 0, unmanagedPointer, srialBytes.Length);
+            byte[] srialBytes = Encoding.Unicode.GetBytes(serial + "\0");
+            IntPtr unmanagedPointer = IntPtr.Zero; // no serial: hidapi opens the first device
+            if (serial != "")
+            {
+                unmanagedPointer = Marshal.AllocHGlobal(srialBytes.Length);
+                Marshal.Copy(srialBytes, 0, unmanagedPointer, srialBytes.Length);
+            }
             _handle = HidApi.NativeMethods.hid_open(vid, pid, unmanagedPointer);
             Marshal.FreeHGlobal(unmanagedPointer);
             if (_handle == IntPtr.Zero)
@@ -76,6 +78,7 @@ namespace TelvoMex
             if (_handle != IntPtr.Zero)
             {
                 HidApi.NativeMethods.hid_close(_handle);
+                _handle = IntPtr.Zero;
             }
         }
 

@@ -74,6 +74,7 @@ namespace TelvoMex
                             serial.Length = 255 * 2;
                             res = LibUsb.NativeMethods.libusb_get_string_descriptor_ascii(_handles[_cntDevices], 3, serial, serial.Length);
 
+                            res = Math.Max(res, 0); // no serial descriptor: an empty serial
                             _serials[_cntDevices] = serial.ToString().Substring(serial.Length - res, res);
                             _cntDevices++;
                         }

@@ -37,14 +37,13 @@ namespace TelvoMex
                 return false;
             }
 
-            Users.Clear();
-
             string strJSON = "";
 
             var ext = Path.GetExtension(FilePath);
             switch (ext)
             {
                 case EXTENSION:
+                    Users.Clear();
                     strJSON = Encrypter.Decrypt(File.ReadAllBytes(FilePath), _abKey, _abKeyIV);
                     break;
                 default:

@@ -544,7 +544,7 @@ namespace UnityEngine
             }
         }
 
-        private static void Finish(Coroutine co)
+        internal static void Finish(Coroutine co)
         {
             co.done = true;
             coroutines.Remove(co);

@@ -12,6 +12,7 @@ namespace UnityEngine
         public void CancelInvoke(string methodName) => EngineHost.CancelTimers(this, methodName);
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineHost.StartCoroutine(this, routine);
+        public void StopCoroutine(Coroutine routine) => EngineHost.Finish(routine);
     }
 
     /// <summary>A running coroutine: a stack of enumerators (nested IEnumerator yields) and what it waits for.</summary>
