@@ -685,14 +685,14 @@ namespace TelvoMex
 
             if (res == 0)
             {
-                hcp.iP = (Int32)(_abRead[2] | (_abRead[3] << 8) | (_abRead[4] << 16) | (_abRead[5] << 24));
-                hcp.iI = (Int32)(_abRead[6] | (_abRead[7] << 8) | (_abRead[8] << 16) | (_abRead[9] << 24));
-                hcp.iD = (Int32)(_abRead[10] | (_abRead[11] << 8) | (_abRead[12] << 16) | (_abRead[13] << 24));
-                hcp.iIWindow = (Int32)(_abRead[14] | (_abRead[15] << 8) | (_abRead[16] << 16) | (_abRead[17] << 24));
+                hcp.iP = _abRead[2] | (_abRead[3] << 8) | (_abRead[4] << 16) | (_abRead[5] << 24);
+                hcp.iI = _abRead[6] | (_abRead[7] << 8) | (_abRead[8] << 16) | (_abRead[9] << 24);
+                hcp.iD = _abRead[10] | (_abRead[11] << 8) | (_abRead[12] << 16) | (_abRead[13] << 24);
+                hcp.iIWindow = _abRead[14] | (_abRead[15] << 8) | (_abRead[16] << 16) | (_abRead[17] << 24);
                 hcp.nILimit = (UInt32)(_abRead[18] | (_abRead[19] << 8));
                 hcp.nMaxPWM = (UInt32)(_abRead[20] | (_abRead[21] << 8));
-                hcp.iTempOffset = (Int32)(_abRead[22] | (_abRead[23] << 8) | (_abRead[24] << 16) | (_abRead[25] << 24));
-                hcp.iTemp = (Int32)(_abRead[26] | (_abRead[27] << 8) | (_abRead[28] << 16) | (_abRead[29] << 24));
+                hcp.iTempOffset = _abRead[22] | (_abRead[23] << 8) | (_abRead[24] << 16) | (_abRead[25] << 24);
+                hcp.iTemp = _abRead[26] | (_abRead[27] << 8) | (_abRead[28] << 16) | (_abRead[29] << 24);
             }
 
             return (H_Result)res;
@@ -755,10 +755,10 @@ namespace TelvoMex
 
             if (uRes == 0)
             {
-                iVal1 = (Int32)(_abRead[2] | (_abRead[3] << 8) | (_abRead[4] << 16) | (_abRead[5] << 24));
-                iVal2 = (Int32)(_abRead[6] | (_abRead[7] << 8) | (_abRead[8] << 16) | (_abRead[9] << 24));
-                iVal3 = (Int32)(_abRead[10] | (_abRead[11] << 8) | (_abRead[12] << 16) | (_abRead[13] << 24));
-                iVal4 = (Int32)(_abRead[14] | (_abRead[15] << 8) | (_abRead[16] << 16) | (_abRead[17] << 24));
+                iVal1 = _abRead[2] | (_abRead[3] << 8) | (_abRead[4] << 16) | (_abRead[5] << 24);
+                iVal2 = _abRead[6] | (_abRead[7] << 8) | (_abRead[8] << 16) | (_abRead[9] << 24);
+                iVal3 = _abRead[10] | (_abRead[11] << 8) | (_abRead[12] << 16) | (_abRead[13] << 24);
+                iVal4 = _abRead[14] | (_abRead[15] << 8) | (_abRead[16] << 16) | (_abRead[17] << 24);
                 return (Result)uRes;
             }
             else
@@ -1019,7 +1019,7 @@ namespace TelvoMex
                     case ERROR.WRONG_CRYPT_SIZE:
                     case ERROR.CRYPT_CRC:
                         _transacter.Close();
-                        return (byte)abReadRaw[iPacketHeaderSize + 2];
+                        return abReadRaw[iPacketHeaderSize + 2];
 
                     case ERROR.CLUSTER_CHANGED:
                         _transacter.Close();
@@ -1028,7 +1028,7 @@ namespace TelvoMex
                         return 11;
                     default:
                         _transacter.Close();
-                        return (byte)abReadRaw[iPacketHeaderSize + 2];
+                        return abReadRaw[iPacketHeaderSize + 2];
                 }
             }
             else
@@ -1178,7 +1178,7 @@ namespace TelvoMex
         {
             string confReason = "";
             // Zero is treated as a refusal.
-            if ((byte)ct == 0) {confReason = "refuse";};
+            if (ct == ConfirmType.Refuse) {confReason = "refuse";};
             if (ct == ConfirmType.Proceed) { confReason = "proceed"; };
             if (ct == ConfirmType.GetReason) { confReason = "reason"; };
             Debug.Log($"ConfirmBT! com = " + confReason);
@@ -1603,7 +1603,7 @@ namespace TelvoMex
             isFree = true;
             if (command == (byte)COMMAND.GET_DEVICE_STATUS)
             {
-                if ((byte)r == 0)
+                if (r == Result.Success)
                 {
                     // _abRead[0] is the echoed command byte, so the fields start at index 1. The
                     // layout matches GetDeviceStatus.
@@ -1629,7 +1629,7 @@ namespace TelvoMex
             }
             else if (command == (byte)COMMAND.ENUMERATE)
             {
-                if ((byte)r == 0)
+                if (r == Result.Success)
                 {
                     _cntDevices = _abRead[1];
                     // The device count is one byte, so there are at most 255 records at 9 bytes
@@ -1663,7 +1663,7 @@ namespace TelvoMex
             }
             else if (command == (byte)COMMAND.GET_DEVICE_INFO)
             {
-                if ((byte)r == 0)
+                if (r == Result.Success)
                 {
                     _di.nProtocolVersion = (UInt16)(_abRead[1] | (_abRead[2] << 8));
                     _di.nHardwareVersion = (UInt16)(_abRead[3] | (_abRead[4] << 8));
@@ -1708,7 +1708,7 @@ namespace TelvoMex
             {
                 // A start or stop is told apart by details: 1 for start and 2 for stop, as
                 // InitTestBT and StopBT pass them.
-                if ((byte)r != 0)
+                if (r != Result.Success)
                 {
                     Debug.Log($"::ERROR SET_TEST_STATE failed");
                 }
@@ -1725,7 +1725,7 @@ namespace TelvoMex
                     CoreDesktop.self.ResultResetErrorsBT(r);
                 }
 
-                if ((byte)r != 0)
+                if (r != Result.Success)
                 {
                     Debug.Log($"::ERROR ERROR_RESET failed");
                 }
@@ -1736,7 +1736,7 @@ namespace TelvoMex
                 if (CoreDesktop.self != null)
                 {
                     short reason = 0;
-                    if ((byte)r == 0)
+                    if (r == Result.Success)
                     {
                         reason = (short)(_abRead[2] | (_abRead[3] << 8));
                     }
@@ -1768,7 +1768,7 @@ namespace TelvoMex
             }
             else if (command == (byte)COMMAND.SET_ASSAY_STATUS)
             {
-                if ((byte)r != 0)
+                if (r != Result.Success)
                 {
                     Debug.Log($"::ERROR SET_ASSAY_STATUS failed");
                 }
@@ -1782,7 +1782,7 @@ namespace TelvoMex
             }
             else if (command == (byte)COMMAND.GET_PD_DATA && details == 2)
             {
-                if ((byte)r == 0)
+                if (r == Result.Success)
                 {
                     Debug.Log("parsing points data!");
                     int _offset = 3;                                    // skip sub type and channels
