@@ -829,7 +829,7 @@ namespace TelvoMex
 
             // Reads the first 48 bytes. Deserialize runs even when the read fails, on an empty
             // array.
-            Result iRes = GetNvmInfo(adr, type, 0, 48, out bytesOut, out cntReaded);
+            Result iRes = GetNvmInfo(adr, type, 0, SNvmInfo.SIZE, out bytesOut, out cntReaded);
 
             nvmInfo.Deserialize(bytesOut);
 
@@ -1222,7 +1222,7 @@ namespace TelvoMex
             _abWrite[offset++] = 0;
             _abWrite[offset++] = 0;
             // Asks for 48 bytes from offset 0, the same as GetNvmInfo over USB.
-            _abWrite[offset++] = 48;
+            _abWrite[offset++] = SNvmInfo.SIZE;
             _abWrite[offset++] = 0;
             _cntWrite = 6;
 
