@@ -372,9 +372,9 @@ namespace TelvoMex
         {
             int from = 28;
             int cnt = 27;
-            int offset = 0;
+            int cntReaded = 0;
             byte[] bytes;
-            GAI_Result uRes = GetAssayInfo(adr, from, cnt, out bytes, out offset);
+            GAI_Result uRes = GetAssayInfo(adr, from, cnt, out bytes, out cntReaded);
 
             if (uRes == GAI_Result.Success)
             {
@@ -1402,7 +1402,7 @@ namespace TelvoMex
             // starting a second transaction that would overwrite the shared _abWrite and _abRead
             // buffers.
             isFree = false;
-            byte uRes = 0;
+            byte replyAddress = 0;
             var device = FoundDeviceListScript.selectedDevice;
             if (device == null)
             {
@@ -1462,7 +1462,7 @@ namespace TelvoMex
 
 
                 Debug.Log("Write = " + string.Join(" ", temp));
-                BluetoothLEHardwareInterface.WriteCharacteristic(device.Address, "9ad00001-ff26-11eb-9a03-0242ac130003", "9ad00002-ff26-11eb-9a03-0242ac130003", temp, 20, true, characteristic2 =>
+                BluetoothLEHardwareInterface.WriteCharacteristic(device.Address, "9ad00001-ff26-11eb-9a03-0242ac130003", "9ad00002-ff26-11eb-9a03-0242ac130003", temp, 20, true, characteristic =>
                 {
                     wrote = true;
                     Debug.Log($"Data sent!");
@@ -1569,7 +1569,7 @@ namespace TelvoMex
 
                 // On success, byte 6 of the reply (its address) is passed to CompletedTransact as
                 // addr_num.
-                uRes = abReadRaw[6];
+                replyAddress = abReadRaw[6];
                 _cntRead = abReadRaw[2] | (abReadRaw[3] << 8);
                 byte iReadPacketSize = abReadRaw[4];
                 if (iReadPacketSize > abReadRaw.Length - iPacketHeaderSize)
@@ -1590,7 +1590,7 @@ namespace TelvoMex
             }
             Debug.Log("::Transaction:: Completed correctly. Command " + command);
 
-            CompletedTransact(Result.Success, command, uRes, request_type);
+            CompletedTransact(Result.Success, command, replyAddress, request_type);
         }
 
         /// <summary>
@@ -1785,18 +1785,18 @@ namespace TelvoMex
                 if (r == Result.Success)
                 {
                     Debug.Log("parsing points data!");
-                    int _offset = 3;                                    // skip sub type and channels
+                    int offset = 3;                                     // skip sub type and channels
                     // The point count sits at bytes 3–4 after the command, subtype and channel.
                     // Two more bytes are skipped, so the point data starts at offset 7.
                     _cntPoints = _abRead[3] | (_abRead[4] << 8);
-                    _offset = 3 + 2;
-                    _offset++;
-                    _offset++;
+                    offset = 3 + 2;
+                    offset++;
+                    offset++;
                     // Each point is 4 UInt16 values, 8 bytes in all. BlockCopy fills the [n,4]
                     // array row by row in the platform's byte order.
-                    _cntPoints = FitCount(_cntPoints, _offset, 4 * 2);
+                    _cntPoints = FitCount(_cntPoints, offset, 4 * 2);
                     _points = new UInt16[_cntPoints, 4];
-                    Buffer.BlockCopy(_abRead, _offset, _points, 0, (_cntPoints * 4) * 2);
+                    Buffer.BlockCopy(_abRead, offset, _points, 0, (_cntPoints * 4) * 2);
                 }
                 else
                 {
