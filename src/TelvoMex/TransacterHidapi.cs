@@ -56,12 +56,12 @@ namespace TelvoMex
 
         public int Open(ushort vid, ushort pid, string serial = "")
         {
-            byte[] srialBytes = Encoding.Unicode.GetBytes(serial + "\0");
+            byte[] serialBytes = Encoding.Unicode.GetBytes(serial + "\0");
             IntPtr unmanagedPointer = IntPtr.Zero; // no serial: hidapi opens the first device
             if (serial != "")
             {
-                unmanagedPointer = Marshal.AllocHGlobal(srialBytes.Length);
-                Marshal.Copy(srialBytes, 0, unmanagedPointer, srialBytes.Length);
+                unmanagedPointer = Marshal.AllocHGlobal(serialBytes.Length);
+                Marshal.Copy(serialBytes, 0, unmanagedPointer, serialBytes.Length);
             }
             _handle = HidApi.NativeMethods.hid_open(vid, pid, unmanagedPointer);
             Marshal.FreeHGlobal(unmanagedPointer);
