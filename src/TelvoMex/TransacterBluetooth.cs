@@ -269,7 +269,7 @@ namespace TelvoMex
             byte[] bytes = new byte[65];
             bytes[0] = 0; bytes[1] = 0; bytes[2] = 1; bytes[3] = 0;
             bytes[4] = 1; bytes[5] = 1; bytes[6] = 0; bytes[7] = 3;
-            BluetoothLEHardwareInterface.WriteCharacteristic(device.Address, ServiceGuid, WriteGuid, bytes, 65, true, (characteristic2) =>
+            BluetoothLEHardwareInterface.WriteCharacteristic(device.Address, ServiceGuid, WriteGuid, bytes, 65, true, (characteristic) =>
             {
                 output.text = Time.timeSinceLevelLoad.ToString() + " ::data sent::";
                 Debug.Log("device " + device.Address + " data sent!");
