@@ -556,19 +556,19 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 
 		// Visibility of these widgets is recorded before the refresh so the small grid is
 		// repositioned only when one of them changes.
-		bool _wasNoTimer = timer.activeInHierarchy;
+		bool _wasTimer = timer.activeInHierarchy;
 		bool _wasNoCart = no_cartridge.activeInHierarchy;
-		bool _wasNoFirmwareWarn = false;
+		bool _wasFirmwareWarn = false;
 		bool _isFirmwareWarn = false;
-		bool _wasNoThermo = false;
+		bool _wasThermo = false;
 
 		currentTermo = false;
 
 		if (termoSign != null) {
-			_wasNoThermo = termoSign.activeInHierarchy;
+			_wasThermo = termoSign.activeInHierarchy;
 		}
 		if (firmware_warning != null) {
-			_wasNoFirmwareWarn = firmware_warning.activeInHierarchy;
+			_wasFirmwareWarn = firmware_warning.activeInHierarchy;
 		}
 
 		graphLast = graph_panel.activeInHierarchy;
@@ -661,9 +661,9 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 		}
 
 		if (no_cartridge.activeInHierarchy != _wasNoCart ||
-		    timer.activeInHierarchy != _wasNoTimer ||
-		    _wasNoFirmwareWarn != _isFirmwareWarn ||
-		    _wasNoThermo != currentTermo) {
+		    timer.activeInHierarchy != _wasTimer ||
+		    _wasFirmwareWarn != _isFirmwareWarn ||
+		    _wasThermo != currentTermo) {
 			
 			Invoke ("MinigridReposition", 0.1f);
 		}
@@ -804,10 +804,10 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 
 			if (_el.CurTest != null) {
 				// Elapsed time since test start in seconds, shown as a timecode.
-				int yyy = CoreDesktop.self.GetCurrentUnixTime ();
-				int xxx = _el.CurTest.timeDateUnix;
-				int dataSec = yyy - xxx;
-				timerLabel.text = CoreDesktop.BasicTools.SecondsToTimecode (dataSec);
+				int nowUnix = CoreDesktop.self.GetCurrentUnixTime ();
+				int startUnix = _el.CurTest.timeDateUnix;
+				int elapsedSec = nowUnix - startUnix;
+				timerLabel.text = CoreDesktop.BasicTools.SecondsToTimecode (elapsedSec);
 			}
 
 			if (btnExpandOldData != null) {
@@ -1022,29 +1022,29 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 	}
 
 	internal MainDataStorage.CompletedTests.AnalizType GetTypeByByte(byte t){
-		MainDataStorage.CompletedTests.AnalizType retStr = MainDataStorage.CompletedTests.AnalizType.none;
+		MainDataStorage.CompletedTests.AnalizType retType = MainDataStorage.CompletedTests.AnalizType.none;
 
 		if (t == 0) {
-			retStr = MainDataStorage.CompletedTests.AnalizType.none;
+			retType = MainDataStorage.CompletedTests.AnalizType.none;
 		}
 
 		if (t == 1) {
-			retStr = MainDataStorage.CompletedTests.AnalizType.IPC;
+			retType = MainDataStorage.CompletedTests.AnalizType.IPC;
 		}
 
 		if (t == 2) {
-			retStr = MainDataStorage.CompletedTests.AnalizType.covid;
+			retType = MainDataStorage.CompletedTests.AnalizType.covid;
 		}
 
 		if (t == 3) {
-			retStr = MainDataStorage.CompletedTests.AnalizType.fluA;
+			retType = MainDataStorage.CompletedTests.AnalizType.fluA;
 		}
 
 		if (t == 4) {
-			retStr = MainDataStorage.CompletedTests.AnalizType.fluB;
+			retType = MainDataStorage.CompletedTests.AnalizType.fluB;
 		}
 
-		return retStr;
+		return retType;
 	}
 
 	public void ClickedStartNewTest(){
@@ -1382,7 +1382,7 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 					SetTypeNameLabel (type1, legend1);
 					// The fallback result text is built before the try so the catch can still
 					// append it when the threshold time cannot be read.
-					string j = " - " + GetResultByEnum (_el.CurTest.sample.States [0], ipcSampleState, type1);
+					string resultSuffix = " - " + GetResultByEnum (_el.CurTest.sample.States [0], ipcSampleState, type1);
 					try {
 						if (type1 != MainDataStorage.CompletedTests.AnalizType.none) {
 							if (_el.CurTest.sample.States [0] == TelvoMex.SampleState.Positive) {
@@ -1392,67 +1392,67 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 								legend1.text += minSpace + (_el.CurTest.sample.ThresholdTimes [0].Value).Minute.ToString () + " min";
 							}
 							else {
-								legend1.text += j;
+								legend1.text += resultSuffix;
 							}
 						} else {
-							legend1.text += j;
+							legend1.text += resultSuffix;
 						}
 					} catch {
-						legend1.text += j;
+						legend1.text += resultSuffix;
 					}
 
 					SetTypeNameLabel (type2, legend2);
-					j = " - " + GetResultByEnum (_el.CurTest.sample.States [1], ipcSampleState, type2);
+					resultSuffix = " - " + GetResultByEnum (_el.CurTest.sample.States [1], ipcSampleState, type2);
 					try {
 						if (type2 != MainDataStorage.CompletedTests.AnalizType.none) {
 							if (_el.CurTest.sample.States [1] == TelvoMex.SampleState.Positive) {
 								legend2.text += minSpace + (_el.CurTest.sample.ThresholdTimes [1].Value).Minute.ToString () + " min";
 							}
 							else {
-								legend2.text += j;
+								legend2.text += resultSuffix;
 							}
 						} else {
-							legend2.text += j;
+							legend2.text += resultSuffix;
 						}
 					} catch {
 						Debug.Log ("::ERROR - cant display treshhold data");
-						legend2.text += j;
+						legend2.text += resultSuffix;
 					}
 
 					SetTypeNameLabel (type3, legend3);
-					j = " - " + GetResultByEnum (_el.CurTest.sample.States [2], ipcSampleState, type3);
+					resultSuffix = " - " + GetResultByEnum (_el.CurTest.sample.States [2], ipcSampleState, type3);
 					try {
 						if (type3 != MainDataStorage.CompletedTests.AnalizType.none) {
 							if (_el.CurTest.sample.States [2] == TelvoMex.SampleState.Positive) {
 								legend3.text += minSpace + (_el.CurTest.sample.ThresholdTimes [2].Value).Minute.ToString () + " min";
 							}
 							else {
-								legend3.text += j;
+								legend3.text += resultSuffix;
 							}
 						} else {
-							legend3.text += j;
+							legend3.text += resultSuffix;
 						}
 					} catch {
 						Debug.Log ("::ERROR - cant display treshhold data");
-						legend3.text += j;
+						legend3.text += resultSuffix;
 					}
 
 					SetTypeNameLabel (type4, legend4);
-					j = " - " + GetResultByEnum (_el.CurTest.sample.States [3], ipcSampleState, type4);
+					resultSuffix = " - " + GetResultByEnum (_el.CurTest.sample.States [3], ipcSampleState, type4);
 					try {
 						if (type4 != MainDataStorage.CompletedTests.AnalizType.none) {
 							if (_el.CurTest.sample.States [3] == TelvoMex.SampleState.Positive) {
 								legend4.text += minSpace + (_el.CurTest.sample.ThresholdTimes [3].Value).Minute.ToString () + " min";
 							}
 							else {
-								legend4.text += j;
+								legend4.text += resultSuffix;
 							}
 						} else {
-							legend4.text += j;
+							legend4.text += resultSuffix;
 						}
 					} catch {
 						Debug.Log ("::ERROR - cant display treshhold data");
-						legend4.text += j;
+						legend4.text += resultSuffix;
 					}
 
 					if (CoreDesktop.self.isBluetooth) {
@@ -1684,13 +1684,13 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 							treshholdGraph.gameObject.SetActive (true);
 							// The threshold graph reuses the channel plot format: a single row
 							// whose first channel holds the threshold value as Y.
-							TelvoMex.Point[,] points2 = new TelvoMex.Point[1, 4];
-							points2 [0, 0] = new TelvoMex.Point () { X = 0, Y = MainDataStorage.self.basicParamsData.treshhold, RawY = 0 };
+							TelvoMex.Point[,] treshholdPoints = new TelvoMex.Point[1, 4];
+							treshholdPoints [0, 0] = new TelvoMex.Point () { X = 0, Y = MainDataStorage.self.basicParamsData.treshhold, RawY = 0 };
 							for (int i = 1; i < 4; i++) {
-								points2 [0, i] = new TelvoMex.Point () { X = 0, Y = 0, RawY = 0 };
+								treshholdPoints [0, i] = new TelvoMex.Point () { X = 0, Y = 0, RawY = 0 };
 							}
 
-							treshholdGraph.SetData (points2, 0, 20, DetailsDesktop.isRaw, true);
+							treshholdGraph.SetData (treshholdPoints, 0, 20, DetailsDesktop.isRaw, true);
 							treshholdGraph.FinalizeData (toplevel);
 						}
 					} else {
@@ -1876,9 +1876,9 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 		}
 	}
 
-	private void SetColorElem(UI2DSprite el, string v)
+	private void SetColorElem(UI2DSprite el, string colorName)
 	{ // Установка цветовых кодов для батарейки
-		switch (v)
+		switch (colorName)
 		{
 		case "green":
 			el.color = new Color(0.68627450980f, 0.80392156863f, 0.32941176470f);
@@ -1892,9 +1892,9 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 		}
 	}
 
-	private void SetColorElem(UISprite el, string v)
+	private void SetColorElem(UISprite el, string colorName)
 	{ // Установка цветовых кодов для батарейки
-		switch (v)
+		switch (colorName)
 		{
 		case "green":
 			el.color = new Color(0.68627450980f, 0.80392156863f, 0.32941176470f);
