@@ -217,7 +217,7 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 		}
 
 
-		Debug.Log ("*** nump = " + (_el.CurTest.sample.Points.Length / 4).ToString ());
+		Debug.Log ("*** nump = " + (_el.CurTest.sample.Points.Length / TelvoMex.Sample.CHANNELS).ToString ());
 
 		GetComponent<CoreDesktop>().ShowDetails(_el.CurTest);
 		GetComponent<DetailsDesktop> ().ShowOldData (_el.sinfo);
@@ -1288,7 +1288,7 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 					if (_el.CurTest.sample.Points != null) {
 						// Points holds four channels per sample, so Length/4 is the per-channel
 						// point count when none were counted yet.
-						_el.cntPoints = _el.CurTest.sample.Points.Length / 4;
+						_el.cntPoints = _el.CurTest.sample.Points.Length / TelvoMex.Sample.CHANNELS;
 					}
 				} else {
 					Debug.Log (":::deb 5 UWD _el.curTest.sample = null");
@@ -1674,7 +1674,7 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 
 
 					// график линии
-					if (OptionsDesktop.curAlgor == 0) {
+					if (OptionsDesktop.curAlgor == AlgorithmManager.AlgoType.HardwareAlgPhoton) {
 						// The scale is raised to at least the threshold so the threshold line
 						// always fits on the chart.
 						if (toplevel < MainDataStorage.self.basicParamsData.treshhold) {
@@ -1684,9 +1684,9 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 							treshholdGraph.gameObject.SetActive (true);
 							// The threshold graph reuses the channel plot format: a single row
 							// whose first channel holds the threshold value as Y.
-							TelvoMex.Point[,] treshholdPoints = new TelvoMex.Point[1, 4];
+							TelvoMex.Point[,] treshholdPoints = new TelvoMex.Point[1, TelvoMex.Sample.CHANNELS];
 							treshholdPoints [0, 0] = new TelvoMex.Point () { X = 0, Y = MainDataStorage.self.basicParamsData.treshhold, RawY = 0 };
-							for (int i = 1; i < 4; i++) {
+							for (int i = 1; i < TelvoMex.Sample.CHANNELS; i++) {
 								treshholdPoints [0, i] = new TelvoMex.Point () { X = 0, Y = 0, RawY = 0 };
 							}
 
