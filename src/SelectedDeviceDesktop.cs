@@ -1617,13 +1617,12 @@ public class SelectedDeviceDesktop : MonoBehaviour {
 						}
 					}
 
-					float topLevelValue = 0f;
 					float res1 = 0f;
 					float res2 = 0f;
 					float res3 = 0f;
 					float res4 = 0f;
 
-					float toplevel = topLevelValue;
+					float toplevel = 0f;
 
 					// A channel with no target is cleared unless raw data is shown; raw mode draws
 					// all four channels.
