@@ -174,8 +174,8 @@ public class MultiChartsDesktop : MonoBehaviour {
         }
     }
 
-    private void SetLegColor(GameObject selectedLeg, bool v) {
-        if (v) {
+    private void SetLegColor(GameObject selectedLeg, bool isOn) {
+        if (isOn) {
             // Hidden channels stay visible as buttons dimmed to 0.2 alpha.
             selectedLeg.GetComponent<UISprite>().alpha = 1f;
         }
