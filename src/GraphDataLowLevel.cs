@@ -105,8 +105,8 @@ public class GraphDataLowLevel : MonoBehaviour {
                 step = maxLength / myData.Length;
             }
             else {
-                float v = (float)myData.Length / maxPoints;
-                step = (maxLength * v) / myData.Length;
+                float pointsFraction = (float)myData.Length / maxPoints;
+                step = (maxLength * pointsFraction) / myData.Length;
             }
             lr.positionCount = myData.Length;
             float xpos = 0;
@@ -120,10 +120,10 @@ public class GraphDataLowLevel : MonoBehaviour {
     }
 
     /// <summary>
-    /// v is the channel column. When cntPoints is 0 the full row count is used, and it is never
+    /// channel is the column read. When cntPoints is 0 the full row count is used, and it is never
     /// allowed to exceed the rows available.
     /// </summary>
-    internal float SetData(TelvoMex.Point[,] points, int v, int cntPoints, bool isRaw, bool _isTreshhold = false) {
+    internal float SetData(TelvoMex.Point[,] points, int channel, int cntPoints, bool isRaw, bool _isTreshhold = false) {
         if (lr == null) {
             lr = GetComponent<LineRenderer>();
             if (lr != null) {
@@ -163,7 +163,7 @@ public class GraphDataLowLevel : MonoBehaviour {
         if (!isTreshhold) {
             for (int i = 0; i < cntPoints; i++) {
                 try {
-                    if (points[i, v] == null) {
+                    if (points[i, channel] == null) {
                         rawData = new float[1];
                         myData = new float[rawData.Length];
                         return 0;
@@ -176,10 +176,10 @@ public class GraphDataLowLevel : MonoBehaviour {
                     return 0;
                 }
                 if (isRaw) {
-                    rawData[i] = (float)points[i, v].RawY;
+                    rawData[i] = (float)points[i, channel].RawY;
                 }
                 else {
-                    rawData[i] = (float)points[i, v].Y;
+                    rawData[i] = (float)points[i, channel].Y;
                 }
             }
         }
