@@ -147,15 +147,15 @@ public class GraphDataLowLevel : MonoBehaviour {
                 return 0;
             }
             if (!_isTreshhold) {
-                if (points.Length > 4) {
-                    cntPoints = points.Length / 4;
+                if (points.Length > TelvoMex.Sample.CHANNELS) {
+                    cntPoints = points.Length / TelvoMex.Sample.CHANNELS;
                 }
             }
         }
 
         if (!_isTreshhold) {
-            if (cntPoints > points.Length / 4) {
-                cntPoints = points.Length / 4;
+            if (cntPoints > points.Length / TelvoMex.Sample.CHANNELS) {
+                cntPoints = points.Length / TelvoMex.Sample.CHANNELS;
             }
         }
 
