@@ -39,7 +39,7 @@ public class ClusterDesktop : MonoBehaviour
         currentGadgets = new Dictionary<string, GadgetElement>();
         // Column headers come from this table by index, so Init assumes clusters has at most 12
         // columns; a thirteenth would index past the end.
-        string[] array = new string[12]
+        string[] columnNames = new string[12]
         {
             "A",
             "B",
@@ -58,9 +58,8 @@ public class ClusterDesktop : MonoBehaviour
         {
             ClusterColumn col = clusters[i];
             col.myParentSerial = "";
-            col.columnHeader.text = array[i];
-            GadgetElement[] gadgets = col.gadgets;
-            foreach (GadgetElement gadgetElement in gadgets)
+            col.columnHeader.text = columnNames[i];
+            foreach (GadgetElement gadgetElement in col.gadgets)
             {
                 gadgetElement.SetOffline();
                 // Dragging is switched off outside Bluetooth mode, so slots can only be rearranged
@@ -81,7 +80,7 @@ public class ClusterDesktop : MonoBehaviour
                 }
             }
         }
-        List<string> list = new List<string>();
+        List<string> mastersToRemove = new List<string>();
         if (!MainDataStorage.self.basicParamsData.autoPosition)
         {
             foreach (MainDataStorage.GadgetData assignedGadget in MainDataStorage.self.progress.assignedGadgets)
@@ -91,9 +90,9 @@ public class ClusterDesktop : MonoBehaviour
                 if (assignedGadget.positionInCluster == -1)
                 {
                     Debug.Log("::ERROR! Got -1 cur gadget! Resetting cluster");
-                    if (!list.Contains(assignedGadget.master_uid))
+                    if (!mastersToRemove.Contains(assignedGadget.master_uid))
                     {
-                        list.Add(assignedGadget.master_uid);
+                        mastersToRemove.Add(assignedGadget.master_uid);
                     }
                     continue;
                 }
@@ -114,25 +113,24 @@ public class ClusterDesktop : MonoBehaviour
                 }
                 catch
                 {
-                    if (!list.Contains(assignedGadget.master_uid))
+                    if (!mastersToRemove.Contains(assignedGadget.master_uid))
                     {
-                        list.Add(assignedGadget.master_uid);
+                        mastersToRemove.Add(assignedGadget.master_uid);
                     }
                     Debug.LogError("*****Error! col.gadgets[item.positionInCluster].SetAssigned();" + assignedGadget.clusterPosition + "_" + assignedGadget.positionInCluster);
                 }
             }
-            if (list.Count > 0)
+            if (mastersToRemove.Count > 0)
             {
                 // The list is copied and then cleared so it can be refilled in place. Every saved
                 // unit sharing a failing master_uid is dropped, not just the bad entry, so a whole
                 // cluster is reset at once.
-                MainDataStorage.GadgetData[] array2 = new MainDataStorage.GadgetData[MainDataStorage.self.progress.assignedGadgets.Count];
-                MainDataStorage.self.progress.assignedGadgets.CopyTo(array2);
+                MainDataStorage.GadgetData[] copyOfItems = new MainDataStorage.GadgetData[MainDataStorage.self.progress.assignedGadgets.Count];
+                MainDataStorage.self.progress.assignedGadgets.CopyTo(copyOfItems);
                 MainDataStorage.self.progress.assignedGadgets.Clear();
-                MainDataStorage.GadgetData[] array3 = array2;
-                foreach (MainDataStorage.GadgetData gadgetData in array3)
+                foreach (MainDataStorage.GadgetData gadgetData in copyOfItems)
                 {
-                    if (!list.Contains(gadgetData.master_uid))
+                    if (!mastersToRemove.Contains(gadgetData.master_uid))
                     {
                         MainDataStorage.self.progress.assignedGadgets.Add(gadgetData);
                     }
@@ -209,36 +207,36 @@ public class ClusterDesktop : MonoBehaviour
     /// </summary>
     public void SelectDevicesByType(bool showCubes)
     {
-        List<GadgetElement> list = new List<GadgetElement>();
+        List<GadgetElement> toDeselect = new List<GadgetElement>();
         foreach (GadgetElement selectedGadget in selectedGadgets)
         {
-            bool flag = false;
+            bool isCube = false;
             if (CoreDesktop.self.dictOfType.ContainsKey(selectedGadget.uid) && CoreDesktop.self.dictOfType[selectedGadget.uid] == 1)
             {
-                flag = true;
+                isCube = true;
             }
             if (showCubes)
             {
-                if (!flag)
+                if (!isCube)
                 {
-                    list.Add(selectedGadget);
+                    toDeselect.Add(selectedGadget);
                 }
             }
-            else if (flag)
+            else if (isCube)
             {
-                list.Add(selectedGadget);
+                toDeselect.Add(selectedGadget);
             }
         }
-        foreach (GadgetElement item in list)
+        foreach (GadgetElement item in toDeselect)
         {
             item.Deselect();
             // Units are matched by uid rather than by reference, and only the first match is
             // removed.
-            foreach (GadgetElement selectedGadget2 in selectedGadgets)
+            foreach (GadgetElement selectedGadget in selectedGadgets)
             {
-                if (selectedGadget2.uid == item.uid)
+                if (selectedGadget.uid == item.uid)
                 {
-                    selectedGadgets.Remove(selectedGadget2);
+                    selectedGadgets.Remove(selectedGadget);
                     break;
                 }
             }
@@ -264,7 +262,7 @@ public class ClusterDesktop : MonoBehaviour
     /// </summary>
     public void SelectColumn(ClusterColumn col)
     {
-        bool flag = false;
+        bool anyUnselected = false;
         foreach (KeyValuePair<string, GadgetElement> currentGadget in currentGadgets)
         {
             if (!currentGadget.Value.isOnline)
@@ -277,7 +275,7 @@ public class ClusterDesktop : MonoBehaviour
             {
                 if (!currentGadget.Value.isSelected)
                 {
-                    flag = true;
+                    anyUnselected = true;
                     if (!selectedGadgets.Contains(currentGadget.Value))
                     {
                         selectedGadgets.Add(currentGadget.Value);
@@ -292,7 +290,7 @@ public class ClusterDesktop : MonoBehaviour
                 currentGadget.Value.Deselect();
             }
         }
-        if (!flag)
+        if (!anyUnselected)
         {
             if (!Input.GetKey(KeyCode.LeftControl))
             {
@@ -300,12 +298,12 @@ public class ClusterDesktop : MonoBehaviour
             }
             else
             {
-                foreach (KeyValuePair<string, GadgetElement> currentGadget2 in currentGadgets)
+                foreach (KeyValuePair<string, GadgetElement> currentGadget in currentGadgets)
                 {
-                    if (currentGadget2.Value.isOnline && currentGadget2.Value.master_uid == col.myParentSerial && currentGadget2.Value.isSelected && selectedGadgets.Contains(currentGadget2.Value))
+                    if (currentGadget.Value.isOnline && currentGadget.Value.master_uid == col.myParentSerial && currentGadget.Value.isSelected && selectedGadgets.Contains(currentGadget.Value))
                     {
-                        selectedGadgets.Remove(currentGadget2.Value);
-                        currentGadget2.Value.Deselect();
+                        selectedGadgets.Remove(currentGadget.Value);
+                        currentGadget.Value.Deselect();
                     }
                 }
             }
@@ -334,7 +332,7 @@ public class ClusterDesktop : MonoBehaviour
     /// </summary>
     public void SelectRow(int rowNum)
     {
-        bool flag = false;
+        bool anyUnselected = false;
         foreach (KeyValuePair<string, GadgetElement> currentGadget in currentGadgets)
         {
             if (!currentGadget.Value.isOnline)
@@ -345,7 +343,7 @@ public class ClusterDesktop : MonoBehaviour
             {
                 if (!currentGadget.Value.isSelected)
                 {
-                    flag = true;
+                    anyUnselected = true;
                     if (!selectedGadgets.Contains(currentGadget.Value))
                     {
                         selectedGadgets.Add(currentGadget.Value);
@@ -360,7 +358,7 @@ public class ClusterDesktop : MonoBehaviour
                 currentGadget.Value.Deselect();
             }
         }
-        if (!flag)
+        if (!anyUnselected)
         {
             if (!Input.GetKey(KeyCode.LeftControl))
             {
@@ -368,12 +366,12 @@ public class ClusterDesktop : MonoBehaviour
             }
             else
             {
-                foreach (KeyValuePair<string, GadgetElement> currentGadget2 in currentGadgets)
+                foreach (KeyValuePair<string, GadgetElement> currentGadget in currentGadgets)
                 {
-                    if (currentGadget2.Value.isOnline && currentGadget2.Value.positionInCluster == rowNum && currentGadget2.Value.isSelected && selectedGadgets.Contains(currentGadget2.Value))
+                    if (currentGadget.Value.isOnline && currentGadget.Value.positionInCluster == rowNum && currentGadget.Value.isSelected && selectedGadgets.Contains(currentGadget.Value))
                     {
-                        selectedGadgets.Remove(currentGadget2.Value);
-                        currentGadget2.Value.Deselect();
+                        selectedGadgets.Remove(currentGadget.Value);
+                        currentGadget.Value.Deselect();
                     }
                 }
             }
@@ -450,19 +448,19 @@ public class ClusterDesktop : MonoBehaviour
             }
             return;
         }
-        bool flag = true;
+        bool selectClicked = true;
         foreach (GadgetElement selectedGadget in selectedGadgets)
         {
             if (selectedGadget == el && selectedGadgets.Count == 1)
             {
-                flag = false;
+                selectClicked = false;
             }
             selectedGadget.Deselect();
         }
         // A new list is built rather than calling Clear, so callers that kept the old list still
         // hold the old contents.
         selectedGadgets = new List<GadgetElement>();
-        if (flag)
+        if (selectClicked)
         {
             selectedGadgets.Add(el);
             el.Select();
@@ -485,10 +483,10 @@ public class ClusterDesktop : MonoBehaviour
     internal void ShowAllCharts()
     {
         GetComponent<SelectedDeviceDesktop>().mcharts.ResetElement();
-        float num = 0f;
+        float maxValue = 0f;
         maxPoints = 0;
-        int num2 = 0;
-        int num3 = 0;
+        int numCubes = 0;
+        int numPads = 0;
         foreach (GadgetElement selectedGadget in selectedGadgets)
         {
             // maxPoints sets the shared time axis to the longest recording among the selected
@@ -503,40 +501,40 @@ public class ClusterDesktop : MonoBehaviour
             {
                 if (CoreDesktop.self.dictOfType[selectedGadget.uid] == 1)
                 {
-                    num2++;
+                    numCubes++;
                 }
                 else
                 {
-                    num3++;
+                    numPads++;
                 }
             }
             else
             {
-                num3++;
+                numPads++;
             }
         }
         GetComponent<MultiChartsDesktop>().tcontrol.SetTime(maxPoints);
-        foreach (GadgetElement selectedGadget2 in selectedGadgets)
+        foreach (GadgetElement selectedGadget in selectedGadgets)
         {
-            float num4 = GetComponent<SelectedDeviceDesktop>().DisplayMultiCharts(selectedGadget2);
-            if (num4 > num)
+            float chartMax = GetComponent<SelectedDeviceDesktop>().DisplayMultiCharts(selectedGadget);
+            if (chartMax > maxValue)
             {
-                num = num4;
+                maxValue = chartMax;
             }
         }
-        if (MainDataStorage.self.basicParamsData.treshhold > num)
+        if (MainDataStorage.self.basicParamsData.treshhold > maxValue)
         {
-            num = MainDataStorage.self.basicParamsData.treshhold;
+            maxValue = MainDataStorage.self.basicParamsData.treshhold;
         }
-        foreach (GadgetElement selectedGadget3 in selectedGadgets)
+        foreach (GadgetElement selectedGadget in selectedGadgets)
         {
-            GetComponent<SelectedDeviceDesktop>().mcharts.FinalizeElement(selectedGadget3, num);
+            GetComponent<SelectedDeviceDesktop>().mcharts.FinalizeElement(selectedGadget, maxValue);
         }
         if (OptionsDesktop.curAlgor == AlgorithmManager.AlgoType.HardwareAlgPhoton)
         {
-            if (num < MainDataStorage.self.basicParamsData.treshhold)
+            if (maxValue < MainDataStorage.self.basicParamsData.treshhold)
             {
-                num = MainDataStorage.self.basicParamsData.treshhold;
+                maxValue = MainDataStorage.self.basicParamsData.treshhold;
             }
             if (treshholdGraph != null)
             {
@@ -573,7 +571,7 @@ public class ClusterDesktop : MonoBehaviour
                     }
                 };
                 treshholdGraph.SetData(output, 0, 20, DetailsDesktop.isRaw, _isTreshhold: true);
-                treshholdGraph.FinalizeData(num);
+                treshholdGraph.FinalizeData(maxValue);
             }
         }
         else if (treshholdGraph != null)
@@ -582,7 +580,7 @@ public class ClusterDesktop : MonoBehaviour
         }
         // A mix of both unit types hides the threshold line. A single type shows it where the
         // algorithm branch above drew it.
-        if (num3 > 0 && num2 > 0)
+        if (numPads > 0 && numCubes > 0)
         {
             if (treshholdGraph != null)
             {
@@ -593,7 +591,7 @@ public class ClusterDesktop : MonoBehaviour
         {
             treshholdGraph.gameObject.SetActive(value: true);
         }
-        GetComponent<SelectedDeviceDesktop>().mcharts.DisplayLegendsAndData(num2, num3);
+        GetComponent<SelectedDeviceDesktop>().mcharts.DisplayLegendsAndData(numCubes, numPads);
     }
 
     public void DeselectAll()
@@ -640,16 +638,16 @@ public class ClusterDesktop : MonoBehaviour
     /// </summary>
     public void DataCollectedManagingDevices()
     {
-        bool flag = false;
-        bool flag2 = false;
-        List<string> list = new List<string>();
+        bool anyReadyToStart = false;
+        bool anyInProgress = false;
+        List<string> keysToRemove = new List<string>();
         foreach (KeyValuePair<string, GadgetElement> currentGadget in currentGadgets)
         {
             if (!currentGadget.Value.isOnline)
             {
                 // The list is keyed by uid. This assumes the dictionary key equals the element's
                 // uid, which the Add calls in UpdateElement keep.
-                list.Add(currentGadget.Value.uid);
+                keysToRemove.Add(currentGadget.Value.uid);
                 if (currentGadget.Value.isSelected && selectedGadgets.Contains(currentGadget.Value))
                 {
                     selectedGadgets.Remove(currentGadget.Value);
@@ -663,42 +661,41 @@ public class ClusterDesktop : MonoBehaviour
                 // ready to start.
                 if (currentGadget.Value.deviceStatus.status == TelvoMex.DeviceStatus.Ready && currentGadget.Value.CurTest.cartridgeID != "" && currentGadget.Value.CurTest.cartridgeID != null && currentGadget.Value.CurTest.cartridgeID != Localization.Get("Not set", true) && currentGadget.Value.isReadyToStart)
                 {
-                    flag = true;
+                    anyReadyToStart = true;
                 }
                 if (currentGadget.Value.deviceStatus.status == TelvoMex.DeviceStatus.InProgress)
                 {
-                    flag2 = true;
+                    anyInProgress = true;
                 }
             }
         }
         // Removal waits until after the loop, because changing a dictionary while enumerating it
         // throws.
-        foreach (string item in list)
+        foreach (string item in keysToRemove)
         {
             currentGadgets.Remove(item);
         }
-        list.Clear();
+        keysToRemove.Clear();
         for (int i = 0; i < clusters.Length; i++)
         {
             ClusterColumn col = clusters[i];
-            bool flag3 = false;
-            GadgetElement[] gadgets = col.gadgets;
-            foreach (GadgetElement gadgetElement in gadgets)
+            bool anyOnline = false;
+            foreach (GadgetElement gadgetElement in col.gadgets)
             {
                 if (gadgetElement.isOnline)
                 {
-                    flag3 = true;
+                    anyOnline = true;
                 }
             }
             // Only in auto mode does an empty column give up its serial, so a new master can claim
             // it. Saved layouts keep their serials.
-            if (!flag3 && MainDataStorage.self.basicParamsData.autoPosition)
+            if (!anyOnline && MainDataStorage.self.basicParamsData.autoPosition)
             {
                 clusters[i].myParentSerial = "";
             }
         }
-        bStartAll.SetActive(flag);
-        bStopAll.SetActive(flag2);
+        bStartAll.SetActive(anyReadyToStart);
+        bStopAll.SetActive(anyInProgress);
         if (selectedGadgets.Count > 0)
         {
             if (selectedGadgets.Count == 1)
@@ -764,8 +761,7 @@ public class ClusterDesktop : MonoBehaviour
         bStartAll.SetActive(false);
         for (int i = 0; i < clusters.Length; i++)
         {
-            GadgetElement[] gadgets = clusters[i].gadgets;
-            foreach (GadgetElement gadgetElement in gadgets)
+            foreach (GadgetElement gadgetElement in clusters[i].gadgets)
             {
                 // Start All checks what shows the button: a set cartridge ID and isReadyToStart.
                 if (gadgetElement.isOnline && gadgetElement.CurTest != null && gadgetElement.deviceStatus.status == TelvoMex.DeviceStatus.Ready && gadgetElement.CurTest.cartridgeID != "" && gadgetElement.CurTest.cartridgeID != null && gadgetElement.CurTest.cartridgeID != Localization.Get("Not set", true) && gadgetElement.isReadyToStart)
@@ -798,8 +794,7 @@ public class ClusterDesktop : MonoBehaviour
         bStopAll.SetActive(false);
         for (int i = 0; i < clusters.Length; i++)
         {
-            GadgetElement[] gadgets = clusters[i].gadgets;
-            foreach (GadgetElement gadgetElement in gadgets)
+            foreach (GadgetElement gadgetElement in clusters[i].gadgets)
             {
                 if (gadgetElement.isOnline && gadgetElement.CurTest != null && gadgetElement.deviceStatus.status == TelvoMex.DeviceStatus.InProgress)
                 {
@@ -844,28 +839,28 @@ public class ClusterDesktop : MonoBehaviour
             }
             else
             {
-                bool flag = false;
+                bool foundColumn = false;
                 // A unit joins the column already holding its master serial and takes the first
                 // slot that is offline and has no uid, so slot order follows arrival order.
                 for (int i = 0; i < clusters.Length; i++)
                 {
-                    ClusterColumn clusterColumn2 = clusters[i];
-                    if (clusterColumn2.myParentSerial == master_serial)
+                    ClusterColumn clusterColumn = clusters[i];
+                    if (clusterColumn.myParentSerial == master_serial)
                     {
-                        flag = true;
-                        bool flag2 = false;
-                        for (int j = 0; j < clusterColumn2.gadgets.Length; j++)
+                        foundColumn = true;
+                        bool placed = false;
+                        for (int j = 0; j < clusterColumn.gadgets.Length; j++)
                         {
-                            if (!clusterColumn2.gadgets[j].isOnline && clusterColumn2.gadgets[j].uid == "")
+                            if (!clusterColumn.gadgets[j].isOnline && clusterColumn.gadgets[j].uid == "")
                             {
-                                clusterColumn2.gadgets[j].SetElement(uid, master_serial, addr, j, i);
-                                clusterColumn2.gadgets[j].UpdateElement(deviceStatus);
-                                currentGadgets.Add(uid, clusterColumn2.gadgets[j]);
-                                flag2 = true;
+                                clusterColumn.gadgets[j].SetElement(uid, master_serial, addr, j, i);
+                                clusterColumn.gadgets[j].UpdateElement(deviceStatus);
+                                currentGadgets.Add(uid, clusterColumn.gadgets[j]);
+                                placed = true;
                                 break;
                             }
                         }
-                        if (!flag2)
+                        if (!placed)
                         {
                             Debug.Log(":::ERROR!::: CANT FIND ELEMENT insine a parent cluster");
                         }
@@ -874,25 +869,25 @@ public class ClusterDesktop : MonoBehaviour
                         break;
                     }
                 }
-                if (!flag)
+                if (!foundColumn)
                 {
-                    bool flag3 = false;
+                    bool foundFreeColumn = false;
                     // With no matching column, the first column whose serial is empty is claimed
                     // for this master, and the unit goes into slot 0.
                     for (int k = 0; k < clusters.Length; k++)
                     {
-                        ClusterColumn clusterColumn3 = clusters[k];
-                        if (clusterColumn3.myParentSerial == "")
+                        ClusterColumn clusterColumn = clusters[k];
+                        if (clusterColumn.myParentSerial == "")
                         {
-                            flag3 = true;
-                            clusterColumn3.myParentSerial = master_serial;
-                            clusterColumn3.gadgets[0].SetElement(uid, master_serial, addr, 0, k);
-                            clusterColumn3.gadgets[0].UpdateElement(deviceStatus);
-                            currentGadgets.Add(uid, clusterColumn3.gadgets[0]);
+                            foundFreeColumn = true;
+                            clusterColumn.myParentSerial = master_serial;
+                            clusterColumn.gadgets[0].SetElement(uid, master_serial, addr, 0, k);
+                            clusterColumn.gadgets[0].UpdateElement(deviceStatus);
+                            currentGadgets.Add(uid, clusterColumn.gadgets[0]);
                             break;
                         }
                     }
-                    if (!flag3)
+                    if (!foundFreeColumn)
                     {
                         Debug.Log("Cant find free cluster!");
                     }
@@ -901,7 +896,7 @@ public class ClusterDesktop : MonoBehaviour
         }
         else
         {
-            bool flag4 = false;
+            bool foundAssignment = false;
             uidsToRemove = new List<string>();
             MainDataStorage.GadgetData gadgetData = null;
             foreach (MainDataStorage.GadgetData assignedGadget in MainDataStorage.self.progress.assignedGadgets)
@@ -909,59 +904,57 @@ public class ClusterDesktop : MonoBehaviour
                 if (assignedGadget.uid == uid)
                 {
                     gadgetData = assignedGadget;
-                    flag4 = true;
+                    foundAssignment = true;
                     break;
                 }
             }
             // A uid with no saved assignment raises the unassigned warning and is not added, so it
             // is looked up again on every later report.
-            if (!flag4)
+            if (!foundAssignment)
             {
                 unassigDetected.SetActive(value: true);
                 return;
             }
-            bool flag5 = true;
-            ClusterColumn clusterColumn4 = clusters[gadgetData.clusterPosition];
-            ClusterColumn clusterColumn5 = null;
-            ClusterColumn[] array = clusters;
-            foreach (ClusterColumn clusterColumn6 in array)
+            bool layoutFits = true;
+            ClusterColumn savedColumn = clusters[gadgetData.clusterPosition];
+            ClusterColumn serialColumn = null;
+            foreach (ClusterColumn clusterColumn in clusters)
             {
-                if (clusterColumn6.myParentSerial == master_serial)
+                if (clusterColumn.myParentSerial == master_serial)
                 {
-                    clusterColumn5 = clusterColumn6;
+                    serialColumn = clusterColumn;
                     break;
                 }
             }
             // If no column carries this master serial, or the matching column is not the saved
             // one, the saved layout no longer fits the hardware. Both serials' entries are deleted
             // and Init rebuilds.
-            if (clusterColumn5 == null)
+            if (serialColumn == null)
             {
-                flag5 = false;
+                layoutFits = false;
                 uidsToRemove.Add(master_serial);
-                uidsToRemove.Add(clusterColumn4.myParentSerial);
+                uidsToRemove.Add(savedColumn.myParentSerial);
             }
-            else if (clusterColumn5.myParentSerial != clusterColumn4.myParentSerial)
+            else if (serialColumn.myParentSerial != savedColumn.myParentSerial)
             {
-                flag5 = false;
-                uidsToRemove.Add(clusterColumn5.myParentSerial);
-                uidsToRemove.Add(clusterColumn4.myParentSerial);
+                layoutFits = false;
+                uidsToRemove.Add(serialColumn.myParentSerial);
+                uidsToRemove.Add(savedColumn.myParentSerial);
             }
-            if (!flag5)
+            if (!layoutFits)
             {
                 Debug.Log(":::found 2");
                 unassigDetected.SetActive(value: true);
                 if (uidsToRemove.Count > 0)
                 {
-                    MainDataStorage.GadgetData[] array2 = new MainDataStorage.GadgetData[MainDataStorage.self.progress.assignedGadgets.Count];
-                    MainDataStorage.self.progress.assignedGadgets.CopyTo(array2);
+                    MainDataStorage.GadgetData[] copyOfItems = new MainDataStorage.GadgetData[MainDataStorage.self.progress.assignedGadgets.Count];
+                    MainDataStorage.self.progress.assignedGadgets.CopyTo(copyOfItems);
                     MainDataStorage.self.progress.assignedGadgets.Clear();
-                    MainDataStorage.GadgetData[] array3 = array2;
-                    foreach (MainDataStorage.GadgetData gadgetData2 in array3)
+                    foreach (MainDataStorage.GadgetData copiedGadget in copyOfItems)
                     {
-                        if (!uidsToRemove.Contains(gadgetData2.master_uid))
+                        if (!uidsToRemove.Contains(copiedGadget.master_uid))
                         {
-                            MainDataStorage.self.progress.assignedGadgets.Add(gadgetData2);
+                            MainDataStorage.self.progress.assignedGadgets.Add(copiedGadget);
                         }
                     }
                     MainDataStorage.self.SaveGameProgress();
@@ -972,10 +965,10 @@ public class ClusterDesktop : MonoBehaviour
             {
                 // The layout fits, so the unit goes into its saved slot. nAddress is set again
                 // after SetElement, whatever SetElement does with it.
-                clusterColumn4.gadgets[gadgetData.positionInCluster].SetElement(uid, master_serial, addr, gadgetData.positionInCluster, gadgetData.clusterPosition);
-                clusterColumn4.gadgets[gadgetData.positionInCluster].nAddress = addr;
-                clusterColumn4.gadgets[gadgetData.positionInCluster].UpdateElement(deviceStatus);
-                currentGadgets.Add(uid, clusterColumn4.gadgets[gadgetData.positionInCluster]);
+                savedColumn.gadgets[gadgetData.positionInCluster].SetElement(uid, master_serial, addr, gadgetData.positionInCluster, gadgetData.clusterPosition);
+                savedColumn.gadgets[gadgetData.positionInCluster].nAddress = addr;
+                savedColumn.gadgets[gadgetData.positionInCluster].UpdateElement(deviceStatus);
+                currentGadgets.Add(uid, savedColumn.gadgets[gadgetData.positionInCluster]);
             }
         }
     }
