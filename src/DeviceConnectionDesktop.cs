@@ -97,9 +97,9 @@ public class DeviceConnectionDesktop : MonoBehaviour {
 		// The panel's vertical offset is compared with 70 units in either direction. Past that,
 		// the drag ends and the panel is hidden, once per drag.
 		if(isDragging) {
-			var tt = Mathf.Abs(myPanel.localPosition.y);
-			Debug.Log(tt);
-			if (tt > 70f || tt < -70f) {
+			var offset = Mathf.Abs(myPanel.localPosition.y);
+			Debug.Log(offset);
+			if (offset > 70f || offset < -70f) {
 				isDragging = false;
 				CallHidePanel();
 			}
