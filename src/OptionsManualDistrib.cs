@@ -546,9 +546,7 @@ public class OptionsManualDistrib : MonoBehaviour {
                 
             } else {
 
-                ClusterColumn cluster = possibleNewParent1;
-
-                List<Transform> indicies2 = cluster.grid.GetChildList();
+                List<Transform> indicies2 = possibleNewParent1.grid.GetChildList();
 
                 int index2 = 0;
                 foreach (Transform t in indicies2) {
