@@ -253,10 +253,10 @@ public class GadgetElement : MonoBehaviour {
             if (CurTest.sample == null) {
                 TelvoMex.Sample sample = new TelvoMex.Sample();
                 // One threshold time and one column of points for each of the 4 channels.
-                sample.ThresholdTimes = new DateTimeOffset?[4];
+                sample.ThresholdTimes = new DateTimeOffset?[TelvoMex.Sample.CHANNELS];
                 sample.DateTimeStart = DateTime.UtcNow;
                 sample.Id = uid;
-                sample.Points = new TelvoMex.Point[0, 4];
+                sample.Points = new TelvoMex.Point[0, TelvoMex.Sample.CHANNELS];
                 sample.User = MainDataStorage.self.progress.currentUser.username;
                 CurTest.sample = sample;
             }
@@ -671,7 +671,7 @@ public class GadgetElement : MonoBehaviour {
             if (CurTest.sample.Points != null) {
                 if (CurTest.sample.Points.Length == 0) {
                     cntPoints = 0;
-                    CurTest.sample.Points = new TelvoMex.Point[cntPoints, 4];
+                    CurTest.sample.Points = new TelvoMex.Point[cntPoints, TelvoMex.Sample.CHANNELS];
                 }
                 else {
                     return;
@@ -679,7 +679,7 @@ public class GadgetElement : MonoBehaviour {
             }
             else {
                 cntPoints = 0;
-                CurTest.sample.Points = new TelvoMex.Point[cntPoints, 4];
+                CurTest.sample.Points = new TelvoMex.Point[cntPoints, TelvoMex.Sample.CHANNELS];
             }
             return;
         }
@@ -695,7 +695,7 @@ public class GadgetElement : MonoBehaviour {
             }
         }
         CurTest.cntPoints = cntPoints;
-        CurTest.sample.Points = new TelvoMex.Point[cntPoints, 4];
+        CurTest.sample.Points = new TelvoMex.Point[cntPoints, TelvoMex.Sample.CHANNELS];
         Debug.Log("dbg:: *** PREPARING POINTS ***");
         for (int i = 0; i < cntPoints; i++) {
             CurTest.sample.Points[i, 0] = new TelvoMex.Point() { X = i, Y = 0, RawY = points[i, 0] };
