@@ -221,9 +221,9 @@ public class MainMenuDesktop : MonoBehaviour {
         // it in this order.
         MainDataStorage.self.progress.completedTests = MainDataStorage.self.progress.completedTests.OrderByDescending(x => x.timeDateUnix).ToList();
         var p = 0;
-        var g = MainDataStorage.self.progress.completedTests.Count;
+        var testCount = MainDataStorage.self.progress.completedTests.Count;
         Debug.Log("MainDataStorage.self.progress.completedTests = " + MainDataStorage.self.progress.completedTests.Count);
-        for (int i = 0; i < g; i++) {
+        for (int i = 0; i < testCount; i++) {
             p++;
             var tempTest = MainDataStorage.self.progress.completedTests[i];
             if (tempTest != null)
@@ -297,25 +297,25 @@ public class MainMenuDesktop : MonoBehaviour {
         // The percent is scaled to 0–1 and mapped to five icons: above 90 uses batteries[0], 71–90
         // uses [1], 51–70 uses [2], 31–50 uses [3], and 30 or below uses [4]. For example, 85
         // shows batteries[1]. Values over 100 also show batteries[0].
-        float EXByteVoltage = ((float)uPercentBatteryCharge) / 100;
+        float chargeFraction = ((float)uPercentBatteryCharge) / 100;
         // HideAll runs first so that only one icon stays active.
         newBattery.GetComponent<BatterySelector>().HideAll();
-        if (EXByteVoltage > 0.9f) {
+        if (chargeFraction > 0.9f) {
             newBattery.GetComponent<BatterySelector>().batteries[0].SetActive(true);
         }
-        else if (EXByteVoltage <= 0.9f && EXByteVoltage > 0.7f)
+        else if (chargeFraction <= 0.9f && chargeFraction > 0.7f)
         {
             newBattery.GetComponent<BatterySelector>().batteries[1].SetActive(true);
         }
-        else if (EXByteVoltage <= 0.7f && EXByteVoltage > 0.5f)
+        else if (chargeFraction <= 0.7f && chargeFraction > 0.5f)
         {
             newBattery.GetComponent<BatterySelector>().batteries[2].SetActive(true);
         }
-        else if (EXByteVoltage <= 0.5f && EXByteVoltage > 0.3f)
+        else if (chargeFraction <= 0.5f && chargeFraction > 0.3f)
         {
             newBattery.GetComponent<BatterySelector>().batteries[3].SetActive(true);
         }
-        else if (EXByteVoltage <= 0.3f)
+        else if (chargeFraction <= 0.3f)
         {
             newBattery.GetComponent<BatterySelector>().batteries[4].SetActive(true);
         }
@@ -496,8 +496,8 @@ public class MainMenuDesktop : MonoBehaviour {
         {
             TestPlaskDesktop.currentCounter = 0;
         }
-        var tx = MainDataStorage.self.progress.completedTests[TestPlaskDesktop.currentCounter];
-        CoreDesktop.self.ShowDetails(tx);
+        var test = MainDataStorage.self.progress.completedTests[TestPlaskDesktop.currentCounter];
+        CoreDesktop.self.ShowDetails(test);
     }
 
     internal void CallPrev()
@@ -508,8 +508,8 @@ public class MainMenuDesktop : MonoBehaviour {
         {
             TestPlaskDesktop.currentCounter = MainDataStorage.self.progress.completedTests.Count - 1;
         }
-        var tx = MainDataStorage.self.progress.completedTests[TestPlaskDesktop.currentCounter];
-        CoreDesktop.self.ShowDetails(tx);
+        var test = MainDataStorage.self.progress.completedTests[TestPlaskDesktop.currentCounter];
+        CoreDesktop.self.ShowDetails(test);
     }
     enum CurPlatform { win, macos };
 }
