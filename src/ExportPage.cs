@@ -64,11 +64,11 @@ public class ExportPage : MonoBehaviour
     {
         // Aspect ratio, for example 1080/1920 = 0.5625 in portrait. Below 1 it becomes the
         // orthographic size, so a taller screen zooms in. Landscape always uses 1.
-        var cont = (float)Screen.width / (float)Screen.height;
-        Debug.Log(cont);
-        if (cont < 1)
+        var aspect = (float)Screen.width / (float)Screen.height;
+        Debug.Log(aspect);
+        if (aspect < 1)
         {
-            camera.orthographicSize = cont;
+            camera.orthographicSize = aspect;
         }
         else {
             camera.orthographicSize = 1;
