@@ -362,14 +362,14 @@ using Newtonsoft.Json;
         {
             GameObject[] all = new GameObject[11] { panel2, panel1_2, panel1_3, panel1_4, panel1_5, panel1_6, panel1_7, panel1_8, panel1_9, panel1_10, panel1 };
 
-            foreach (GameObject montem in all)
+            foreach (GameObject panel in all)
             {
 
 
-                if ((montem != null) && (montem.activeInHierarchy == true) && (montem.GetComponent<TweenAlpha>() != null))
+                if ((panel != null) && (panel.activeInHierarchy == true) && (panel.GetComponent<TweenAlpha>() != null))
                 {
-                    montem.GetComponent<TweenAlpha>().PlayForward();
-                    montem.GetComponent<TweenAlpha>().ResetToBeginning();
+                    panel.GetComponent<TweenAlpha>().PlayForward();
+                    panel.GetComponent<TweenAlpha>().ResetToBeginning();
                     break;
                 }
 
@@ -440,20 +440,19 @@ using Newtonsoft.Json;
             test.deviceID = el.uid;
             test.id = el.uid;
 
-            int timeDate = CoreDesktop.self.GetCurrentUnixTime();
-            test.timeDateUnix = timeDate;
+            test.timeDateUnix = CoreDesktop.self.GetCurrentUnixTime();
 
             test.ampTime = MainDataStorage.self.basicParamsData.ampTime * 60;
 
             // ampTime is in minutes: 35 gives 2100 s, plus 900 s preparation, so timeToTest = 3000
             // s. For devices of type 1 it is 2100 s.
-            int prepTime = MainDataStorage.self.basicParamsData.ampTime * 60 + PREPARATION_TIME;
+            int timeToTest = MainDataStorage.self.basicParamsData.ampTime * 60 + PREPARATION_TIME;
             if ((CoreDesktop.self.dictOfType.ContainsKey(el.uid)) && (CoreDesktop.self.dictOfType[el.uid] == 1))
             {
-                prepTime = MainDataStorage.self.basicParamsData.ampTime * 60;
+                timeToTest = MainDataStorage.self.basicParamsData.ampTime * 60;
             }
 
-            test.timeToTest = prepTime;
+            test.timeToTest = timeToTest;
 
             test.startDate = DateTime.Now.Year + "." + DateTime.Now.Month + "." + DateTime.Now.Day;
 
@@ -524,10 +523,10 @@ using Newtonsoft.Json;
             SwipeDetector.OnSwipe -= SwipeDetector_OnSwipe;
         }
 
-        private void ShowDebug(string v)
+        private void ShowDebug(string message)
         {
             debugText.gameObject.SetActive(true);
-            debugText.text = v;
+            debugText.text = message;
             debugText.GetComponent<TweenAlpha>().PlayForward();
             debugText.GetComponent<TweenAlpha>().ResetToBeginning();
         }
