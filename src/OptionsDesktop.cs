@@ -73,7 +73,7 @@ using Newtonsoft.Json;
 
         public static bool isDebug = false;
         public GameObject[] listOfObjectsToDebug;
-        private bool isPressinig = false;
+        private bool isPressing = false;
         private Coroutine debugPress;
 
         public UIToggle antiAliasing;
@@ -405,13 +405,13 @@ using Newtonsoft.Json;
 
         /// <summary>
         /// Holding for 5 s (50 × 0.1 s) toggles debug mode; letting go earlier cancels it.
-        /// isPressinig stops overlapping coroutines.
+        /// isPressing stops overlapping coroutines.
         /// </summary>
         public void StartLongDebugClick()
         {
-            if (!isPressinig)
+            if (!isPressing)
             {
-                isPressinig = true;
+                isPressing = true;
                 debugPress = StartCoroutine(InitEnablingDebug());
             }
         }
@@ -421,13 +421,13 @@ using Newtonsoft.Json;
             int counter = 0;
             while (counter < 50)
             {
-                if (!isPressinig)
+                if (!isPressing)
                     break;
                 counter++;
                 yield return new WaitForSeconds(0.1f);
             }
 
-            if (isPressinig)
+            if (isPressing)
                 EnableDebug();
 
             yield break;
@@ -454,7 +454,7 @@ using Newtonsoft.Json;
 
         public void EndLongDebugClick()
         {
-            isPressinig = false;
+            isPressing = false;
             // A quick press again must not resume the count of this one.
             if (debugPress != null)
                 StopCoroutine(debugPress);
