@@ -94,17 +94,17 @@ public class OptionsUsers : MonoBehaviour {
     }
 
     bool FindExistingUsers () {
-        bool bb = false;
+        bool exists = false;
         string insertLogin = login.value;
         string insertHash = MainDataStorage.GetMd5Hash(password.value);
         foreach (MainDataStorage.UserData user in MainDataStorage.self.progress.users) {
             if (user.username == insertLogin) {
-                bb = true;
+                exists = true;
                 break;
             }
         }
 
-        return bb;
+        return exists;
     }
     
     public void HideAddUser() {
