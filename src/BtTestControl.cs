@@ -30,12 +30,12 @@ public class BtTestControl : MonoBehaviour
                 bool isAlready = false;
                 // Devices are matched by name, so a repeated advertisement updates the stored
                 // address instead of adding a duplicate.
-                foreach(DeviceObject ob in FoundDeviceListScript.DeviceAddressList) {
-                    if(ob.Name == name) {
+                foreach(DeviceObject device in FoundDeviceListScript.DeviceAddressList) {
+                    if(device.Name == name) {
                         isAlready = true;
 
-                        ob.Name = name;
-                        ob.Address = address;
+                        device.Name = name;
+                        device.Address = address;
                         break;
                     }
                 }
