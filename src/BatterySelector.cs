@@ -8,16 +8,16 @@ public class BatterySelector : MonoBehaviour
 		public UILabel percLabel;
 
 		public void HideAll() {
-				foreach(GameObject o in batteries) {
-						o.SetActive(false);
+				foreach(GameObject battery in batteries) {
+						battery.SetActive(false);
 				}
 		}
 
 		internal void DisplayPercent(byte uPercentBatteryCharge) {
 				// A byte is already whole, so flooring leaves it unchanged; 87 shows as "87%".
-				float per = uPercentBatteryCharge;
-				     per = Mathf.FloorToInt(per);
-				percLabel.text = per + "%";
+				float percent = uPercentBatteryCharge;
+				     percent = Mathf.FloorToInt(percent);
+				percLabel.text = percent + "%";
 				percLabel.gameObject.SetActive(true);
 				// Restarting from the beginning after PlayForward makes each call replay the fade
 				// from the start.
