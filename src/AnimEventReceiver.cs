@@ -7,9 +7,9 @@ using UnityEngine;
 	 /// animation.
 	 /// </summary>
 	 void Start () {
-		Animator a = this.GetComponent<Animator>();
-		if(a != null) {
-			a.keepAnimatorControllerStateOnDisable = true;
+		Animator animator = this.GetComponent<Animator>();
+		if(animator != null) {
+			animator.keepAnimatorControllerStateOnDisable = true;
 		}
 	 }
  
