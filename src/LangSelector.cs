@@ -17,9 +17,9 @@ public class LangSelector : MonoBehaviour
     /// <summary>
     /// The same key is shown as the localized label text and is later applied as the language.
     /// </summary>
-    internal void Init(string item)
+    internal void Init(string lang)
     {
-        txt.text = Localization.Get(item, true);
-        myLang = item;
+        txt.text = Localization.Get(lang, true);
+        myLang = lang;
     }
 }
