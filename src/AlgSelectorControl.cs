@@ -8,26 +8,26 @@ public class AlgSelectorControl : MonoBehaviour
 		/// Cycles between algorithm 0 and 1; any value above 1 wraps back to 0.
 		/// </summary>
 		public void Clicked() {
-				int indx = OptionsDesktop.curAlgor;
-				indx++;
-				if(indx > 1) {
-						indx = 0;
+				int algor = OptionsDesktop.curAlgor;
+				algor++;
+				if(algor > 1) {
+						algor = 0;
 				}
 
-				OptionsDesktop.curAlgor = indx;
+				OptionsDesktop.curAlgor = algor;
 
-				Set(indx);
+				Set(algor);
 		}
 
 		/// <summary>
 		/// Values other than 0 or 1 leave the label unchanged.
 		/// </summary>
 		public void Set(int i) {
-				if(i == 0) {
+				if(i == AlgorithmManager.AlgoType.HardwareAlgPhoton) {
 						txt.text = Localization.Get("_quest", true);
 				}
 
-				if(i == 1) {
+				if(i == AlgorithmManager.AlgoType.MathSmoothing) {
 						txt.text = Localization.Get("_math", true);
 				}
 		}
