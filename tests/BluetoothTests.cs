@@ -16,7 +16,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J3_ScanConnectPollDisconnectAndRescan()
+        public void ScanConnectPollDisconnectAndRescan()
         {
             using (Session s = new Session("bluetooth"))
             {
@@ -85,7 +85,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J7_J10_WizardStartsTheDeviceWarningsAndErrors()
+        public void WizardStartsTheDeviceWarningsAndErrors()
         {
             using (Session s = Connected())
             {
@@ -117,7 +117,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J9_PointsArriveInPacketsMergedInOrderAndTheTestIsArchived()
+        public void PointsArriveInPacketsMergedInOrderAndTheTestIsArchived()
         {
             using (Session s = Connected())
             {

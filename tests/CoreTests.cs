@@ -71,7 +71,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J1_LoaderShowsLoadingThenTheGridInEachMode()
+        public void LoaderShowsLoadingThenTheGridInEachMode()
         {
             foreach (string mode in new[] { "desktop", "mobile", "bluetooth" })
             {
@@ -95,7 +95,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J2_TilesFollowTheDevicesAndLeaveWhenUnplugged()
+        public void TilesFollowTheDevicesAndLeaveWhenUnplugged()
         {
             using (Session s = Desktop())
             {
@@ -150,7 +150,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J4_GridSelection()
+        public void GridSelection()
         {
             using (Session s = Desktop())
             {
@@ -186,7 +186,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J5_SinglePanelShowsStatusAndSigns()
+        public void SinglePanelShowsStatusAndSigns()
         {
             using (Session s = Desktop())
             {
@@ -212,7 +212,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J6_MultiChartsCombineTheSelection()
+        public void MultiChartsCombineTheSelection()
         {
             using (Session s = Desktop())
             {
@@ -245,7 +245,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J7_NewTestWizardChecksTheDeviceAndSavesTheRecord()
+        public void NewTestWizardChecksTheDeviceAndSavesTheRecord()
         {
             using (Session s = Desktop())
             {
@@ -286,7 +286,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J8_StartAllAndStopAllWithConfirmation()
+        public void StartAllAndStopAllWithConfirmation()
         {
             using (Session s = Desktop())
             {
@@ -321,7 +321,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J5_J9_TestsRunToProgressSmoothedPointsVerdictAndResultFile()
+        public void TestsRunToProgressSmoothedPointsVerdictAndResultFile()
         {
             using (Session s = Desktop())
             {
@@ -371,7 +371,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J10_WarningsAndErrorsReachTheDevice()
+        public void WarningsAndErrorsReachTheDevice()
         {
             using (Session s = Desktop())
             {
@@ -405,7 +405,7 @@ namespace Telvomex.Tests
         }
 
         [Fact]
-        public void J15_ManualDistributionPlacesTheDraggedColumn()
+        public void ManualDistributionPlacesTheDraggedColumn()
         {
             using (Session s = Desktop())
             {

@@ -11,7 +11,7 @@ namespace Telvomex.Tests
 {
     /// <summary>
     /// The details screen of a finished test, its result file and import, the report images and
-    /// the mail (jobs J12, J13, J19, J20, J21).
+    /// the mail.
     /// </summary>
     public class DetailsTests
     {
