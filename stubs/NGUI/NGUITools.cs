@@ -6,7 +6,7 @@ public static class NGUITools
     /// <summary>Clones the prefab and puts the copy under the parent at its origin, unrotated, at scale 1.</summary>
     public static GameObject AddChild(GameObject parent, GameObject prefab)
     {
-        GameObject go = UnityEngine.Object.Instantiate(prefab) as GameObject;
+        GameObject go = UnityEngine.Object.Instantiate(prefab);
         if (go != null && parent != null)
         {
             Transform t = go.transform;
