@@ -123,7 +123,7 @@ namespace Telvomex.Tests
         {
             TelvoMexMobile lpad = Cluster(out Wire wire);
             SAddress a = At(1);
-            Assert.Equal((S_Result)2, lpad.InitTest(a, 20));
+            Assert.Equal((S_Result)SimDevice.CODE_BAD_PARAMETER, lpad.InitTest(a, 20));
             Assert.Equal(S_Result.Success, lpad.InitTest(a, 600));
             Assert.Equal(new byte[] { 0x05, 1, 0x58, 0x02 }, wire.Request);
 
@@ -261,7 +261,7 @@ namespace Telvomex.Tests
             SHeaterChannelData hcd;
             Assert.Equal(H_Result.Success, lpad.GetHeaterData(a, out hcd, 0));
             Assert.Equal((400, ChannelControl.Manual), ((int)hcd.iTempSet, hcd.tempControl));
-            Assert.Equal((H_Result)2, lpad.GetHeaterData(a, out hcd, 3));
+            Assert.Equal((H_Result)SimDevice.CODE_BAD_PARAMETER, lpad.GetHeaterData(a, out hcd, 3));
 
             int v1, v2, v3, v4;
             Assert.Equal(Result.Success, lpad.GetRawDetectorData(a, out v1, out v2, out v3, out v4));
@@ -282,8 +282,8 @@ namespace Telvomex.Tests
             SDeviceStatus ds;
             Assert.Equal((Result)0x0A, lpad.GetDeviceStatus(At(5) with { sSerial = "TMXM0001\0" }, out ds));
             Assert.Equal(Result.TransactError, lpad.GetDeviceStatus(At(1) with { sSerial = "TMXM0009\0" }, out ds));
-            Assert.Equal((S_Result)3, lpad.InitTest(At(2), 600));
-            Assert.Equal((SAS_Result)3, lpad.SetAssayStatus(At(2), AssayStatus.Ready));
+            Assert.Equal((S_Result)SimDevice.CODE_NO_CARTRIDGE, lpad.InitTest(At(2), 600));
+            Assert.Equal((SAS_Result)SimDevice.CODE_NO_CARTRIDGE, lpad.SetAssayStatus(At(2), AssayStatus.Ready));
 
             // error: logged, blocks a start, cleared by a reset
             SimWorld.Command(new[] { "error", "1", "101" });
@@ -291,7 +291,7 @@ namespace Telvomex.Tests
             Assert.Equal((DeviceStatus.Error, 0x101, 1), (ds.status, (int)ds.uLastError, (int)ds.uCntErrors));
             Assert.Equal("error heater", Errors.GetTag(ds.uLastError));
             Assert.Equal("error unknown", Errors.GetTag(0x999));
-            Assert.Equal((S_Result)4, lpad.InitTest(At(1), 600));
+            Assert.Equal((S_Result)SimDevice.CODE_BUSY, lpad.InitTest(At(1), 600));
             SError[] errors;
             int cnt;
             Assert.Equal(Result.Success, lpad.GetErrors(At(1), 10, out errors, out cnt));
