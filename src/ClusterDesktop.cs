@@ -538,7 +538,7 @@ public class ClusterDesktop : MonoBehaviour
             }
             if (treshholdGraph != null)
             {
-                treshholdGraph.gameObject.SetActive(value: true);
+                treshholdGraph.gameObject.SetActive(true);
                 // Only the Y value of the first point is used to draw the threshold. The other
                 // points stay at zero.
                 TelvoMex.Point[,] output = new TelvoMex.Point[1, 4]
@@ -576,7 +576,7 @@ public class ClusterDesktop : MonoBehaviour
         }
         else if (treshholdGraph != null)
         {
-            treshholdGraph.gameObject.SetActive(value: false);
+            treshholdGraph.gameObject.SetActive(false);
         }
         // A mix of both unit types hides the threshold line. A single type shows it where the
         // algorithm branch above drew it.
@@ -584,12 +584,12 @@ public class ClusterDesktop : MonoBehaviour
         {
             if (treshholdGraph != null)
             {
-                treshholdGraph.gameObject.SetActive(value: false);
+                treshholdGraph.gameObject.SetActive(false);
             }
         }
         else if (treshholdGraph != null && OptionsDesktop.curAlgor == AlgorithmManager.AlgoType.HardwareAlgPhoton)
         {
-            treshholdGraph.gameObject.SetActive(value: true);
+            treshholdGraph.gameObject.SetActive(true);
         }
         GetComponent<SelectedDeviceDesktop>().mcharts.DisplayLegendsAndData(numCubes, numPads);
     }
@@ -628,7 +628,7 @@ public class ClusterDesktop : MonoBehaviour
                 currentGadget.Value.isOnline = false;
             }
         }
-        unassigDetected.SetActive(value: false);
+        unassigDetected.SetActive(false);
     }
 
     private List<string> uidsToRemove = new List<string>();
@@ -912,7 +912,7 @@ public class ClusterDesktop : MonoBehaviour
             // is looked up again on every later report.
             if (!foundAssignment)
             {
-                unassigDetected.SetActive(value: true);
+                unassigDetected.SetActive(true);
                 return;
             }
             bool layoutFits = true;
@@ -944,7 +944,7 @@ public class ClusterDesktop : MonoBehaviour
             if (!layoutFits)
             {
                 Debug.Log(":::found 2");
-                unassigDetected.SetActive(value: true);
+                unassigDetected.SetActive(true);
                 if (uidsToRemove.Count > 0)
                 {
                     MainDataStorage.GadgetData[] copyOfItems = new MainDataStorage.GadgetData[MainDataStorage.self.progress.assignedGadgets.Count];

@@ -11,7 +11,7 @@ public class ConfirmButtonScript : MonoBehaviour
     public void ClickedButton()
 	{
 		CancelInvoke("HideButton");
-		finalButton.SetActive(value: true);
+		finalButton.SetActive(true);
 		finalButton.GetComponent<TweenScale>().PlayForward();
 		finalButton.GetComponent<TweenScale>().ResetToBeginning();
 		Invoke("HideButton", 5f);
@@ -20,6 +20,6 @@ public class ConfirmButtonScript : MonoBehaviour
 	public void HideButton()
 	{
 		CancelInvoke("HideButton");
-		finalButton.SetActive(value: false);
+		finalButton.SetActive(false);
 	}
 }
