@@ -718,7 +718,7 @@ public class GadgetElement : MonoBehaviour {
             Debug.Log("curTest.sample.States[1] = " + CurTest.sample.States[1]);
             Debug.Log("curTest.sample.States[2] = " + CurTest.sample.States[2]);
             Debug.Log("curTest.sample.States[3] = " + CurTest.sample.States[3]);
-            Debug.Log("curTest.sample.Points/4 = " + CurTest.sample.Points.Length / 4);
+            Debug.Log("curTest.sample.Points/4 = " + CurTest.sample.Points.Length / TelvoMex.Sample.CHANNELS);
         }
     }
 
@@ -740,7 +740,7 @@ public class GadgetElement : MonoBehaviour {
         if (CurTest.sample != null) {
             if (CurTest.sample.Points != null) {
                 if (CurTest.sample.Points.Length > 0) {
-                    CurTest.cntPoints = CurTest.sample.Points.Length / 4;
+                    CurTest.cntPoints = CurTest.sample.Points.Length / TelvoMex.Sample.CHANNELS;
                 }
             }
         }
